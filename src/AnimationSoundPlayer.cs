@@ -1,0 +1,20 @@
+/*
+ * Passes either the set fxName or a given name to AudioPlayer.PlayFX.
+ */
+using UnityEngine;
+using Zomon;
+
+public class AnimationSoundPlayer : MonoBehaviour {
+
+	public string fxName;
+
+	public void PlayFX()
+	{
+		AudioPlayer.PlayFX(fxName);
+	}
+
+	public void PlayFXWithName(string name)
+	{
+		AudioPlayer.PlayFX(name);
+	}
+}

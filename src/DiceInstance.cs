@@ -1,0 +1,8 @@
+using Crate.Mapping;
+
+public class DiceInstance
+{
+    public string diceCode;
+    public int count;
+    public Dice dice;
+}

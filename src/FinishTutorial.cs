@@ -1,0 +1,8 @@
+public class FinishTutorial : Message
+{
+	public FinishTutorial ()
+		: base()
+	{
+		this.name = "finish_tutorial";
+	}
+}

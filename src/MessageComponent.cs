@@ -1,0 +1,6 @@
+using System.Collections.Generic;
+
+public abstract class MessageComponent
+{
+	public abstract void Unserialize(Dictionary<string, object> dictionary);
+}
