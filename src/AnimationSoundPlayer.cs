@@ -2,7 +2,6 @@
  * Passes either the set fxName or a given name to AudioPlayer.PlayFX.
  */
 using UnityEngine;
-using Zomon;
 
 public class AnimationSoundPlayer : MonoBehaviour {
 

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System;
 using System.Linq;
-using Zomon;
 
 public partial class BattleScene : MonoBehaviour
 {

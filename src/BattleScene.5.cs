@@ -1,4 +1,3 @@
-using Zomon;
 
 public partial class BattleScene : UnityEngine.MonoBehaviour
 {

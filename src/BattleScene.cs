@@ -264,62 +264,18 @@ public partial class BattleScene : MonoBehaviour
   ///////////////////////////////////////////////////////////
 
   int frameCount;
-  enum DiceState {
-    NEW_TURN,
-    FADE_IN_AND_CHARGE,
-    READY,
-    FADE_OUT_AND_CHARGE,
-    WAITING_FOR_TARGET,
-    ROLLED,
-    DEACTIVATED
-  }
   DiceState[] diceState;
 
   // Rank information
   int previousRank = 0;
   int previousLegend = 0;
   int previousStars = 0;
-  enum RankState
-  {
-    SHOWN_TALLY,
-    SWITCH_RANKS,
-    HIDDEN
-  }
   RankState rankState;
   int currentStar = -1;
   float rankElapsedTime = 1.0f;
 
   // State machine
   State state = State.FADE_IN;
-  enum State
-  {
-    RESET,
-    FADE_IN,
-    YOUR_TURN_APPEARING,
-    YOUR_TURN_WAITING,
-    YOUR_TURN_DISAPPEARING,
-    COIN_FLIP,
-    START_OF_PLAYER_TURN_SKILL,
-    WAITING_FOR_ROLL,
-    ROLL_GATHERING,
-    ROLL_WAITING,
-    CONCEDE,             // Player is trying to escape
-    CAPTURE,             // Player is trying to capture an enemy
-    START_OF_ROUND,      // Server is sending the start of round information
-    REVEAL_ENEMY_STATUS, // Player has clicked on enemy creature status
-    ENEMY_SKILL_BEFORE_ROLL, // An enemy's usable skill must be activated before standard attack
-    ENEMY_ROLL_GATHERING,// Enemy dice are moving to center
-    ENEMY_ROLL_WAITING,  // Enemy dice are moving to final position
-    SELECTION_ON_PROGRESS, // Player is choosing targets for an ability
-    SKILL_AFTER_SELECTION, // Skill must be activated now
-    RESURRECTION,        // Player must select targets for resurrection skill
-    WAITING_FOR_RESULT,  // Server is checking targets for selected skill or creature attack
-    RANK_UPDATE,         // Tally points screen
-    RANK_UP,             // Rank up blur screen
-    RANK_SWITCHING,      // Rank switch animation
-    DEFEAT,              // Player has lost the battle
-    END_OF_ROUND_AN      // End of round player/enemy skill with animations
-  }
   bool loading = false;
   int loadingFrames;
 

@@ -1,6 +1,3 @@
-using Crate;
-using Crate.Mapping;
-using P31RestKit;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,5 +1,3 @@
-using Crate;
-using Crate.Mapping;
 
 public class DailyMission
 {

@@ -1,7 +1,4 @@
-using Crate;
-using P31RestKit;
 using System.Collections.Generic;
-using Crate.Mapping;
 
 public class DailyReward
 {

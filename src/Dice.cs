@@ -1,8 +1,5 @@
-using Crate;
-using P31RestKit;
 using System;
 using System.Collections.Generic;
-using Crate.Mapping;
 
 public class Dice
 {

@@ -1,4 +1,3 @@
-using Crate.Mapping;
 
 public class DiceInstance
 {

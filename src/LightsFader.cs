@@ -1,6 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
-using AutoHide;
+using static AutoHide;
 
 public class LightsFader : MonoBehaviour {
 

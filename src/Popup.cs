@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using DungeonSpin;
-using P31RestKit;
 using UnityEngine.EventSystems;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using DarkTonic.MasterAudio;
 
 public partial class Popup : PopupController
 {
