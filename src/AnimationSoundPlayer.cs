@@ -9,11 +9,11 @@ public class AnimationSoundPlayer : MonoBehaviour {
 
 	public void PlayFX()
 	{
-		AudioPlayer.PlayFX(fxName);
+		Zomon.AudioPlayer.PlayFX(fxName);
 	}
 
 	public void PlayFXWithName(string name)
 	{
-		AudioPlayer.PlayFX(name);
+		Zomon.AudioPlayer.PlayFX(name);
 	}
 }

@@ -29,7 +29,7 @@ public partial class BattleScene : MonoBehaviour
 			healthBars[i].activableSkill = Dungeon.Info.playerActivableSkill[i];
 
 			int figureIndex = i;
-			FigureManager.LoadFigure(
+			Zomon.FigureManager.LoadFigure(
 				p.creature.model, p.creature.bundle, p.evolution,
 				delegate(GameObject original) {
 					Transform playerFigure = CreateFigure(
@@ -101,7 +101,7 @@ public partial class BattleScene : MonoBehaviour
 				Dungeon.Info.enemyActivableSkill[i];
 
 			int figureIndex = i;
-			FigureManager.LoadFigure(
+			Zomon.FigureManager.LoadFigure(
 				p.creature.model, p.creature.bundle, p.evolution,
 				delegate(GameObject original) {
 					Transform enemyFigure = CreateFigure(
@@ -250,7 +250,7 @@ public partial class BattleScene : MonoBehaviour
 
 	private void ShowChargeFX(Dice.Type type, bool emit, bool show, Color color)
 	{
-		AudioPlayer.PlayFX("Selection_figure");
+		Zomon.AudioPlayer.PlayFX("Selection_figure");
 
 		for (int i = 0; i < 5; ++i) {
 			GameObject playerFigure;
@@ -624,7 +624,7 @@ public partial class BattleScene : MonoBehaviour
 				}
 				
 				if (frame == CREATURE_PUT_DOWN_FRAME) {
-					AudioPlayer.PlayFX("Creature_down");
+					Zomon.AudioPlayer.PlayFX("Creature_down");
 				}
 				
 				if (frame == 69) {
@@ -735,7 +735,7 @@ public partial class BattleScene : MonoBehaviour
 							}
 						}
 						
-						AudioPlayer.PlayFX(
+						Zomon.AudioPlayer.PlayFX(
 							"Attack_impact_" + UnityEngine.Random.Range(1, 4));
 						
 						CameraShake shake = mainCamera.GetComponent<CameraShake>();

@@ -42,7 +42,7 @@ if (state == State.PLAYER_ATTACKS && targetEnemy != -1)
 {
 for (var i = 0; i < 5; i++)
 {
-if ((creatureState[i] == CreatureState.ALIVE) ||
+if ((creatureState[i] == CreatureState.WAITING) ||
 (creatureState[i] == CreatureState.ANIMATION && creatureFrameCount[i] < 69))
 {
 creatureTarget[i] = targetEnemy;

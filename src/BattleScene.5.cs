@@ -73,7 +73,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			youGoFirst.gameObject.SetActive(false);
 			youGoFirstLabel.text = (Dungeon.Info.battleCoinTossWinner) ? "You go first" : "Enemy goes first";
 
-			AudioPlayer.PlayFX("Init_Battle_Coin");
+			Zomon.AudioPlayer.PlayFX("Init_Battle_Coin");
 
 			break;
 
@@ -108,7 +108,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				}
 			}
 
-			if (skill.type == SkillInfo.Type.NORMAL_ATTACK)
+			if (skill.type == SkillType.NORMAL_ATTACK)
 			{
 				SetState(State.SKILL_ANIMATION);
 				return;
@@ -125,7 +125,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			break;
 
 		case State.YOUR_TURN:
-			AudioPlayer.PlayFX("Your_turn");
+			Zomon.AudioPlayer.PlayFX("Your_turn");
 
 			yourTurnFrame.transform.localScale = new UnityEngine.Vector3(0.25f, 0.25f);
 
@@ -353,12 +353,12 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 
 			if (Dungeon.Info.battleIsBoss && captureBallThrown && !captureSucceeded)
 			{
-				AudioPlayer.PlayFX("You_LOOSE");
+				Zomon.AudioPlayer.PlayFX("You_LOOSE");
 				yourTurnFrame.GetComponentInChildren<UnityEngine.UI.Text>().text = "BOSS ESCAPED";
 			}
 			else
 			{
-				AudioPlayer.PlayFX("You_WIN");
+				Zomon.AudioPlayer.PlayFX("You_WIN");
 				yourTurnFrame.GetComponentInChildren<UnityEngine.UI.Text>().text = "YOU WIN";
 
 				fireworksWait = UnityEngine.Random.Range(FIREWORKS_WAIT_MIN, FIREWORKS_WAIT_MAX);
@@ -374,7 +374,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			break;
 
 		case State.YOU_LOSE:
-			AudioPlayer.PlayFX("You_LOOSE");
+			Zomon.AudioPlayer.PlayFX("You_LOOSE");
 
 			yourTurnFrame.transform.localScale = UnityEngine.Vector3.zero;
 
@@ -407,7 +407,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			break;
 
 		case State.CAPTURE_BALL_THROWN:
-			AudioPlayer.PlayFX("Throw_ball");
+			Zomon.AudioPlayer.PlayFX("Throw_ball");
 
 			ballRoot.transform.localPosition = UnityEngine.Vector3.zero;
 			ballRoot.gameObject.SetActive(false);
@@ -585,7 +585,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				else if (Player.PVPRank != previousRank || Player.PVPLegendRank != previousLegend)
 				{
 					rankState = RankState.LEVEL_SWITCH;
-					AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
+					Zomon.AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
 				}
 				else
 				{
@@ -614,7 +614,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 
 			if (rankElapsedTime == UnityEngine.Time.fixedDeltaTime)
 			{
-				AudioPlayer.PlayFX("Star");
+				Zomon.AudioPlayer.PlayFX("Star");
 			}
 			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_STAR_HIGHLIGHT_TIME);
 			UnityEngine.Transform star = rankFrame.Find("Container/Right/Contents/Star" + currentStar);
@@ -636,7 +636,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 					else if (Player.PVPRank != previousRank)
 					{
 						rankState = RankState.LEVEL_SWITCH;
-						AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
+						Zomon.AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
 					}
 					else
 					{
@@ -658,7 +658,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			{
 				star.gameObject.SetActive(true);
 				star.Find("FX").gameObject.SetActive(true);
-				AudioPlayer.PlayFX("Capture_completed");
+				Zomon.AudioPlayer.PlayFX("Capture_completed");
 			}
 
 			star.GetComponent<UnityEngine.UI.Image>().color = new UnityEngine.Color(1, 1, 1, progress);
@@ -670,7 +670,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				if (currentStar == Player.StarsForRank(previousRank) && Player.PVPRank != previousRank)
 				{
 					rankState = RankState.LEVEL_SWITCH;
-					AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
+					Zomon.AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
 				}
 				else if (Player.PVPRank == previousRank && Player.PVPRankStars <= currentStar)
 				{
@@ -685,7 +685,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 		case RankState.STAR_LOST:
 			if (rankElapsedTime == UnityEngine.Time.fixedDeltaTime)
 			{
-				AudioPlayer.PlayFX("Charm_2");
+				Zomon.AudioPlayer.PlayFX("Charm_2");
 			}
 			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 0.5f);
 			star = rankFrame.Find("Container/Right/Contents/Star" + currentStar);
@@ -704,7 +704,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				if (currentStar == 0 && Player.PVPRank != previousRank)
 				{
 					rankState = RankState.LEVEL_SWITCH;
-					AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
+					Zomon.AudioPlayer.PlayFX("Darkness_attack_to_el_piasa");
 				}
 				else if (Player.PVPRank == previousRank && Player.PVPRankStars == currentStar)
 				{

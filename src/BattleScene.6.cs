@@ -293,7 +293,7 @@ public partial class BattleScene : MonoBehaviour
 				{
 					yourTurnFrame.gameObject.SetActive(false);
 					AnimateRank();
-					if (rankState == RankState.FINISHED || rankState == RankState.NEUTRAL)
+					if (rankState == RankState.FINISHED || rankState == RankState.DISABLED)
 					{
 						SetState(State.AFTER_BATTLE);
 					}
@@ -420,7 +420,7 @@ public partial class BattleScene : MonoBehaviour
 						return;
 					}
 
-					if (GetComponent<LightsFader>().state == LightsFader.Mode.OFF)
+					if (GetComponent<LightsFader>().state == LightsFader.Mode.STOP)
 					{
 						if (Zomon.DebugRolls)
 						{

@@ -193,7 +193,7 @@ public partial class BattleScene : MonoBehaviour {
 	/// Called when we receive notification from server the skill has been activated and it must be
 	/// processed.
 	/// </summary>
-	public void UseSkillReceived(BattleStatus status, bool player = false, bool beforeRoll = false) {
+	public void UseSkillReceived(BattleStatus status, bool player = false, bool beforeRoll = false, bool forceReplay = false) {
 		if (!this.gameObject.activeSelf) {
 			Debug.Log("Received skill usage at start of battle");
 			pendingStartOfBattleSkills.Add(status);
@@ -211,6 +211,8 @@ public partial class BattleScene : MonoBehaviour {
 			pendingSkillsAfterActiveSkill.Add(status);
 		} else if (state == State.AFTER_BATTLE && restartingBattle) {
 			pendingStartOfPlayerTurnSkills.Add(status);
+		} else if (forceReplay) {
+			pendingStartOfBattleSkills.Add(status);
 		} else {
 			Debug.LogError("Skill usage received from server in state " + state);
 		}
@@ -344,7 +346,7 @@ public partial class BattleScene : MonoBehaviour {
 		skillBox.GetComponent<AutoHide>().Hide (delegate() {
 			skillMode = SkillMode.PLAYER_ACTIVE_SKILL;
 			skillUser = skillBoxSource;
-			skillTime = skillBoxReturnState == State.PLAYER_ROLL_BUTTON ? SkillTime.PLAYER_BEFORE_ROLL : SkillTime.PLAYER_BEFORE_ATTACK;
+			skillTime = skillBoxReturnState == State.PLAYER_ROLL_BUTTON ? SkillTime.PLAYER_BEFORE_ROLL : SkillTime.PLAYER_AFTER_ATTACK;
 			new UseSkill((int) skillBoxSource, targetEnemy).Send();
 			SetState(State.WAITING_SKILL_DATA);
 		});

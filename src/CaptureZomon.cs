@@ -11,7 +11,7 @@ public class CaptureZomon : Message {
 	protected override bool Error (string error, WWW query) {
     Debug.LogError ("Error capturing zomon: " + error);
     
-    Zomon.BattleScene.CaptureFailed (canRecapture: false);
+    Zomon.BattleScene.CaptureFailed (canRetry: false);
 		return true;
 	}
   
@@ -56,7 +56,7 @@ public class CaptureZomon : Message {
     if (results.ContainsKey ("item_inventory")) {
       Dictionary<string,object> parmeters = new Dictionary<string, object>();
       parmeters.Add ("item_inventory", results["item_inventory"]);
-      GetInventory.UpdateInventoryFromMessage (parmeters, autoRefresh: true);
+      GetInventory.UpdateInventoryFromMessage (parmeters, recreateInventory: true);
     }
     
     if (success) {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine.UI;
 
 public partial class Popup : PopupController {
-	partial class DailyRewardsDialog : Dialog {
+	private partial class DailyRewardsDialog : Dialog {
 		Transform							dialog;
 		Sprite								spriteBgOpen;
 		Sprite								spriteBgCurrent;

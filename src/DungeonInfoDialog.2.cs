@@ -24,7 +24,7 @@ public partial class Popup : PopupController {
 
 			var info = Dungeon.Info;
 
-			background = eventMode ? Popup.Dialog.Background.GRADIENT_GREY_DARK_CLAIRE : Popup.Dialog.Background.GRADIENT_GREY_DARK;
+			background = eventMode ? 2 : 1;
 
 			// Title
 			if (eventMode)
@@ -47,7 +47,7 @@ public partial class Popup : PopupController {
 				dialog.Find("Layout/Event Title").gameObject.SetActive(false);
 				dialog.Find("Layout/Event Buttons").gameObject.SetActive(false);
 				dialog.Find("Layout/Title/Name").GetComponent<Text>().text = info.name;
-				if (info.secondType == DungeonInfo.Type.Normal)
+				if (info.secondType == DungeonInfo.Type.NONE)
 				{
 					dialog.Find("Layout/Title/2").gameObject.SetActive(false);
 				}

@@ -7,8 +7,8 @@ public class GetDungeons : Message
     private bool updateMapScrollPosition;
     private Action callback;
 
-    public GetDungeons(bool updateMapScrollPosition = true, Action callback = null) {
-		this.updateMapScrollPosition = updateMapScrollPosition;
+    public GetDungeons(bool updateMapScrollPosition = true, Action callback = null, bool background = false) {
+		this.updateMapScrollPosition = updateMapScrollPosition && !background;
         this.callback = callback;
 
 		name = "get_dungeons";

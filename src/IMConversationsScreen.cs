@@ -40,7 +40,7 @@ public class IMConversationsScreen : MonoBehaviour {
 
   void Start() {
     prefab.SetActive(false);
-    refreshButton.onClick.AddListener(() => Popup.ShowIMRefreshPopup());
+    refreshButton.onClick.AddListener(() => Zomon.Popup.ShowIMRefreshPopup());
   }
 
   void OnEnable() {

@@ -184,7 +184,7 @@ public class IMMessagesScreen : MonoBehaviour {
 
         if (txt.Length > 0) {
             if (IMConversation.instance.blocked) {
-                Alrovia.Popup.ShowMessageDialog("Player blocked", string.Format("You must unblock {0} to send messages to him", IMConversation.instance.name), null);
+                Zomon.Popup.ShowMessageDialog("Player blocked", string.Format("You must unblock {0} to send messages to him", IMConversation.instance.name), null);
                 return;
             }
 
@@ -211,6 +211,6 @@ public class IMMessagesScreen : MonoBehaviour {
     }
 
   public void ShowOptionsPopup() {
-    Popup.ShowIMMessageOptions(IMConversation.instance);
+    Zomon.Popup.ShowIMMessageOptions(IMConversation.instance);
   }
 };

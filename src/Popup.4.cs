@@ -42,7 +42,7 @@ public partial class Popup : PopupController
                     }
                     itemCount++;
 
-                    if (instance.Creature.rarity >= CreatureRarity.Legendary)
+                    if (instance.Creature.rarity >= Creature.Rarity.LEGENDARY)
                         superRare = true;
                 }
 

@@ -465,7 +465,7 @@ public partial class Popup : PopupController
             root.gameObject.SetActive(true);
 
             int kind =
-                pack.currency == MachinePack.Currency.JEWELS ? 0 :
+                pack.currency == MachinePack.Currency.HARD_COINS ? 0 :
                 pack.currency == MachinePack.Currency.PAL_COINS ? 1 :
                 pack.currency == MachinePack.Currency.EVENT_COINS ? 3 :
                 2;
@@ -520,7 +520,7 @@ public partial class Popup : PopupController
                 Zomon.Popup.NotEnoughSoftCoins(() => Zomon.Popup.ShowMachineDialog(machine));
                 return false;
             }
-            else if (pack.currency == MachinePack.Currency.JEWELS && Player.HardCoins < pack.price)
+            else if (pack.currency == MachinePack.Currency.HARD_COINS && Player.HardCoins < pack.price)
             {
                 Zomon.Popup.NotEnoughHardCoins(pack.price - Player.HardCoins, null, () => Zomon.Popup.ShowMachineDialog(machine));
                 return false;

@@ -428,7 +428,7 @@ public class ShopScreen : MonoBehaviour, IPurchaseHandler
                     product.Find("Jewel").gameObject.SetActive(false);
                 }
 
-                if (goodie.currency == Goodie.GoodieCurrency.JEWELS)
+                if (goodie.currency == Goodie.GoodieCurrency.HARD_COINS)
                 {
                     product.Find("Purchase Button").gameObject.SetActive(false);
                     purchaseButton.gameObject.SetActive(true);
@@ -518,7 +518,7 @@ public class ShopScreen : MonoBehaviour, IPurchaseHandler
             else
                 Zomon.Popup.ShowChangeNameDialog();
         }
-        else if (goodie.currency == Goodie.GoodieCurrency.JEWELS && Player.HardCoins < goodie.price)
+        else if (goodie.currency == Goodie.GoodieCurrency.HARD_COINS && Player.HardCoins < goodie.price)
             Zomon.Popup.NotEnoughHardCoins(goodie.price - Player.HardCoins, null, null);
         else if (goodie.currency == Goodie.GoodieCurrency.SOFT_COINS && Player.SoftCoins < goodie.price)
             Zomon.Popup.NotEnoughSoftCoins(null);

@@ -39,6 +39,10 @@ public static class SourceZomonIndexer
         }
         return (SourceZomon) (index + 5);
     }
+    // A source seen from the enemy's side (its own zomons as players) to the enemy's figures here
+    public static SourceZomon FromEnemy(SourceZomon source) {
+        return IsPlayer(source) ? Enemy(FigureIndex(source)) : source;
+    }
     public static SourceZomon For(bool player, int index) {
         // Based on each function validations, this should return
         // NONE when index is invalid, otherwise a valid source zomon

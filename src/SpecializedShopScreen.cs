@@ -537,7 +537,7 @@ public class SpecializedShopScreen : MonoBehaviour
 		HideRuneInfo ();
 		if (goodie.code.Equals ("name_change")) {
 			Zomon.Popup.ShowChangeNameDialog ();
-		} else if (goodie.currency == Goodie.GoodieCurrency.NONE && Player.HardCoins < goodie.price) {
+		} else if (goodie.currency == Goodie.GoodieCurrency.HARD_COINS && Player.HardCoins < goodie.price) {
 			Zomon.Popup.NotEnoughHardCoins (goodie.price - Player.HardCoins);
 		} else if (goodie.currency == Goodie.GoodieCurrency.SOFT_COINS && Player.SoftCoins < goodie.price) {
 			Zomon.Popup.NotEnoughSoftCoins ();

@@ -715,7 +715,7 @@ public class Tutorial : MonoBehaviour
                 break;
 
             case State.DUNGEON_1_REWARDS:
-                if (Zomon.CurrentScreen == Zomon.Screen.TITLE && !Zomon.Popup.IsVisibleOrPending())
+                if (Zomon.CurrentScreen == Zomon.Screen.QUESTS && !Zomon.Popup.IsVisibleOrPending())
                 {
                     NextStep();
                 }
@@ -740,7 +740,7 @@ public class Tutorial : MonoBehaviour
                 break;
 
             case State.TEAM_EDIT_FINISHED:
-                if (Zomon.CurrentScreen == Zomon.Screen.TITLE)
+                if (Zomon.CurrentScreen == Zomon.Screen.QUESTS)
                 {
                     NextStep();
                 }
@@ -785,7 +785,7 @@ public class Tutorial : MonoBehaviour
                 break;
 
             case State.DUNGEON_2_REWARDS:
-                if (!Zomon.Popup.IsVisibleOrPending() && Zomon.CurrentScreen == Zomon.Screen.TITLE)
+                if (!Zomon.Popup.IsVisibleOrPending() && Zomon.CurrentScreen == Zomon.Screen.QUESTS)
                 {
                     NextStep();
                 }
@@ -1397,7 +1397,7 @@ public class Tutorial : MonoBehaviour
         switch (currentState)
         {
             case State.DUNGEON_1_BATTLE_1_WELCOME:
-                if (state == BattleScene.State.INIT)
+                if (state == BattleScene.State.FADE_IN)
                 {
                     if (string.IsNullOrEmpty(message))
                     {
@@ -1629,7 +1629,7 @@ public class Tutorial : MonoBehaviour
                 break;
 
             case State.ENHANCE_DONE:
-                if (destination == Zomon.Screen.TITLE)
+                if (destination == Zomon.Screen.QUESTS)
                 {
                     NextStep();
                 }
@@ -1737,7 +1737,7 @@ public class Tutorial : MonoBehaviour
                 break;
 
             case State.GACHA_FINISHED:
-                if (destination == Zomon.Screen.TITLE)
+                if (destination == Zomon.Screen.QUESTS)
                 {
                     NextStep();
                 }

@@ -28,7 +28,7 @@ public class UseSkill : BattleMessage {
 
             switch (bs.stepType) {
                 case BattleStatus.StepType.SKILL:
-                    if (bs.skillInfo != null && bs.skillInfo.type == Skill.Type.ACTIVE) {
+                    if (bs.skillInfo != null && bs.skillInfo.type == SkillType.ACTIVE) {
                         Zomon.BattleScene.UseSkillReceived(bs, true, false);
                     }
                     else {

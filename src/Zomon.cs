@@ -3056,7 +3056,7 @@ public class Zomon : MonoBehaviour {
 		// The prizes gathered during the battle have to be shown
 		Dungeon.Info.Prizes = Dungeon.Info.collectedPrizes;
 		popup.ShowDungeonRewards ();
-		if (Dungeon.Info.helper != null && Dungeon.Info.helper.playerType == User.PlayerType.FRIEND && Player.Level > 2) {
+		if (Dungeon.Info.helper != null && Dungeon.Info.helper.playerType == User.Type.FRIEND && Player.Level > 2) {
 			popup.ShowInviteAfterDungeon (Dungeon.Info.helper);
 		}
 		new GetDungeons (false, null).Send ();

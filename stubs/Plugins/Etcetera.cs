@@ -1,0 +1,18 @@
+// Stand-in for the Prime31 Etcetera plugin's local notifications (EtceteraAndroid). Nothing is shown:
+// scheduled notifications are kept in a list (ScheduledNotifications), and cancelAllNotifications
+// empties it.
+using System.Collections.Generic;
+
+public static class EtceteraAndroid {
+	public record Notification(int SecondsFromNow, string Title, string Subtitle, string TickerText, string ExtraData, int RequestCode);
+
+	public static readonly List<Notification> ScheduledNotifications = new List<Notification>();
+
+	public static void scheduleNotification(int secondsFromNow, string title, string subtitle, string tickerText, string extraData, int requestCode) {
+		ScheduledNotifications.Add(new Notification(secondsFromNow, title, subtitle, tickerText, extraData, requestCode));
+	}
+
+	public static void cancelAllNotifications() {
+		ScheduledNotifications.Clear();
+	}
+}

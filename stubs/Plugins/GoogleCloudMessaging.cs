@@ -1,0 +1,46 @@
+// Stand-in for the Prime31 Google Cloud Messaging (push) plugin: Prime31.GoogleCloudMessaging,
+// Prime31.GoogleCloudMessagingManager, and Prime31.Utils (the plugins' shared helper that the push
+// listener logs with). Nothing is pushed to this machine: register succeeds at once with an id made
+// here, unRegister succeeds at once, and checkForNotifications finds nothing pending.
+using System;
+using System.Collections.Generic;
+using MiniJSON;
+using UnityEngine;
+
+namespace Prime31 {
+	public static class GoogleCloudMessagingManager {
+		public static event Action<Dictionary<string, object>> notificationReceivedEvent;
+		public static event Action<string> registrationSucceededEvent;
+		public static event Action<string> registrationFailedEvent;
+		public static event Action unregistrationSucceededEvent;
+		public static event Action<string> unregistrationFailedEvent;
+
+		internal static void RaiseRegistrationSucceeded(string registrationId) {
+			if (registrationSucceededEvent != null) registrationSucceededEvent(registrationId);
+		}
+
+		internal static void RaiseUnregistrationSucceeded() {
+			if (unregistrationSucceededEvent != null) unregistrationSucceededEvent();
+		}
+	}
+
+	public static class GoogleCloudMessaging {
+		public static void register(string senderId) {
+			GoogleCloudMessagingManager.RaiseRegistrationSucceeded("local-" + Guid.NewGuid().ToString("N"));
+		}
+
+		public static void unRegister() {
+			GoogleCloudMessagingManager.RaiseUnregistrationSucceeded();
+		}
+
+		// No notification is ever delivered here, so none is pending.
+		public static void checkForNotifications() {
+		}
+	}
+
+	public static class Utils {
+		public static void logObject(object obj) {
+			Debug.Log(Json.Serialize(obj));
+		}
+	}
+}
