@@ -20,13 +20,15 @@ namespace Example
 			EngineHost.RegisterScene(Main, BuildMain);
 		}
 
-		// Boot scene: the persistent GameManager (with its Configuration and AssetManager) and LoadScene,
+		// Boot scene: the persistent GameManager (with its AssetManager, and its Configuration as a child) and LoadScene,
 		// which downloads the bundles and then loads the main scene.
 		static void BuildLoader(string server)
 		{
 			GameObject manager = new GameObject("GameManager");
 			manager.SetActive(false);
-			Configuration configuration = manager.AddComponent<Configuration>();
+			GameObject configurationObject = new GameObject("Configuration");
+			configurationObject.transform.SetParent(manager.transform);
+			Configuration configuration = configurationObject.AddComponent<Configuration>();
 			configuration.BootstrapURL = server + "/bootstrap";
 			configuration.AuthorizationURL = server + "/oauth/authorize";
 			configuration.AccessTokenURL = server + "/oauth/token";

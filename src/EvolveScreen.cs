@@ -122,12 +122,13 @@ public class EvolveScreen : MonoBehaviour
             Zomon.AudioPlayer.PlayFX("Enhance_explosion");
         }
 
+        UpdateContents();
+
+        // The altar shows the figure of the new evolution
         if (figureContainer != null)
         {
             Zomon.FigureManager.ShowFigure(instance.Creature.model, instance.Creature.bundle, instance.evolution, figureContainer.transform);
         }
-
-        UpdateContents();
     }
 
     public void CreatureEvolveFailed()

@@ -19,7 +19,6 @@ public partial class Popup {
             dialog.Find("Layout/Description").GetComponent<Text>().text = string.Format("{0} helped you in this dungeon. Do you want to invite {0} as an ally?", ally.userName);
             dialog.Find("Layout/Name").GetComponent<Text>().text = ally.userName;
             dialog.Find("Layout/Level").GetComponent<Text>().text = "Lv." + ally.userLevel;
-            CreatureIconBuilder.Update(dialog.Find("Layout/Leader").gameObject, ally.Leader);
         }
 
         public override bool RightButtonPressed() {

@@ -327,7 +327,7 @@ namespace Server
 						earned.Add(i.GetValue<string>());
 			foreach (string prize in earned)
 				s.Grant(c.A, prize);
-			c.AddXp(State.I(content, "xp"));
+			s.AddXp(c.A, State.I(content, "xp"));
 			s.CountMission(c.A, "dungeons_completed");
 			JsonObject answer = s.Inventory(c.A);
 			answer["xp"] = State.I(content, "xp");

@@ -24,7 +24,6 @@ namespace Server
 		public State S;
 		public Account A;
 		public Dictionary<string, StringValues> Form;
-		public int[] LevelUp;
 
 		public bool Has(string key)
 		{
@@ -66,13 +65,6 @@ namespace Server
 			if (string.IsNullOrEmpty(v))
 				return new List<long>();
 			return v.Split(',').Where(x => x.Length > 0).Select(long.Parse).ToList();
-		}
-
-		public void AddXp(int xp)
-		{
-			int[] coins = S.AddXp(A, xp);
-			LevelUp[0] += coins[0];
-			LevelUp[1] += coins[1];
 		}
 	}
 
@@ -132,13 +124,14 @@ namespace Server
 						answer = null;
 					} else {
 						account.LastSeen = DateTime.UtcNow;
-						Call call = new Call { S = state, A = account, Form = form, LevelUp = new int[2] };
+						Call call = new Call { S = state, A = account, Form = form };
+						state.LevelUpCoins = new int[2];
 						int levelBefore = account.Level;
 						try {
 							answer = endpoint(call) ?? new JsonObject();
 							if (account.Level != levelBefore) {
-								answer["level_up_soft_coins"] = call.LevelUp[0];
-								answer["level_up_hard_coins"] = call.LevelUp[1];
+								answer["level_up_soft_coins"] = state.LevelUpCoins[0];
+								answer["level_up_hard_coins"] = state.LevelUpCoins[1];
 							}
 							answer["player"] = state.PlayerBlock(account);
 						} catch (GameError e) {

@@ -201,6 +201,8 @@ namespace Server
 		public List<JsonObject> Winners = new List<JsonObject>();
 		public Dictionary<int, int> LimitedRemaining = new Dictionary<int, int>();
 		public DateTime EventEnds;
+		/// <summary>Level-up coins granted during the current call.</summary>
+		public int[] LevelUpCoins = new int[2];
 		long nextInstanceId = 10000;
 		int nextAccountId = 1000;
 		long nextMessageId = 1;
@@ -776,10 +778,9 @@ namespace Server
 			}
 		}
 
-		/// <summary>Player XP with level-ups; returns the level-up coins granted.</summary>
-		public int[] AddXp(Account a, int xp)
+		/// <summary>Player XP with level-ups; the level-up coins are granted and noted in LevelUpCoins.</summary>
+		public void AddXp(Account a, int xp)
 		{
-			int[] levelUp = new int[2];
 			a.Xp += xp;
 			while (true) {
 				JsonNode row = LevelRow(a.Level);
@@ -790,11 +791,10 @@ namespace Server
 				a.Level++;
 				a.Soft += I(next, "level_up_soft_coins");
 				a.Hard += I(next, "level_up_hard_coins");
-				levelUp[0] += I(next, "level_up_soft_coins");
-				levelUp[1] += I(next, "level_up_hard_coins");
+				LevelUpCoins[0] += I(next, "level_up_soft_coins");
+				LevelUpCoins[1] += I(next, "level_up_hard_coins");
 				a.Energy = Math.Max(a.Energy, EnergyMax(a));
 			}
-			return levelUp;
 		}
 
 		public void StartSeason(Account a)

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Application (level loading through EngineHost's scene registry, platform,
-// frame rate), Screen, SleepTimeout and RuntimePlatform.
+// frame rate), Screen, SleepTimeout, RuntimePlatform and SceneManager.
 namespace UnityEngine
 {
 	public enum RuntimePlatform
@@ -61,5 +61,14 @@ namespace UnityEngine
 		public static int sleepTimeout { get { return s_SleepTimeout; } set { s_SleepTimeout = value; } }
 
 		internal static void Reset() { s_SleepTimeout = SleepTimeout.SystemSetting; }
+	}
+}
+
+namespace UnityEngine.SceneManagement
+{
+	// src imports this namespace; loading goes through the same scene registry as Application.LoadLevel.
+	public static class SceneManager
+	{
+		public static void LoadScene(string sceneName) { Application.LoadLevel(sceneName); }
 	}
 }

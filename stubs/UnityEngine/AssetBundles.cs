@@ -12,10 +12,10 @@ namespace UnityEngine
 		// Instantiate gives a live copy.
 		internal static Object Create(Type type, string name)
 		{
-			if (type == null || type == typeof(Object) || type == typeof(GameObject)) return new GameObject(name, true);
+			if (type == null || type == typeof(Object) || type == typeof(GameObject)) return new GameObject(name, true, true);
 			if (typeof(Component).IsAssignableFrom(type))
 			{
-				GameObject prefab = new GameObject(name, true);
+				GameObject prefab = new GameObject(name, true, true);
 				return prefab.GetComponent(type);
 			}
 			Object o;
@@ -47,6 +47,9 @@ namespace UnityEngine
 
 	public sealed class AssetBundle : Object
 	{
+		// The same asset is returned for the same name and type, as Unity does.
+		readonly Dictionary<string, Object> m_Loaded = new Dictionary<string, Object>();
+
 		internal AssetBundle() { }
 
 		internal static AssetBundle FromBytes(string name, byte[] bytes)
@@ -56,15 +59,25 @@ namespace UnityEngine
 			return b;
 		}
 
-		public T LoadAsset<T>(string name) where T : Object
+		internal Object Load(string name, Type type)
 		{
-			return (T)Placeholders.Create(typeof(T), Placeholders.NameOf(name));
+			string key = type.FullName + ":" + name;
+			Object o;
+			if (!m_Loaded.TryGetValue(key, out o) || o == null)
+			{
+				o = Placeholders.Create(type, Placeholders.NameOf(name));
+				m_Loaded[key] = o;
+			}
+			return o;
 		}
+
+		public T LoadAsset<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
 
 		public AssetBundleRequest LoadAssetAsync(string name)
 		{
 			AssetBundleRequest r = new AssetBundleRequest();
-			r.m_Name = Placeholders.NameOf(name);
+			r.m_Bundle = this;
+			r.m_Name = name;
 			r.m_IsDone = true;
 			return r;
 		}
@@ -74,20 +87,13 @@ namespace UnityEngine
 
 	public sealed class AssetBundleRequest : AsyncOperation
 	{
+		internal AssetBundle m_Bundle;
 		internal string m_Name;
 		internal Type m_Type;
-		Object m_Asset;
 
 		// Without an asked type, the asset takes the type that the coroutine waiting on this request loads
 		// (its generic argument, see Engine.Step), else GameObject.
-		public Object asset
-		{
-			get
-			{
-				if (m_Asset == null) m_Asset = Placeholders.Create(m_Type, m_Name);
-				return m_Asset;
-			}
-		}
+		public Object asset { get { return m_Bundle.Load(m_Name, m_Type ?? typeof(GameObject)); } }
 	}
 
 	public sealed class ResourceRequest : AsyncOperation

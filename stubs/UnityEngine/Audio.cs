@@ -8,7 +8,7 @@ namespace UnityEngine
 
 		internal AudioClip() { }
 
-		public float length { get { return m_Length; } }
+		internal float length { get { return m_Length; } }
 	}
 
 	public sealed class AudioSource : Behaviour

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
 	internal static class Cloner
 	{
-		internal static Object Clone(Object original, Transform parent, bool setPose, Vector3 position, Quaternion rotation)
+		internal static Object Clone(Object original)
 		{
 			if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
 			GameObject srcGo = original as GameObject;
@@ -29,14 +29,9 @@ namespace UnityEngine
 			foreach (KeyValuePair<Component, Component> p in pairs) CopyFields(p.Key, p.Value, p.Key.GetType(), map);
 			root.name = srcGo.name + "(Clone)";
 
+			// The copy is a root object placed where the original is in the world.
 			Transform rt = root.m_Transform;
-			if (parent != null) rt.SetParent(parent, false);
-			else if (setPose)
-			{
-				rt.m_LocalPosition = position;
-				rt.m_LocalRotation = rotation;
-			}
-			else if (srcGo.m_Transform.m_Parent != null)
+			if (srcGo.m_Transform.m_Parent != null)
 			{
 				rt.m_LocalPosition = srcGo.m_Transform.position;
 				rt.m_LocalRotation = srcGo.m_Transform.rotation;
@@ -89,7 +84,7 @@ namespace UnityEngine
 			{
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if ((f.Attributes & FieldAttributes.NotSerialized) != 0 || f.IsInitOnly) continue;
+					if (f.IsDefined(typeof(NonSerializedAttribute), false) || f.IsInitOnly) continue;
 					if (!IsEngineType(t) && !f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
 					object v;
 					if (TryCloneValue(f.GetValue(src), map, out v)) f.SetValue(dst, v);

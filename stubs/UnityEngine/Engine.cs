@@ -101,10 +101,20 @@ namespace UnityEngine
 			Call(b, GetMessages(b.GetType()).Awake);
 		}
 
+		// OnEnable and OnDisable alternate: each is sent only when the other was the last one sent.
 		static void SendEnable(MonoBehaviour b)
 		{
+			if (b.m_EnableSent) return;
+			b.m_EnableSent = true;
 			Call(b, GetMessages(b.GetType()).OnEnable);
 			QueueStart(b);
+		}
+
+		static void SendDisable(MonoBehaviour b)
+		{
+			if (!b.m_EnableSent) return;
+			b.m_EnableSent = false;
+			Call(b, GetMessages(b.GetType()).OnDisable);
 		}
 
 		static void QueueStart(MonoBehaviour b)
@@ -129,7 +139,7 @@ namespace UnityEngine
 			foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
 			{
 				foreach (Type req in new Type[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-					if (req != null && go.FindComponent(req) == null) AutoAdd(go, req);
+					if (req != null && go.FindComponent(req) == null) AddComponent(go, req, true);
 			}
 			Component c = (Component)Activator.CreateInstance(type, true);
 			c.m_GameObject = go;
@@ -151,11 +161,30 @@ namespace UnityEngine
 			if (b != null) s_Behaviours.Add(b);
 		}
 
+		// What GetComponent* add when the object has none of the type asked for: not abstract types or
+		// interfaces, and not marker components (see IsMarker).
 		internal static Component AutoAdd(GameObject go, Type type)
 		{
 			if (go == null || go.m_Destroyed) return null;
 			if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface) return null;
+			if (IsMarker(type)) return null;
 			return AddComponent(go, type, true);
+		}
+
+		static readonly Dictionary<Type, bool> s_MarkerCache = new Dictionary<Type, bool>();
+
+		// A game component type that declares no methods only holds values; code asks for it to test
+		// whether an object is marked with it, so it is there only where a scene (builder) or field put it.
+		static bool IsMarker(Type type)
+		{
+			bool marker;
+			if (s_MarkerCache.TryGetValue(type, out marker)) return marker;
+			marker = type.Assembly != typeof(Object).Assembly;
+			for (Type t = type; marker && t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					if (!m.IsSpecialName) { marker = false; break; }
+			s_MarkerCache[type] = marker;
+			return marker;
 		}
 
 		// Replaces a GameObject's Transform by a RectTransform keeping its place and values (as Unity does
@@ -213,7 +242,7 @@ namespace UnityEngine
 					}
 					else
 					{
-						if (b.m_Awoken && b.enabled) Call(b, GetMessages(b.GetType()).OnDisable);
+						SendDisable(b);
 						StopAllCoroutines(b);
 					}
 				}
@@ -229,7 +258,7 @@ namespace UnityEngine
 				SendAwake(b);
 				SendEnable(b);
 			}
-			else if (b.m_Awoken) Call(b, GetMessages(b.GetType()).OnDisable);
+			else SendDisable(b);
 		}
 
 		// Destroy
@@ -275,10 +304,9 @@ namespace UnityEngine
 			MonoBehaviour b = c as MonoBehaviour;
 			if (b != null)
 			{
-				if (b.m_Awoken && b.enabled && b.m_GameObject.activeInHierarchy) Call(b, GetMessages(b.GetType()).OnDisable);
+				SendDisable(b);
 				StopAllCoroutines(b);
 				if (b.m_Awoken) Call(b, GetMessages(b.GetType()).OnDestroy);
-				s_Behaviours.Remove(b);
 			}
 			c.m_Destroyed = true;
 		}
@@ -298,7 +326,6 @@ namespace UnityEngine
 					{
 						StopAllCoroutines(b);
 						if (b.m_Awoken) Call(b, GetMessages(b.GetType()).OnDestroy);
-						s_Behaviours.Remove(b);
 					}
 					c.m_Destroyed = true;
 				}
@@ -306,7 +333,13 @@ namespace UnityEngine
 			}
 			Transform t = go.m_Transform;
 			if (t.m_Parent != null) t.m_Parent.m_Children.Remove(t);
+		}
+
+		// Drops destroyed entries from the registries (once a frame, not per destroy).
+		static void Compact()
+		{
 			s_GameObjects.RemoveAll(o => o.m_Destroyed);
+			s_Behaviours.RemoveAll(b => b.m_Destroyed);
 		}
 
 		static void CollectSubtree(GameObject go, List<GameObject> list)
@@ -332,6 +365,7 @@ namespace UnityEngine
 				s_DestroyQueue.Clear();
 				foreach (Object o in queue) DestroyNow(o);
 			}
+			Compact();
 		}
 
 		// Coroutines
@@ -378,7 +412,23 @@ namespace UnityEngine
 				if (child == null) child = StartCoroutine(c.m_Owner, (IEnumerator)y);
 				if (!child.m_Done) c.m_Child = child;
 			}
-			else if (y is WWW || y is AsyncOperation) c.m_Waiting = y;
+			else if (y is WWW || y is AsyncOperation)
+			{
+				c.m_Waiting = y;
+				AssetBundleRequest request = y as AssetBundleRequest;
+				if (request != null && request.m_Type == null) request.m_Type = AskedAssetType(c.m_Routine);
+			}
+		}
+
+		// An untyped asset request takes the asset type that the waiting coroutine loads: the Object type among
+		// the generic arguments of its iterator (e.g. a Load<T> coroutine), if any.
+		static Type AskedAssetType(IEnumerator routine)
+		{
+			Type t = routine.GetType();
+			if (!t.IsGenericType) return null;
+			foreach (Type arg in t.GetGenericArguments())
+				if (typeof(Object).IsAssignableFrom(arg)) return arg;
+			return null;
 		}
 
 		static void Finish(Coroutine c)
@@ -455,6 +505,7 @@ namespace UnityEngine
 			}
 			foreach (GameObject go in SceneObjects())
 				if (go.m_Transform.m_Parent == null && !go.m_DontDestroyOnLoad && !go.m_Destroyed) DestroyNow(go);
+			Compact();
 			try
 			{
 				build();

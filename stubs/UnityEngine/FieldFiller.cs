@@ -34,7 +34,7 @@ namespace UnityEngine
 			{
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+					if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
 					if (!f.IsPublic && !f.IsDefined(typeof(SerializeField), false)) continue;
 					list.Add(f);
 				}
@@ -92,7 +92,7 @@ namespace UnityEngine
 				Transform child = Child(owner, name, depth);
 				if (ft == typeof(GameObject)) return child.gameObject;
 				if (ft == typeof(Transform)) return child;
-				return child.gameObject.GetComponent(ft);
+				return child.gameObject.FindComponent(ft) ?? Engine.AddComponent(child.gameObject, ft, true);
 			}
 			if (!ft.IsPrimitive && !ft.IsEnum && !ft.IsAbstract && !ft.IsInterface && ft.IsClass
 				&& ft.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(ft)
@@ -125,7 +125,7 @@ namespace UnityEngine
 		{
 			foreach (Transform t in owner.m_Children)
 				if (!t.m_Destroyed && t.m_GameObject.name == name) return t;
-			GameObject go = new GameObject(name, false, owner is RectTransform);
+			GameObject go = new GameObject(name, false, true);
 			go.m_FilledDepth = depth + 1;
 			go.m_Transform.SetParent(owner, false);
 			return go.m_Transform;

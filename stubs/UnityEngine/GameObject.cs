@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: GameObject (active state, components, lookup). Components asked for by
-// GetComponent* and not present are added, since scenes and prefabs are not written (see Engine.AutoAdd).
+// GetComponent* and not present are added, since scenes and prefabs are not written (see Engine.AutoAdd for
+// the exceptions).
 using System;
 using System.Collections.Generic;
 
@@ -18,14 +19,16 @@ namespace UnityEngine
 
 		public GameObject() : this("New Game Object") { }
 
-		public GameObject(string name) : this(name, false) { }
+		public GameObject(string name) : this(name, false, false) { }
 
-		public GameObject(string name, params Type[] components) : this(name, false)
+		public GameObject(string name, params Type[] components) : this(name, false, false)
 		{
 			foreach (Type t in components) AddComponent(t);
 		}
 
-		internal GameObject(string name, bool asset, bool rect = false)
+		// The objects the stand-in makes (path lookups, field fills, placeholders) hold a RectTransform, which
+		// serves both UI and 3D callers; "new GameObject()" gets a plain Transform, as in Unity.
+		internal GameObject(string name, bool asset, bool rect)
 		{
 			this.name = name;
 			m_IsAsset = asset;
@@ -99,18 +102,18 @@ namespace UnityEngine
 
 		public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
 
+		// As GetComponent: when the object holds none, one is added.
 		public T[] GetComponents<T>()
 		{
 			List<T> list = new List<T>();
-			GetComponents<T>(list);
-			return list.ToArray();
-		}
-
-		public void GetComponents<T>(List<T> results)
-		{
-			results.Clear();
 			foreach (Component c in m_Components)
-				if (!c.m_Destroyed && c is T) results.Add((T)(object)c);
+				if (!c.m_Destroyed && c is T) list.Add((T)(object)c);
+			if (list.Count == 0)
+			{
+				Component c = Engine.AutoAdd(this, typeof(T));
+				if (c != null) list.Add((T)(object)c);
+			}
+			return list.ToArray();
 		}
 
 		public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -186,15 +189,6 @@ namespace UnityEngine
 				if (c != null) return (T)(object)c;
 			}
 			return (T)(object)Engine.AutoAdd(this, typeof(T));
-		}
-
-		public T[] GetComponentsInParent<T>()
-		{
-			List<T> list = new List<T>();
-			for (Transform t = m_Transform; t != null; t = t.m_Parent)
-				foreach (Component c in t.m_GameObject.m_Components)
-					if (!c.m_Destroyed && c is T) list.Add((T)(object)c);
-			return list.ToArray();
 		}
 
 		// Global lookup by name or path ("Canvas/Panel/Button", "/Root/Child"), active objects only, as Unity.

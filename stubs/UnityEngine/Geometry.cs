@@ -70,7 +70,7 @@ namespace UnityEngine
 			return r;
 		}
 
-		public Matrix4x4 inverse
+		internal Matrix4x4 inverse
 		{
 			get
 			{
@@ -128,8 +128,6 @@ namespace UnityEngine
 
 		public Bounds(Vector3 center, Vector3 size) { m_Center = center; m_Extents = size * 0.5f; }
 
-		public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-		public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
 		public Vector3 min { get { return m_Center - m_Extents; } }
 		public Vector3 max { get { return m_Center + m_Extents; } }
 
@@ -150,8 +148,8 @@ namespace UnityEngine
 
 		public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
 
-		public Vector3 origin { get { return m_Origin; } set { m_Origin = value; } }
-		public Vector3 direction { get { return m_Direction; } set { m_Direction = value.normalized; } }
+		internal Vector3 origin { get { return m_Origin; } }
+		internal Vector3 direction { get { return m_Direction; } }
 		public Vector3 GetPoint(float distance) { return m_Origin + m_Direction * distance; }
 	}
 
@@ -168,8 +166,7 @@ namespace UnityEngine
 			m_Distance = -Vector3.Dot(m_Normal, a);
 		}
 
-		public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
-		public float distance { get { return m_Distance; } set { m_Distance = value; } }
+		public Vector3 normal { get { return m_Normal; } }
 
 		public void SetNormalAndPosition(Vector3 inNormal, Vector3 inPoint)
 		{

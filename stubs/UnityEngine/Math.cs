@@ -77,7 +77,7 @@ namespace UnityEngine
 		public static float SqrMagnitude(Vector3 a) { return a.sqrMagnitude; }
 		public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
 		public static Vector3 Cross(Vector3 a, Vector3 b) { return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
-		public static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
+		internal static Vector3 Scale(Vector3 a, Vector3 b) { return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z); }
 		public static Vector3 Project(Vector3 vector, Vector3 onNormal)
 		{
 			float sqr = Dot(onNormal, onNormal);
@@ -308,7 +308,6 @@ namespace UnityEngine
 		public float height { get { return m_Height; } set { m_Height = value; } }
 		public Vector2 position { get { return new Vector2(m_XMin, m_YMin); } set { m_XMin = value.x; m_YMin = value.y; } }
 		public Vector2 size { get { return new Vector2(m_Width, m_Height); } set { m_Width = value.x; m_Height = value.y; } }
-		public Vector2 center { get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); } set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; } }
 		public float yMin { get { return m_YMin; } }
 		public float yMax { get { return m_YMin + m_Height; } }
 		public Vector2 min { get { return new Vector2(m_XMin, m_YMin); } }

@@ -9,6 +9,7 @@ namespace UnityEngine
 		[NonSerialized] internal bool m_Awoken;
 		[NonSerialized] internal bool m_Started;
 		[NonSerialized] internal bool m_StartQueued;
+		[NonSerialized] internal bool m_EnableSent;
 
 		public Coroutine StartCoroutine(IEnumerator routine)
 		{
@@ -22,8 +23,6 @@ namespace UnityEngine
 		}
 
 		public void StopAllCoroutines() { Engine.StopAllCoroutines(this); }
-
-		public static void print(object message) { Debug.Log(message); }
 	}
 
 	public sealed class Coroutine

@@ -62,25 +62,9 @@ namespace UnityEngine
 
 		// Instantiate
 
-		public static Object Instantiate(Object original)
-		{
-			return Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity);
-		}
+		public static Object Instantiate(Object original) { return Cloner.Clone(original); }
 
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-		{
-			return Cloner.Clone(original, null, true, position, rotation);
-		}
-
-		public static Object Instantiate(Object original, Transform parent)
-		{
-			return Cloner.Clone(original, parent, false, Vector3.zero, Quaternion.identity);
-		}
-
-		public static T Instantiate<T>(T original) where T : Object
-		{
-			return (T)Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity);
-		}
+		public static T Instantiate<T>(T original) where T : Object { return (T)Cloner.Clone(original); }
 
 		// Destroy
 

@@ -56,7 +56,7 @@ namespace UnityEngine
 
 		static float Div(float a, float b) { return b != 0f ? a / b : a; }
 
-		public Transform root
+		internal Transform root
 		{
 			get
 			{
@@ -99,10 +99,10 @@ namespace UnityEngine
 				if (part.Length == 0) continue;
 				Transform found = null;
 				foreach (Transform c in current.m_Children)
-					if (!c.m_Destroyed && !c.m_GameObject.m_DestroyPending && c.m_GameObject.name == part) { found = c; break; }
+					if (!c.m_Destroyed && c.m_GameObject.name == part) { found = c; break; }
 				if (found == null)
 				{
-					GameObject go = new GameObject(part, false, current is RectTransform);
+					GameObject go = new GameObject(part, false, true);
 					go.m_Transform.SetParent(current, false);
 					found = go.m_Transform;
 				}

@@ -15,7 +15,7 @@ namespace UnityEngine
 
 		public void AddField(string fieldName, string value) { m_Fields.Add(new KeyValuePair<string, string>(fieldName, value ?? "")); }
 
-		public Dictionary<string, string> headers
+		internal Dictionary<string, string> headers
 		{
 			get
 			{

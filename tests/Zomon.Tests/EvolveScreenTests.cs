@@ -35,7 +35,7 @@ public class EvolveScreenTests : IDisposable
 		Task.Run(Serve);
 
 		EngineHost.Reset();
-		EngineHost.LogSink = (type, line) => { };
+		EngineHost.LogSink = (type, line) => { if (Environment.GetEnvironmentVariable("GAPS_LOG") != null) Console.WriteLine(type + " " + line); };
 		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
 		GameObject manager = new GameObject("GameManager");
 		manager.SetActive(false);
@@ -46,6 +46,9 @@ public class EvolveScreenTests : IDisposable
 		EngineHost.LoadScene(Example.Scenes.Main);
 		EngineHost.RunFrames(2);
 		Zomon.OAuth2Client.Reopen("token-1", DateTime.MaxValue);
+		// The popup is a UI object in the scene: its dialog frame is a RectTransform
+		foreach (string path in new[] { "", "FrameRoot", "FrameRoot/Frame" })
+			Zomon.Popup.transform.Find(path).gameObject.AddComponent<RectTransform>();
 
 		Player.Inventory.Clear();
 		Player.RuneInventory.Clear();
@@ -182,11 +185,11 @@ public class EvolveScreenTests : IDisposable
 	[Fact]
 	public void InviteAfterDungeonSendsAnAllyRequestToTheHelper()
 	{
-		new GameObject("Builders").AddComponent<CreatureIconBuilder>();
-		User helper = new User { userId = 55, userName = "Helper", playerType = User.Type.FRIEND, inventory = new User.Inventory() };
-		helper.inventory.CreatureInstances.Add(new CreatureInstance { id = 1, zomonId = 7, level = 5 });
+		User helper = new User { userId = 55, userName = "Helper", playerType = User.Type.FRIEND };
 		Zomon.Popup.ShowInviteAfterDungeon(helper);
+		Console.WriteLine("A " + DebugPopup.State());
 		EngineHost.RunFrames(5);
+		Console.WriteLine("B " + DebugPopup.State());
 
 		Zomon.Popup.RightButtonPressed();
 		RunUntil(() => Request("send_ally_request") != null);

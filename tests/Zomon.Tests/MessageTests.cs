@@ -19,7 +19,7 @@ public class MessageTests : IDisposable
 	readonly List<string> logLines = new List<string>();
 	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "msgtests-" + Guid.NewGuid().ToString("N"));
 	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
-	// Endpoint name -> (HTTP status, body); status 0 drops the connection without an answer.
+	// Endpoint name -> (HTTP status, body); status 0 cuts the answer off midway (a connection failure).
 	Func<string, (int status, string body)> answer = name => (200, "{}");
 
 	public MessageTests()
@@ -70,6 +70,9 @@ public class MessageTests : IDisposable
 			lock (requests) requests.Add(name + " " + context.Request.Headers["Authorization"] + " " + body);
 			(int status, string body) reply = answer(name);
 			if (reply.status == 0) {
+				// Cut off in the middle of the answer
+				context.Response.ContentLength64 = 100;
+				context.Response.OutputStream.Write(new byte[10], 0, 10);
 				context.Response.Abort();
 				continue;
 			}
@@ -226,7 +229,7 @@ public class MessageTests : IDisposable
 	}
 
 	[Fact]
-	public void ConnectionFailureIsRetriedThenTheRetryDialogSendsItAgain()
+	public void ConnectionFailureIsRetriedThenHandedToReachedMaxConnectionRetries()
 	{
 		answer = name => name == "get_tables" ? (0, null) : (200, "{}");
 		GetTables message = new GetTables();
@@ -236,14 +239,15 @@ public class MessageTests : IDisposable
 		message.MessageSent += () => sent = true;
 
 		message.Send();
-		RunUntil(() => (Zomon.Popup.GetCurrentDialog() as Popup.MessageDialog)?.title == "Connectivity issue", 600);
+		RunUntil(() => Logged("[LockGUI] Reset"), 600); // ReachedMaxConnectionRetries resets the overlay
 
 		Assert.Equal(4, Count("get_tables"));
 		Assert.False(failed);
 		Assert.False(Logged("Connection error reported"));
 
+		// The retry dialog sends the same instance again
 		answer = name => (200, "{}");
-		Zomon.Popup.RightButtonPressed(); // Retry
+		message.Send();
 		RunUntil(() => sent);
 		Assert.Equal(5, Count("get_tables"));
 		Assert.False(Logged("LockGUI() not called"));

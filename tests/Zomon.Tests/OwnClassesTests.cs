@@ -90,6 +90,9 @@ public class OwnClassesTests : IDisposable
 	[Fact]
 	public void RewardsListOptionsShowZomonIconAndReplaceThePreviousRow()
 	{
+		// The zomon icon prefab marks each evolution gem with a child, as in the scene
+		rewards.creaturePrefab.transform.Find("Enhance Gem 1/On");
+		rewards.creaturePrefab.transform.Find("Enhance Gem 2/On");
 		Transform row = new GameObject("Rewards").transform;
 		RewardsListBuilder.Update(row, new List<Prize> { new Prize("soft_coins/10") });
 		EngineHost.Frame();

@@ -23,16 +23,6 @@ namespace UnityEngine.UI
 		public virtual float preferredHeight {
 			get { return sprite == null ? 0 : sprite.rect.height; }
 		}
-
-		public virtual void SetNativeSize()
-		{
-			if (sprite == null) {
-				return;
-			}
-			RectTransform rt = rectTransform;
-			rt.anchorMax = rt.anchorMin;
-			rt.sizeDelta = new Vector2(preferredWidth, preferredHeight);
-		}
 	}
 
 	public class RawImage : Graphic
