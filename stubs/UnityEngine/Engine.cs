@@ -18,7 +18,6 @@ namespace UnityEngine
 		internal static readonly Dictionary<string, Action> s_Scenes = new Dictionary<string, Action>();
 		static string s_PendingScene;
 		static AsyncOperation s_PendingSceneOp;
-		internal static bool s_InFrame;
 
 		// Registry
 
@@ -559,41 +558,33 @@ namespace UnityEngine
 		internal static void Frame()
 		{
 			WWW.WaitForPending(TimeSpan.FromSeconds(30));
-			s_InFrame = true;
-			try
-			{
-				Time.s_FrameCount++;
-				Time.s_DeltaTime = EngineHost.FrameStep;
-				Time.s_Time += Time.s_DeltaTime;
+			Time.s_FrameCount++;
+			Time.s_DeltaTime = EngineHost.FrameStep;
+			Time.s_Time += Time.s_DeltaTime;
 
-				if (s_PendingScene != null)
-				{
-					string name = s_PendingScene;
-					AsyncOperation op = s_PendingSceneOp;
-					s_PendingScene = null;
-					s_PendingSceneOp = null;
-					LoadSceneNow(name);
-					if (op != null) op.m_IsDone = true;
-				}
-
-				RunStarts();
-				while (Time.s_FixedTime + Time.FixedStep <= Time.s_Time)
-				{
-					Time.s_FixedTime += Time.FixedStep;
-					Time.s_InFixedStep = true;
-					try { RunMessage(m => m.FixedUpdate); }
-					finally { Time.s_InFixedStep = false; }
-				}
-				RunMessage(m => m.Update);
-				RunCoroutines(false);
-				RunMessage(m => m.LateUpdate);
-				RunCoroutines(true);
-				ProcessDestroys();
-			}
-			finally
+			if (s_PendingScene != null)
 			{
-				s_InFrame = false;
+				string name = s_PendingScene;
+				AsyncOperation op = s_PendingSceneOp;
+				s_PendingScene = null;
+				s_PendingSceneOp = null;
+				LoadSceneNow(name);
+				if (op != null) op.m_IsDone = true;
 			}
+
+			RunStarts();
+			while (Time.s_FixedTime + Time.FixedStep <= Time.s_Time)
+			{
+				Time.s_FixedTime += Time.FixedStep;
+				Time.s_InFixedStep = true;
+				try { RunMessage(m => m.FixedUpdate); }
+				finally { Time.s_InFixedStep = false; }
+			}
+			RunMessage(m => m.Update);
+			RunCoroutines(false);
+			RunMessage(m => m.LateUpdate);
+			RunCoroutines(true);
+			ProcessDestroys();
 		}
 
 		internal static void Reset()

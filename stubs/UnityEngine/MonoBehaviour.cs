@@ -53,9 +53,8 @@ namespace UnityEngine
 	public class AsyncOperation
 	{
 		internal bool m_IsDone;
-		internal float m_Progress;
 
 		public bool isDone { get { return m_IsDone; } }
-		public float progress { get { return m_IsDone ? 1f : m_Progress; } }
+		public float progress { get { return m_IsDone ? 1f : 0f; } }
 	}
 }

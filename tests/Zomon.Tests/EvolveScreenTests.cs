@@ -35,7 +35,7 @@ public class EvolveScreenTests : IDisposable
 		Task.Run(Serve);
 
 		EngineHost.Reset();
-		EngineHost.LogSink = (type, line) => { if (Environment.GetEnvironmentVariable("GAPS_LOG") != null) Console.WriteLine(type + " " + line); };
+		EngineHost.LogSink = (type, line) => { };
 		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
 		GameObject manager = new GameObject("GameManager");
 		manager.SetActive(false);
@@ -49,6 +49,9 @@ public class EvolveScreenTests : IDisposable
 		// The popup is a UI object in the scene: its dialog frame is a RectTransform
 		foreach (string path in new[] { "", "FrameRoot", "FrameRoot/Frame" })
 			Zomon.Popup.transform.Find(path).gameObject.AddComponent<RectTransform>();
+		// Close the sign-in choice the game opens at start
+		Zomon.Popup.Hide();
+		EngineHost.RunFrames(30);
 
 		Player.Inventory.Clear();
 		Player.RuneInventory.Clear();
@@ -187,9 +190,7 @@ public class EvolveScreenTests : IDisposable
 	{
 		User helper = new User { userId = 55, userName = "Helper", playerType = User.Type.FRIEND };
 		Zomon.Popup.ShowInviteAfterDungeon(helper);
-		Console.WriteLine("A " + DebugPopup.State());
 		EngineHost.RunFrames(5);
-		Console.WriteLine("B " + DebugPopup.State());
 
 		Zomon.Popup.RightButtonPressed();
 		RunUntil(() => Request("send_ally_request") != null);
