@@ -45,14 +45,34 @@ namespace Example
 			loader.SetActive(true);
 		}
 
-		// Main scene: one object holding the game's controller; its screens come from the stand-in's
-		// field-filling rule.
+		// Main scene: one object holding the game's controller, the scene-wide parts beside it (icon
+		// builders, billing, push listener, tracking) and the sprite libraries of the folders the code
+		// asks for; the screens come from the stand-in's field-filling rule.
 		static void BuildMain()
 		{
 			GameObject main = new GameObject("Zomon");
 			main.SetActive(false);
 			Zomon zomon = main.AddComponent<Zomon>();
 			zomon.FacebookScope = "public_profile,email,user_friends";
+			foreach (string folder in new[] { "daily_missions", "daily_rewards", "difficulties", "dungeonicon", "goodies", "items", "runes", "store_products" })
+				zomon.spriteLibraries.AddComponent<SpriteLibrary>().folder = folder;
+			main.AddComponent<CreatureIconBuilder>();
+			main.AddComponent<DiceIconBuilder>();
+			main.AddComponent<ItemIconBuilder>();
+			main.AddComponent<RuneIconBuilder>();
+			main.AddComponent<RewardsListBuilder>();
+			main.AddComponent<ZomonIAP>();
+			main.AddComponent<GCMEventListener>();
+			main.AddComponent<MATScript>();
+			// The tutorial points at the scene's main map, not a map of its own.
+			Object.Destroy(zomon.tutorial.mainMap.gameObject);
+			zomon.tutorial.mainMap = zomon.mapRoot.GetComponent<Map>();
+			// Saved inactive in the scene: their OnEnable reads Zomon.Instance or the tables, which
+			// exist only after Zomon.Start.
+			zomon.specializedShopScreen.gameObject.SetActive(false);
+			zomon.pvpLeaderboardsScreen.gameObject.SetActive(false);
+			zomon.pvpRewardsScreen.gameObject.SetActive(false);
+			zomon.eventLeaderboardsScreen.gameObject.SetActive(false);
 			main.SetActive(true);
 		}
 	}

@@ -354,7 +354,7 @@ namespace Server
 					throw new GameError("battle_not_allowed", "No such board");
 			}
 			JsonObject board = run.Boards[b.BoardNumber];
-			List<int> enemies = State.Arr(board["enemy_zomon_ids"]).Select(z => (int)z.GetValue<double>()).ToList();
+			List<int> enemies = State.Arr(board["enemy_zomon_ids"]).Select(z => (int)z.Num()).ToList();
 			if (b.EnemyNumber < 0 || b.EnemyNumber >= enemies.Count)
 				throw new GameError("battle_not_allowed", "No such enemy");
 			b.Boss = b.EnemyNumber == State.I(board, "boss_zomon_index", -1);

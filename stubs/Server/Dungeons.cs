@@ -92,7 +92,7 @@ namespace Server
 			int? level = c.IntOpt("level");
 			JsonNode content = Content(s, dungeon);
 			JsonObject row = s.DungeonRow(dungeon);
-			List<int> zomonIds = State.Arr(content["zomon_ids"]).Select(z => (int)z.GetValue<double>()).ToList();
+			List<int> zomonIds = State.Arr(content["zomon_ids"]).Select(z => (int)z.Num()).ToList();
 			int boss = IsEventDungeon(s, dungeon) ? State.I(s.Seed["event"], "boss_zomon_id") : State.I(row, "boss_zomon_id");
 			int score;
 			bool played = c.A.DungeonScores.TryGetValue(dungeon, out score);
@@ -212,7 +212,7 @@ namespace Server
 				run.Boards.Add(board);
 				boards.Add(board.DeepClone());
 				foreach (JsonNode z in State.Arr(board["enemy_zomon_ids"]))
-					c.A.SeenZomons.Add((int)z.GetValue<double>());
+					c.A.SeenZomons.Add((int)z.Num());
 			}
 			c.A.Run = run;
 			c.A.Battle = null;

@@ -338,7 +338,7 @@ namespace Server
 				["reward_card"] = new JsonObject {
 					["id"] = CardId(a),
 					["multiplier"] = a.CardMultiplier,
-					["multiply_price"] = a.CardMultiplier < maxMultiplier ? (int)prices[a.CardMultiplier - 1].GetValue<double>() : 0,
+					["multiply_price"] = a.CardMultiplier < maxMultiplier ? (int)prices[a.CardMultiplier - 1].Num() : 0,
 					["recover_price"] = State.I(daily, "recover_price"),
 					["current_day"] = a.CardOpened.Contains(today) ? 0 : today,
 					["use_vip_multiplier"] = false
@@ -400,7 +400,7 @@ namespace Server
 			JsonArray prices = c.S.Seed["daily_rewards"]["multiply_prices"].AsArray();
 			if (c.A.CardMultiplier > prices.Count)
 				throw new GameError("purchase_not_available", "The multiplier is at its maximum");
-			c.S.Pay(c.A, "hard_coins", (int)prices[c.A.CardMultiplier - 1].GetValue<double>());
+			c.S.Pay(c.A, "hard_coins", (int)prices[c.A.CardMultiplier - 1].Num());
 			c.A.CardMultiplier++;
 			return c.S.Inventory(c.A);
 		}

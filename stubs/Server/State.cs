@@ -4,11 +4,25 @@
 // common "player" block.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 
 namespace Server
 {
+	static class JsonExtensions
+	{
+		/// <summary>A JSON number as double, whether parsed from text or created in memory.</summary>
+		public static double Num(this JsonNode node)
+		{
+			JsonValue v = node.AsValue();
+			double d;
+			if (v.TryGetValue(out d))
+				return d;
+			return double.Parse(v.ToJsonString(), CultureInfo.InvariantCulture);
+		}
+	}
+
 	/// <summary>A game-level error, answered HTTP 200 {"error", "error_description"}.</summary>
 	class GameError : Exception
 	{
@@ -226,13 +240,13 @@ namespace Server
 		public static int I(JsonNode node, string key, int otherwise = 0)
 		{
 			JsonNode v = node?[key];
-			return v == null ? otherwise : (int)v.GetValue<double>();
+			return v == null ? otherwise : (int)v.Num();
 		}
 
 		public static double D(JsonNode node, string key, double otherwise = 0)
 		{
 			JsonNode v = node?[key];
-			return v == null ? otherwise : v.GetValue<double>();
+			return v == null ? otherwise : v.Num();
 		}
 
 		public static string S(JsonNode node, string key)
@@ -433,15 +447,15 @@ namespace Server
 			a.MaxZomons = I(n, "max_zomons", 50);
 			a.LastSeen = DateTime.UtcNow;
 			foreach (var item in n["items"].AsObject())
-				a.Items[item.Key] = (int)item.Value.GetValue<double>();
+				a.Items[item.Key] = (int)item.Value.Num();
 			foreach (var die in start["dice"].AsObject())
-				a.Dice[die.Key] = (int)die.Value.GetValue<double>();
+				a.Dice[die.Key] = (int)die.Value.Num();
 			List<long> ids = new List<long>();
 			foreach (JsonNode z in Arr(start["zomons"]))
-				ids.Add(AddZomon(a, (int)z.GetValue<double>()).Id);
+				ids.Add(AddZomon(a, (int)z.Num()).Id);
 			foreach (JsonNode r in Arr(n["runes"]))
-				AddRune(a, (int)r.GetValue<double>());
-			List<int> team = Arr(start["team"]).Select(x => (int)x.GetValue<double>()).ToList();
+				AddRune(a, (int)r.Num());
+			List<int> team = Arr(start["team"]).Select(x => (int)x.Num()).ToList();
 			a.Teams[0].Leader = ids[team[0]];
 			for (int i = 1; i < team.Count; i++)
 				a.Teams[0].Members[i - 1] = ids[team[i]];
@@ -462,7 +476,7 @@ namespace Server
 				a.Mailbox.Add(mail);
 			}
 			foreach (JsonNode id in Arr(n["ally_requests_from"]))
-				a.AllyRequests.Add((int)id.GetValue<double>());
+				a.AllyRequests.Add((int)id.Num());
 			foreach (JsonNode m in Arr(n["welcome_messages"]))
 				SendIm(I(m, "from"), a, S(m, "content"));
 			Accounts.Add(a);
@@ -550,7 +564,7 @@ namespace Server
 		{
 			JsonNode limits = Rules["level_limits"];
 			int count = limits.AsArray().Count;
-			return (int)limits[Math.Min(z.Evolution, count - 1)].GetValue<double>();
+			return (int)limits[Math.Min(z.Evolution, count - 1)].Num();
 		}
 
 		/// <summary>Gold still needed to reach the next level (0 at the level limit).</summary>
@@ -640,7 +654,7 @@ namespace Server
 			JsonObject c = Creature(z.ZomonId);
 			int goldPerJewel = Math.Max(1, I(Rules, "gold_per_jewel"));
 			JsonArray prices = Rules["premium_evolve_price"].AsArray();
-			int evolutionPrice = z.Evolution >= I(c, "max_evolve", 2) ? 0 : (int)prices[Math.Min(z.Evolution, prices.Count - 1)].GetValue<double>();
+			int evolutionPrice = z.Evolution >= I(c, "max_evolve", 2) ? 0 : (int)prices[Math.Min(z.Evolution, prices.Count - 1)].Num();
 			return new JsonArray(z.Id, z.ZomonId, z.Level, LevelLimit(z), I(c, "team_cost"), s[0], s[1], s[2], s[3], s[4],
 				SellPrice(z), I(Rules, "skill_bar"), NextLevelPrice(z), (GoldToLimit(z) + goldPerJewel - 1) / goldPerJewel,
 				z.Expended, z.CreatedAt, z.UpdatedAt, z.Evolution, z.EvolutionCount, evolutionPrice);
@@ -661,7 +675,7 @@ namespace Server
 		public int RequiredForEvolution(Zmn z)
 		{
 			JsonArray needed = Creature(z.ZomonId)["zomons_to_evolve"].AsArray();
-			return z.Evolution < needed.Count ? (int)needed[z.Evolution].GetValue<double>() : 0;
+			return z.Evolution < needed.Count ? (int)needed[z.Evolution].Num() : 0;
 		}
 
 		#endregion
@@ -1025,10 +1039,10 @@ namespace Server
 		public string Pick(JsonNode weighted)
 		{
 			List<JsonNode> list = Arr(weighted).ToList();
-			int total = list.Sum(e => (int)e[1].GetValue<double>());
+			int total = list.Sum(e => (int)e[1].Num());
 			int roll = Rng.Next(total);
 			foreach (JsonNode e in list) {
-				roll -= (int)e[1].GetValue<double>();
+				roll -= (int)e[1].Num();
 				if (roll < 0)
 					return e[0].GetValue<string>();
 			}

@@ -122,7 +122,7 @@ namespace Server
 					throw new GameError("level_limit_not_reached", "The zomon must reach its level limit first");
 				if (c.Bool("premium_evolve")) {
 					JsonArray prices = c.S.Rules["premium_evolve_price"].AsArray();
-					c.S.Pay(c.A, "hard_coins", (int)prices[Math.Min(z.Evolution, prices.Count - 1)].GetValue<double>());
+					c.S.Pay(c.A, "hard_coins", (int)prices[Math.Min(z.Evolution, prices.Count - 1)].Num());
 				} else if (z.EvolutionCount < c.S.RequiredForEvolution(z)) {
 					throw new GameError("insufficient_zomons", "More zomons are needed to evolve");
 				}

@@ -46,9 +46,6 @@ public class EvolveScreenTests : IDisposable
 		EngineHost.LoadScene(Example.Scenes.Main);
 		EngineHost.RunFrames(2);
 		Zomon.OAuth2Client.Reopen("token-1", DateTime.MaxValue);
-		// The popup is a UI object in the scene: its dialog frame is a RectTransform
-		foreach (string path in new[] { "", "FrameRoot", "FrameRoot/Frame" })
-			Zomon.Popup.transform.Find(path).gameObject.AddComponent<RectTransform>();
 		// Close the sign-in choice the game opens at start
 		Zomon.Popup.Hide();
 		EngineHost.RunFrames(30);

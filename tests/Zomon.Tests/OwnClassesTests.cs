@@ -18,6 +18,12 @@ public class OwnClassesTests : IDisposable
 	{
 		EngineHost.Reset();
 		EngineHost.LogSink = (type, line) => { };
+		// The boot scene's manager, with no bundle downloaded: zomon icons find no sprite
+		GameObject manager = new GameObject("GameManager");
+		manager.SetActive(false);
+		manager.AddComponent<AssetManager>().enabled = false;
+		manager.AddComponent<GameManager>().configuration = manager.AddComponent<Configuration>();
+		manager.SetActive(true);
 		GameObject builders = new GameObject("Builders");
 		rewards = builders.AddComponent<RewardsListBuilder>();
 		builders.AddComponent<RuneIconBuilder>();
