@@ -724,6 +724,11 @@ namespace Server
 			return I(LevelRow(a.Level), "energy_max");
 		}
 
+		public int MaxTeamCost(Account a)
+		{
+			return I(LevelRow(a.Level), "max_team_cost") + I(VipRow(a.Vip), "team_cost_bonus");
+		}
+
 		public int PvpEnergyMax(Account a)
 		{
 			return I(LevelRow(a.Level), "pvp_energy_max");
@@ -924,7 +929,6 @@ namespace Server
 		{
 			CheckSeason(a);
 			JsonNode row = LevelRow(a.Level);
-			JsonObject vip = VipRow(a.Vip);
 			int pvpEnergy = CurrentPvpEnergy(a);
 			int pvpMax = PvpEnergyMax(a);
 			double pvpRate = GameVar("pvp_energy_per_second");
@@ -951,7 +955,7 @@ namespace Server
 				["alerts"] = Alerts(a),
 				["settings"] = a.Settings,
 				["in_tutorial"] = a.InTutorial,
-				["max_team_cost"] = I(row, "max_team_cost") + I(vip, "team_cost_bonus"),
+				["max_team_cost"] = MaxTeamCost(a),
 				["team_dice_slots"] = a.TeamDiceSlots,
 				["max_allies"] = I(row, "max_allies"),
 				["max_zomons"] = a.MaxZomons,

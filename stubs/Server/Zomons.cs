@@ -50,7 +50,7 @@ namespace Server
 			if (used.Distinct().Count() != used.Count)
 				throw new GameError("invalid_team", "A zomon cannot be twice in a team");
 			int cost = used.Sum(id => State.I(c.S.Creature(Owned(c, id).ZomonId), "team_cost"));
-			int maxCost = (int)c.S.PlayerBlock(c.A)["max_team_cost"].GetValue<int>();
+			int maxCost = c.S.MaxTeamCost(c.A);
 			if (cost > maxCost)
 				throw new GameError("team_cost_exceeded", "The team costs " + cost + ", the maximum is " + maxCost);
 			team.Leader = ids[0];

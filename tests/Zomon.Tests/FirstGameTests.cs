@@ -3,17 +3,20 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Nodes;
 using Example;
 using Microsoft.AspNetCore.Builder;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The start as the program runs it: the example's scenes, the sample command file
-/// example/first-game.txt, and the server stand-in started in-process on a free port.
+/// The start as the program runs it: the example's scenes, its sample command file
+/// example/first-game.txt and the server stand-in started in-process on a free port.
 /// </summary>
 public class FirstGameTests : IDisposable
 {
+	const string Welcome = "Zomon/tutorial/messageLabel: You have been choosen to lead a Zomon team through dangerous dungeons! Let's do this!";
+
 	readonly WebApplication server = Server.GameServer.Start(0);
 	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "firstgame-" + Guid.NewGuid().ToString("N"));
 	readonly StringWriter output = new StringWriter();
@@ -28,44 +31,60 @@ public class FirstGameTests : IDisposable
 			Directory.Delete(dataFolder, true);
 	}
 
-	// A fresh engine, as a new start of the program on this data folder.
-	Commands Start()
+	// A new start of the program on the test's data folder.
+	Commands Start(WebApplication against)
 	{
 		EngineHost.Reset();
 		EngineHost.LogSink = (type, line) => output.WriteLine("[" + type + "] " + line);
-		Scenes.Register(new Settings { ServerUrl = server.Urls.First(), DataFolder = dataFolder });
+		Scenes.Register(new Example.Settings { ServerUrl = against.Urls.First(), DataFolder = dataFolder });
 		EngineHost.LoadScene(Scenes.Loader);
 		return new Commands(output);
 	}
 
-	static string SampleFile([CallerFilePath] string here = null)
+	void PlayFirstGame([CallerFilePath] string here = null)
 	{
-		return Path.Combine(Path.GetDirectoryName(here), "..", "..", "example", "first-game.txt");
+		using (StreamReader commands = new StreamReader(Path.Combine(Path.GetDirectoryName(here), "..", "..", "example", "first-game.txt")))
+			Start(server).Run(commands);
 	}
 
 	[Fact]
-	public void FirstGame_GuestPicksWaterTeam_GameShowsLeaderNameAndCoins()
+	public void NewGuestPicksTheWaterTeamAndTheGameStartsWithIt()
 	{
-		using (StreamReader commands = new StreamReader(SampleFile()))
-			Start().Run(commands);
+		PlayFirstGame();
 
-		List<string> screen = Commands.Screen();
+		JsonNode newAccount = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))["new_account"];
+		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Sharkellion", output.ToString());
+		Assert.Contains(Welcome, Commands.Screen());
 		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
-		Assert.Contains("Zomon/topBar/playerNameLabel: " + Player.Name, screen);
-		Assert.Contains("Zomon/topBar/goldLabel: " + Player.SoftCoins.ToString("n0"), screen);
-		Assert.False(string.IsNullOrEmpty(Player.Name));
+		Assert.StartsWith((string)newAccount["name"], Player.Name);
+		Assert.Equal((int)newAccount["soft_coins"], Player.SoftCoins);
+		Assert.Equal("guest", PlayerPrefs.GetString("connection"));
 	}
 
 	[Fact]
-	public void NextStart_StoredGuestToken_SignsInWithoutTheChoice()
+	public void NextStartSignsInWithTheStoredGuestTokenWithoutTheChoice()
 	{
-		using (StreamReader commands = new StreamReader(SampleFile()))
-			Start().Run(commands);
-		string name = Player.Name;
+		PlayFirstGame();
 
-		Start().Execute("wait 3");
+		Start(server).Execute("wait 3");
 
-		Assert.Equal("guest", PlayerPrefs.GetString("connection"));
-		Assert.Contains("Zomon/topBar/playerNameLabel: " + name, Commands.Screen());
+		Assert.Contains(Welcome, Commands.Screen());
+		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
+	}
+
+	[Fact]
+	public void NextStartWithATokenTheServerNoLongerKnowsSaysSoAndAsksAgain()
+	{
+		PlayFirstGame();
+		WebApplication otherServer = Server.GameServer.Start(0);
+		try {
+			Start(otherServer).Execute("wait 3");
+
+			Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Description: Your user account is not valid or no longer exists", Commands.Screen());
+			Assert.Equal("ask", PlayerPrefs.GetString("connection"));
+		}
+		finally {
+			otherServer.StopAsync().Wait();
+		}
 	}
 }

@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The client's own request classes against the server stand-in started in-process on a free
+/// port, with the example's main scene and a GameManager whose configuration points at it.
+/// </summary>
+public class ServerTests : IDisposable
+{
+	readonly WebApplication server = Server.GameServer.Start(0);
+	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "servertests-" + Guid.NewGuid().ToString("N"));
+	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
+	readonly JsonNode seed = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")));
+
+	public ServerTests()
+	{
+		string url = server.Urls.First();
+		EngineHost.Reset();
+		EngineHost.LogSink = (type, line) => { };
+		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
+		GameObject manager = new GameObject("GameManager");
+		manager.SetActive(false);
+		Configuration configuration = manager.AddComponent<Configuration>();
+		configuration.AccessTokenURL = url + "/oauth/token";
+		configuration.APIURL = url + "/api";
+		manager.AddComponent<GameManager>().configuration = configuration;
+		manager.SetActive(true);
+		EngineHost.LoadScene(Example.Scenes.Main);
+		EngineHost.RunFrames(2);
+	}
+
+	public void Dispose()
+	{
+		// The player's creatures and teams are statics of the game; later tests start without them.
+		Player.Inventory = new Dictionary<long, CreatureInstance>();
+		Player.RuneInventory = new Dictionary<long, RuneInstance>();
+		Player.DiceInventory = new Dictionary<string, DiceInstance>();
+		Player.ItemInventory = new Dictionary<string, ItemInstance>();
+		Player.Teams = new Team[5];
+		EngineHost.Reset();
+		EngineHost.LogSink = previousSink;
+		server.StopAsync().Wait();
+		if (Directory.Exists(dataFolder))
+			Directory.Delete(dataFolder, true);
+	}
+
+	static void RunUntil(Func<bool> done, int maxFrames = 300)
+	{
+		for (int i = 0; i < maxFrames && !done(); i++)
+			EngineHost.Frame();
+		Assert.True(done(), "condition not reached");
+	}
+
+	[Fact]
+	public void NewGuestLoadsTheTablesAndGetsTheStartupTeamOfItsType()
+	{
+		OAuth2Client client = Zomon.OAuth2Client;
+		client.AssertionTypeURI = "urn:localuser";
+		client.AssertionData = new Dictionary<string, object> { { "type", "F" }, { "client_version", Message.ClientAPIVersion } };
+		client.Flow = OAuth2Client.FlowType.AssertionGrant;
+		bool answered = false;
+		client.Login(sender => answered = true);
+		RunUntil(() => answered);
+		Assert.True(client.Connected, client.ErrorDescription);
+
+		int sent = 0;
+		new GetTables().Send(() => sent++);
+		RunUntil(() => sent == 1);
+		new GetInventory().Send(() => sent++);
+		RunUntil(() => sent == 2);
+
+		JsonNode team = seed["startup_teams"]["F"];
+		int leaderZomon = (int)team["zomons"][(int)team["team"][0]];
+		Assert.Equal(seed["tables"]["zomons"]["rows"].AsArray().Count, Creature.byId.Count);
+		Assert.True(GameVar.Instance.energyPerSecond > 0);
+		Assert.Equal(team["zomons"].AsArray().Count, Player.Inventory.Count);
+		Assert.Equal(leaderZomon, Player.Inventory[Player.Teams[0].members[0]].zomonId);
+		Assert.True(Player.DiceInventory.ContainsKey(Player.Teams[0].dice[0]));
+		Assert.StartsWith((string)seed["new_account"]["name"], Player.Name);
+		Assert.False(GetInventory.Pending);
+	}
+}
