@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>
 /// The client's own request classes against the server stand-in started in-process on a free
-/// port, with the example's main scene and a GameManager whose configuration points at it.
+/// port, after the example's Loader scene has downloaded the bundles and loaded the main scene.
 /// </summary>
 public class ServerTests : IDisposable
 {
@@ -20,18 +20,11 @@ public class ServerTests : IDisposable
 
 	public ServerTests()
 	{
-		string url = server.Urls.First();
 		EngineHost.Reset();
 		EngineHost.LogSink = (type, line) => { };
-		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
-		GameObject manager = new GameObject("GameManager");
-		manager.SetActive(false);
-		Configuration configuration = manager.AddComponent<Configuration>();
-		configuration.AccessTokenURL = url + "/oauth/token";
-		configuration.APIURL = url + "/api";
-		manager.AddComponent<GameManager>().configuration = configuration;
-		manager.SetActive(true);
-		EngineHost.LoadScene(Example.Scenes.Main);
+		Example.Scenes.Register(new Example.Settings { ServerUrl = server.Urls.First(), DataFolder = dataFolder });
+		EngineHost.LoadScene(Example.Scenes.Loader);
+		RunUntil(() => Zomon.Instance != null && Zomon.OAuth2Client != null);
 		EngineHost.RunFrames(2);
 	}
 
