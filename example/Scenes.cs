@@ -20,8 +20,8 @@ namespace Example
 			EngineHost.RegisterScene(Main, BuildMain);
 		}
 
-		// Boot scene: the persistent GameManager (with its AssetManager, and its Configuration as a child) and LoadScene,
-		// which downloads the bundles and then loads the main scene.
+		// Boot scene: the persistent GameManager (its AssetManager beside it, its Configuration as a
+		// child) and LoadScene, which downloads the bundles and then loads the main scene.
 		static void BuildLoader(string server)
 		{
 			GameObject manager = new GameObject("GameManager");

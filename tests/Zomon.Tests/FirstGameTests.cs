@@ -25,16 +25,29 @@ public class FirstGameTests : IDisposable
 	public void Dispose()
 	{
 		EngineHost.Reset();
+		ForgetPlayer();
 		EngineHost.LogSink = previousSink;
 		server.StopAsync().Wait();
 		if (Directory.Exists(dataFolder))
 			Directory.Delete(dataFolder, true);
 	}
 
+	// The player's creatures and teams are statics of the game: a new process (or a later test)
+	// starts without them.
+	static void ForgetPlayer()
+	{
+		Player.Inventory = new Dictionary<long, CreatureInstance>();
+		Player.RuneInventory = new Dictionary<long, RuneInstance>();
+		Player.DiceInventory = new Dictionary<string, DiceInstance>();
+		Player.ItemInventory = new Dictionary<string, ItemInstance>();
+		Player.Teams = new Team[5];
+	}
+
 	// A new start of the program on the test's data folder.
 	Commands Start(WebApplication against)
 	{
 		EngineHost.Reset();
+		ForgetPlayer();
 		EngineHost.LogSink = (type, line) => output.WriteLine("[" + type + "] " + line);
 		Scenes.Register(new Example.Settings { ServerUrl = against.Urls.First(), DataFolder = dataFolder });
 		EngineHost.LoadScene(Scenes.Loader);
@@ -57,7 +70,7 @@ public class FirstGameTests : IDisposable
 		Assert.Contains(Welcome, Commands.Screen());
 		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
 		Assert.StartsWith((string)newAccount["name"], Player.Name);
-		Assert.Equal((int)newAccount["soft_coins"], Player.SoftCoins);
+		Assert.Equal((int)newAccount["hard_coins"], Player.HardCoins);
 		Assert.Equal("guest", PlayerPrefs.GetString("connection"));
 	}
 
