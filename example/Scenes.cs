@@ -64,6 +64,12 @@ namespace Example
 			main.AddComponent<ZomonIAP>();
 			main.AddComponent<GCMEventListener>();
 			main.AddComponent<MATScript>();
+			// The main menu's tabs, wired to MenuToggleChange as the scene's toggles are.
+			foreach (string tab in new[] { "Quest", "Zomons", "Gacha", "League", "Friends", "Shop" }) {
+				UnityEngine.UI.Toggle toggle = zomon.mainMenuToggle.transform.Find(tab).gameObject.AddComponent<UnityEngine.UI.Toggle>();
+				toggle.group = zomon.mainMenuToggle;
+				toggle.onValueChanged.AddListener(zomon.MenuToggleChange);
+			}
 			// The tutorial points at the scene's main map, not a map of its own.
 			Object.Destroy(zomon.tutorial.mainMap.gameObject);
 			zomon.tutorial.mainMap = zomon.mapRoot.GetComponent<Map>();

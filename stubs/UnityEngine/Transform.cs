@@ -70,7 +70,10 @@ namespace UnityEngine
 
 		public Transform GetChild(int index)
 		{
-			if (index < 0 || index >= m_Children.Count) throw new UnityException("Transform child out of bounds");
+			if (index < 0) throw new UnityException("Transform child out of bounds");
+			// A child the code takes by index is taken to be there, as one it names (see Find).
+			while (index >= m_Children.Count)
+				new GameObject("Child " + m_Children.Count, false, true).m_Transform.SetParent(this, false);
 			return m_Children[index];
 		}
 

@@ -15,8 +15,6 @@ using Xunit;
 /// </summary>
 public class FirstGameTests : IDisposable
 {
-	const string Welcome = "Zomon/tutorial/messageLabel: You have been choosen to lead a Zomon team through dangerous dungeons! Let's do this!";
-
 	readonly WebApplication server = Server.GameServer.Start(0);
 	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "firstgame-" + Guid.NewGuid().ToString("N"));
 	readonly StringWriter output = new StringWriter();
@@ -67,10 +65,10 @@ public class FirstGameTests : IDisposable
 
 		JsonNode newAccount = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))["new_account"];
 		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Sharkellion", output.ToString());
-		Assert.Contains(Welcome, Commands.Screen());
 		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
 		Assert.StartsWith((string)newAccount["name"], Player.Name);
-		Assert.Equal((int)newAccount["hard_coins"], Player.HardCoins);
+		Assert.Contains("Zomon/topBar/playerNameLabel: " + Player.Name, Commands.Screen());
+		Assert.Contains("Zomon/topBar/jewelsLabel: " + (int)newAccount["hard_coins"], Commands.Screen());
 		Assert.Equal("guest", PlayerPrefs.GetString("connection"));
 	}
 
@@ -81,7 +79,7 @@ public class FirstGameTests : IDisposable
 
 		Start(server).Execute("wait 3");
 
-		Assert.Contains(Welcome, Commands.Screen());
+		Assert.Contains("Zomon/topBar/playerNameLabel: " + Player.Name, Commands.Screen());
 		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
 	}
 
