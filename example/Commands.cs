@@ -53,8 +53,8 @@ namespace Example
 						output.WriteLine(shown);
 					break;
 				case "tap":
-					// A tap reaches the button as a click; an inactive or non-interactable one ignores it.
-					Find<Button>(Next(line, ref pos)).OnPointerClick(new PointerEventData(EventSystem.current));
+					// A tap reaches the button or toggle as a click; an inactive or non-interactable one ignores it.
+					ExecuteEvents.Execute(Find<Selectable>(Next(line, ref pos)).gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
 					break;
 				case "type":
 					// Focus, text, leave: the field's onEndEdit gets the text.
