@@ -1,51 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 /// <summary>
-/// The evolve screen and the invite after a dungeon, in the example's main scene, against a loopback
-/// listener that answers each endpoint as the test says.
+/// The evolve screen and the invite after a dungeon, in the example's main scene of LoopbackGame.
 /// </summary>
-public class EvolveScreenTests : IDisposable
+public class EvolveScreenTests : LoopbackGame
 {
-	readonly HttpListener listener = new HttpListener();
-	readonly List<string> requests = new List<string>();
-	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "evolvetests-" + Guid.NewGuid().ToString("N"));
-	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
-	Func<string, string> answer = name => "{}";
-
 	const string EvolvedRow = "{\"zomon_instances\": {\"fields\": [\"id\", \"zomon_id\", \"level\", \"level_limit\", \"evolution\", \"evolution_zomon_count\"]," +
 		" \"rows\": [[100, 7, 1, 20, 1, 0]]}}";
 
 	public EvolveScreenTests()
 	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		listener.Prefixes.Add(url + "/");
-		listener.Start();
-		Task.Run(Serve);
-
-		EngineHost.Reset();
-		EngineHost.LogSink = (type, line) => { };
-		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
-		GameObject manager = new GameObject("GameManager");
-		manager.SetActive(false);
-		Configuration configuration = manager.AddComponent<Configuration>();
-		configuration.APIURL = url + "/api";
-		manager.AddComponent<GameManager>().configuration = configuration;
-		manager.SetActive(true);
-		EngineHost.LoadScene(Example.Scenes.Main);
-		EngineHost.RunFrames(2);
-		Zomon.OAuth2Client.Reopen("token-1", DateTime.MaxValue);
 		// Close the sign-in choice the game opens at start
 		Zomon.Popup.Hide();
 		EngineHost.RunFrames(30);
@@ -57,44 +25,9 @@ public class EvolveScreenTests : IDisposable
 		};
 	}
 
-	public void Dispose()
-	{
-		EngineHost.Reset();
-		EngineHost.LogSink = previousSink;
-		listener.Stop();
-		if (Directory.Exists(dataFolder))
-			Directory.Delete(dataFolder, true);
-	}
-
-	async Task Serve()
-	{
-		while (listener.IsListening) {
-			HttpListenerContext context;
-			try {
-				context = await listener.GetContextAsync();
-			} catch (Exception) {
-				return;
-			}
-			string name = context.Request.Url.AbsolutePath.Substring("/api/".Length);
-			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-			lock (requests) requests.Add(name + " " + body);
-			byte[] bytes = Encoding.UTF8.GetBytes(answer(name));
-			context.Response.ContentType = "application/json";
-			context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-			context.Response.Close();
-		}
-	}
-
 	string Request(string name)
 	{
 		lock (requests) return requests.Find(r => r.StartsWith(name + " "));
-	}
-
-	static void RunUntil(Func<bool> done, int maxFrames = 300)
-	{
-		for (int i = 0; i < maxFrames && !done(); i++)
-			EngineHost.Frame();
-		Assert.True(done(), "condition not reached");
 	}
 
 	// The screen shown for a creature at its level limit with the given zomons added
@@ -111,7 +44,7 @@ public class EvolveScreenTests : IDisposable
 	[Fact]
 	public void EvolveSendsTheCreatureAndShowsItsNextEvolution()
 	{
-		answer = name => name == "evolve_zomon" ? EvolvedRow : "{}";
+		answer = name => (200, name == "evolve_zomon" ? EvolvedRow : "{}");
 		EvolveScreen screen = ShowEvolve(2);
 		Assert.Equal("2/2", screen.zomonCountLabel.text);
 		Assert.True(screen.evolveButton.interactable);
@@ -133,7 +66,7 @@ public class EvolveScreenTests : IDisposable
 	[Fact]
 	public void FailedEvolveShowsAnErrorAndLetsThePlayerTryAgain()
 	{
-		answer = name => name == "evolve_zomon" ? "{\"error\": \"not_enough_zomons\", \"error_description\": \"x\"}" : "{}";
+		answer = name => (200, name == "evolve_zomon" ? "{\"error\": \"not_enough_zomons\", \"error_description\": \"x\"}" : "{}");
 		EvolveScreen screen = ShowEvolve(2);
 
 		screen.Evolve();
@@ -148,9 +81,9 @@ public class EvolveScreenTests : IDisposable
 	[Fact]
 	public void AddedZomonsCountTowardsTheEvolution()
 	{
-		answer = name => name == "evolve_zomon"
+		answer = name => (200, name == "evolve_zomon"
 			? "{\"zomon_instances\": {\"fields\": [\"id\", \"zomon_id\", \"level\", \"level_limit\", \"evolution_zomon_count\"], \"rows\": [[100, 7, 10, 10, 2]]}}"
-			: "{}";
+			: "{}");
 		EvolveScreen screen = ShowEvolve(0);
 		Assert.False(screen.evolveButton.interactable);
 		CreatureInstance sacrifice = new CreatureInstance { id = 101, zomonId = 7, level = 1 };
@@ -168,7 +101,7 @@ public class EvolveScreenTests : IDisposable
 	[Fact]
 	public void PremiumEvolveAsksToSpendJewelsThenSendsIt()
 	{
-		answer = name => name == "evolve_zomon" ? EvolvedRow : "{}";
+		answer = name => (200, name == "evolve_zomon" ? EvolvedRow : "{}");
 		EvolveScreen screen = ShowEvolve(0);
 		screen.CreatureInstance.nextEvolutionPrice = 30;
 		Player.HardCoins = 50;

@@ -1,87 +1,18 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Requests sent through Message against a loopback listener, with the main scene of the example
-/// (Zomon and everything it fills) and a GameManager whose configuration points at the listener.
+/// Requests sent through Message against the loopback listener of LoopbackGame.
 /// </summary>
-public class MessageTests : IDisposable
+public class MessageTests : LoopbackGame
 {
-	readonly HttpListener listener = new HttpListener();
-	readonly List<string> requests = new List<string>();
 	readonly List<string> logLines = new List<string>();
-	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "msgtests-" + Guid.NewGuid().ToString("N"));
-	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
-	// Endpoint name -> (HTTP status, body); status 0 cuts the answer off midway (a connection failure).
-	Func<string, (int status, string body)> answer = name => (200, "{}");
 
 	public MessageTests()
 	{
-		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-		probe.Start();
-		string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-		probe.Stop();
-		listener.Prefixes.Add(url + "/");
-		listener.Start();
-		Task.Run(Serve);
-
-		EngineHost.Reset();
-		Example.Scenes.Register(new Example.Settings { ServerUrl = url, DataFolder = dataFolder });
 		EngineHost.LogSink = (type, line) => { lock (logLines) logLines.Add(line); };
-		GameObject manager = new GameObject("GameManager");
-		manager.SetActive(false);
-		Configuration configuration = manager.AddComponent<Configuration>();
-		configuration.APIURL = url + "/api";
-		manager.AddComponent<GameManager>().configuration = configuration;
-		manager.SetActive(true);
-		EngineHost.LoadScene(Example.Scenes.Main);
-		EngineHost.RunFrames(2);
-		Zomon.OAuth2Client.Reopen("token-1", DateTime.MaxValue);
-		lock (logLines) logLines.Clear();
-	}
-
-	public void Dispose()
-	{
-		EngineHost.Reset();
-		EngineHost.LogSink = previousSink;
-		listener.Stop();
-		if (Directory.Exists(dataFolder))
-			Directory.Delete(dataFolder, true);
-	}
-
-	async Task Serve()
-	{
-		while (listener.IsListening) {
-			HttpListenerContext context;
-			try {
-				context = await listener.GetContextAsync();
-			} catch (Exception) {
-				return;
-			}
-			string name = context.Request.Url.AbsolutePath.Substring("/api/".Length);
-			string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-			lock (requests) requests.Add(name + " " + context.Request.Headers["Authorization"] + " " + body);
-			(int status, string body) reply = answer(name);
-			if (reply.status == 0) {
-				// Cut off in the middle of the answer
-				context.Response.ContentLength64 = 100;
-				context.Response.OutputStream.Write(new byte[10], 0, 10);
-				context.Response.Abort();
-				continue;
-			}
-			byte[] bytes = Encoding.UTF8.GetBytes(reply.body);
-			context.Response.StatusCode = reply.status;
-			context.Response.ContentType = "application/json";
-			context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-			context.Response.Close();
-		}
 	}
 
 	int Count(string name)
@@ -92,13 +23,6 @@ public class MessageTests : IDisposable
 	bool Logged(string text)
 	{
 		lock (logLines) return logLines.Exists(l => l.Contains(text));
-	}
-
-	static void RunUntil(Func<bool> done, int maxFrames = 300)
-	{
-		for (int i = 0; i < maxFrames && !done(); i++)
-			EngineHost.Frame();
-		Assert.True(done(), "condition not reached");
 	}
 
 	[Fact]

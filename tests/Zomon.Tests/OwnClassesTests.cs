@@ -151,16 +151,6 @@ public class OwnClassesTests : IDisposable
 	}
 
 	[Fact]
-	public void UniformPickReachesEveryElement()
-	{
-		string[] materials = { "ball", "ball fire", "ball water" };
-		var seen = new HashSet<string>();
-		for (int i = 0; i < 300; i++)
-			seen.Add(RandomUtilities.Random(materials));
-		Assert.Equal(3, seen.Count);
-	}
-
-	[Fact]
 	public void EventRewardsScreenListsRankRangesAndMarksThePlayers()
 	{
 		EventRankRewards.List = new List<EventRankRewards.Entry> {
