@@ -318,16 +318,7 @@ namespace UnityEngine
 			foreach (GameObject o in all)
 			{
 				foreach (Component c in o.m_Components.ToArray())
-				{
-					if (c.m_Destroyed) continue;
-					MonoBehaviour b = c as MonoBehaviour;
-					if (b != null)
-					{
-						StopAllCoroutines(b);
-						if (b.m_Awoken) Call(b, GetMessages(b.GetType()).OnDestroy);
-					}
-					c.m_Destroyed = true;
-				}
+					if (!c.m_Destroyed) DestroyComponent(c);
 				o.m_Destroyed = true;
 			}
 			Transform t = go.m_Transform;
