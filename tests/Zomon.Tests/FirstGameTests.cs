@@ -32,7 +32,7 @@ public class FirstGameTests : IDisposable
 
 	// The player's creatures and teams are statics of the game: a new process (or a later test)
 	// starts without them.
-	static void ForgetPlayer()
+	internal static void ForgetPlayer()
 	{
 		Player.Inventory = new Dictionary<long, CreatureInstance>();
 		Player.RuneInventory = new Dictionary<long, RuneInstance>();

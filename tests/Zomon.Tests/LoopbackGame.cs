@@ -82,7 +82,7 @@ public abstract class LoopbackGame : IDisposable
 		}
 	}
 
-	protected static void RunUntil(Func<bool> done, int maxFrames = 300)
+	internal static void RunUntil(Func<bool> done, int maxFrames = 300)
 	{
 		for (int i = 0; i < maxFrames && !done(); i++)
 			EngineHost.Frame();

@@ -24,30 +24,18 @@ public class ServerTests : IDisposable
 		EngineHost.LogSink = (type, line) => { };
 		Example.Scenes.Register(new Example.Settings { ServerUrl = server.Urls.First(), DataFolder = dataFolder });
 		EngineHost.LoadScene(Example.Scenes.Loader);
-		RunUntil(() => Zomon.Instance != null && Zomon.OAuth2Client != null);
+		LoopbackGame.RunUntil(() => Zomon.Instance != null && Zomon.OAuth2Client != null);
 		EngineHost.RunFrames(2);
 	}
 
 	public void Dispose()
 	{
-		// The player's creatures and teams are statics of the game; later tests start without them.
-		Player.Inventory = new Dictionary<long, CreatureInstance>();
-		Player.RuneInventory = new Dictionary<long, RuneInstance>();
-		Player.DiceInventory = new Dictionary<string, DiceInstance>();
-		Player.ItemInventory = new Dictionary<string, ItemInstance>();
-		Player.Teams = new Team[5];
+		FirstGameTests.ForgetPlayer();
 		EngineHost.Reset();
 		EngineHost.LogSink = previousSink;
 		server.StopAsync().Wait();
 		if (Directory.Exists(dataFolder))
 			Directory.Delete(dataFolder, true);
-	}
-
-	static void RunUntil(Func<bool> done, int maxFrames = 300)
-	{
-		for (int i = 0; i < maxFrames && !done(); i++)
-			EngineHost.Frame();
-		Assert.True(done(), "condition not reached");
 	}
 
 	[Fact]
@@ -59,14 +47,14 @@ public class ServerTests : IDisposable
 		client.Flow = OAuth2Client.FlowType.AssertionGrant;
 		bool answered = false;
 		client.Login(sender => answered = true);
-		RunUntil(() => answered);
+		LoopbackGame.RunUntil(() => answered);
 		Assert.True(client.Connected, client.ErrorDescription);
 
 		int sent = 0;
 		new GetTables().Send(() => sent++);
-		RunUntil(() => sent == 1);
+		LoopbackGame.RunUntil(() => sent == 1);
 		new GetInventory().Send(() => sent++);
-		RunUntil(() => sent == 2);
+		LoopbackGame.RunUntil(() => sent == 2);
 
 		JsonNode team = seed["startup_teams"]["F"];
 		int leaderZomon = (int)team["zomons"][(int)team["team"][0]];
