@@ -5,9 +5,10 @@ namespace Example
 	/// <summary>
 	/// The two scenes a Unity build holds, built with the game's own classes: only the values a scene
 	/// file would hold and the engine stand-in cannot guess are set here. This is the only place in the
-	/// example that names game classes.
+	/// example that names game classes. What a scene holds for one area of the game (its screens'
+	/// lists, templates, toggles, sizes) lives in a file of its own, Scenes.Area.cs.
 	/// </summary>
-	public static class Scenes
+	public static partial class Scenes
 	{
 		public const string Loader = "Loader";
 		public const string Main = "Main";
@@ -79,7 +80,23 @@ namespace Example
 			zomon.pvpLeaderboardsScreen.gameObject.SetActive(false);
 			zomon.pvpRewardsScreen.gameObject.SetActive(false);
 			zomon.eventLeaderboardsScreen.gameObject.SetActive(false);
+			BuildScreens(zomon);
+			BuildAccount(zomon);
+			BuildDungeons(zomon);
+			BuildBattle(zomon);
+			BuildShop(zomon);
+			BuildTeams(zomon);
+			BuildLeague(zomon);
 			main.SetActive(true);
 		}
+
+		// What each area's scene content holds (Scenes.Area.cs), set before the main scene wakes.
+		static partial void BuildScreens(Zomon zomon);
+		static partial void BuildAccount(Zomon zomon);
+		static partial void BuildDungeons(Zomon zomon);
+		static partial void BuildBattle(Zomon zomon);
+		static partial void BuildShop(Zomon zomon);
+		static partial void BuildTeams(Zomon zomon);
+		static partial void BuildLeague(Zomon zomon);
 	}
 }

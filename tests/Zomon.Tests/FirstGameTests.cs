@@ -13,57 +13,14 @@ using Xunit;
 /// The start as the program runs it: the example's scenes, its sample command file
 /// example/first-game.txt and the server stand-in started in-process on a free port.
 /// </summary>
-public class FirstGameTests : IDisposable
+public class FirstGameTests : PlayedGame
 {
-	readonly WebApplication server = Server.GameServer.Start(0);
-	readonly string dataFolder = Path.Combine(Path.GetTempPath(), "firstgame-" + Guid.NewGuid().ToString("N"));
-	readonly StringWriter output = new StringWriter();
-	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
-
-	public void Dispose()
-	{
-		EngineHost.Reset();
-		ForgetPlayer();
-		EngineHost.LogSink = previousSink;
-		server.StopAsync().Wait();
-		if (Directory.Exists(dataFolder))
-			Directory.Delete(dataFolder, true);
-	}
-
-	// The player's creatures and teams are statics of the game: a new process (or a later test)
-	// starts without them.
-	internal static void ForgetPlayer()
-	{
-		Player.Inventory = new Dictionary<long, CreatureInstance>();
-		Player.RuneInventory = new Dictionary<long, RuneInstance>();
-		Player.DiceInventory = new Dictionary<string, DiceInstance>();
-		Player.ItemInventory = new Dictionary<string, ItemInstance>();
-		Player.Teams = new Team[5];
-	}
-
-	// A new start of the program on the test's data folder.
-	Commands Start(WebApplication against)
-	{
-		EngineHost.Reset();
-		ForgetPlayer();
-		EngineHost.LogSink = (type, line) => output.WriteLine("[" + type + "] " + line);
-		Scenes.Register(new Example.Settings { ServerUrl = against.Urls.First(), DataFolder = dataFolder });
-		EngineHost.LoadScene(Scenes.Loader);
-		return new Commands(output);
-	}
-
-	void PlayFirstGame([CallerFilePath] string here = null)
-	{
-		using (StreamReader commands = new StreamReader(Path.Combine(Path.GetDirectoryName(here), "..", "..", "example", "first-game.txt")))
-			Start(server).Run(commands);
-	}
-
 	[Fact]
 	public void NewGuestPicksTheWaterTeamAndTheGameStartsWithIt()
 	{
 		PlayFirstGame();
 
-		JsonNode newAccount = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.json")))["new_account"];
+		JsonNode newAccount = Seed()["new_account"];
 		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Sharkellion", output.ToString());
 		Assert.Equal("Sharkellion", Player.Inventory[Player.Teams[0].members[0]].Creature.name);
 		Assert.StartsWith((string)newAccount["name"], Player.Name);

@@ -30,7 +30,7 @@ public class ServerTests : IDisposable
 
 	public void Dispose()
 	{
-		FirstGameTests.ForgetPlayer();
+		PlayedGame.ForgetPlayer();
 		EngineHost.Reset();
 		EngineHost.LogSink = previousSink;
 		server.StopAsync().Wait();
