@@ -1,8 +1,10 @@
 // Stand-in for the Unity engine: AssetBundle, Resources, their async requests and Caching. No art ships with
-// the project, so every asset asked for is a blank placeholder of the asked type, named after the asset.
+// the project, so every asset asked for is a blank placeholder of the asked type, named after the asset; only a data
+// file shipped under Resources/ loads as a TextAsset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 
 namespace UnityEngine
 {
@@ -122,9 +124,22 @@ namespace UnityEngine
 			string key = type.FullName + ":" + path;
 			Object o;
 			if (s_Loaded.TryGetValue(key, out o) && o != null) return o;
-			o = Placeholders.Create(type, Placeholders.NameOf(path));
+			o = (type == typeof(TextAsset) ? LoadFile(path) : null) ?? Placeholders.Create(type, Placeholders.NameOf(path));
 			s_Loaded[key] = o;
 			return o;
+		}
+
+		// A data file that the project ships under Resources/ beside the program (src/Resources/, as Unity's
+		// Assets/Resources), found by its path without the extension.
+		static TextAsset LoadFile(string path)
+		{
+			string folder = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
+			string[] files = Directory.Exists(folder) ? Directory.GetFiles(folder, Path.GetFileName(path) + ".*") : new string[0];
+			if (files.Length == 0) return null;
+			TextAsset asset = new TextAsset();
+			asset.m_Bytes = File.ReadAllBytes(files[0]);
+			asset.name = Placeholders.NameOf(path);
+			return asset;
 		}
 
 		// Untyped: a path inside a folder is taken as a prefab (board/...), a top-level name as a data file.

@@ -80,7 +80,8 @@ namespace UnityEngine
 		Shader m_Shader;
 		Dictionary<string, object> m_Properties = new Dictionary<string, object>();
 
-		public Material(Shader shader) { m_Shader = shader; }
+		// A material always has a shader, as in Unity: without one it gets the default ("Standard").
+		public Material(Shader shader) { m_Shader = shader ?? Shader.Find("Standard"); }
 		public Material(Material source)
 		{
 			m_Shader = source.m_Shader;

@@ -69,7 +69,10 @@ namespace UnityEngine
 
 	public sealed class MeshFilter : Component
 	{
-		public Mesh mesh { get; set; }
+		Mesh m_Mesh;
+
+		// Made on first access, as Unity gives each filter its own instance.
+		public Mesh mesh { get { return m_Mesh ?? (m_Mesh = new Mesh()); } set { m_Mesh = value; } }
 	}
 
 	public sealed class Light : Behaviour
