@@ -52,6 +52,10 @@ namespace Example
 					foreach (string shown in Screen())
 						output.WriteLine(shown);
 					break;
+				case "objects":
+					foreach (string shown in Objects())
+						output.WriteLine(shown);
+					break;
 				case "tap":
 					// A tap reaches the button or toggle as a click; an inactive or non-interactable one ignores it.
 					ExecuteEvents.Execute(Find<Selectable>(Next(line, ref pos)).gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
@@ -89,6 +93,26 @@ namespace Example
 				.ToList();
 		}
 
+		/// <summary>
+		/// What shows only in 3D: path and screen point ("x,y", as `call` takes it) of every active object with
+		/// an enabled renderer that the main camera sees.
+		/// </summary>
+		public static List<string> Objects()
+		{
+			List<string> shown = new List<string>();
+			Camera camera = Camera.main;
+			if (camera == null)
+				return shown;
+			foreach (Renderer renderer in UnityEngine.Object.FindObjectsOfType<Renderer>()) {
+				Vector3 point = camera.WorldToScreenPoint(renderer.transform.position);
+				if (renderer.enabled && point.z > 0 && point.x >= 0 && point.x <= UnityEngine.Screen.width && point.y >= 0 && point.y <= UnityEngine.Screen.height)
+					shown.Add(PathOf(renderer.transform) + " " + Mathf.RoundToInt(point.x) + "," + Mathf.RoundToInt(point.y));
+			}
+			return shown;
+		}
+
+		// The first public method of that name whose parameters take the arguments; optional ones left out get
+		// their defaults.
 		static void Call(string path, string componentName, string methodName, List<string> args)
 		{
 			Component component = UnityEngine.Object.FindObjectsOfType<Component>()
@@ -97,11 +121,16 @@ namespace Example
 				throw new InvalidOperationException("no active " + componentName + " at " + path);
 			foreach (MethodInfo method in component.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)) {
 				ParameterInfo[] parameters = method.GetParameters();
-				if (method.Name != methodName || parameters.Length != args.Count)
+				if (method.Name != methodName || args.Count > parameters.Length || parameters.Skip(args.Count).Any(p => !p.IsOptional))
 					continue;
-				object[] values = new object[args.Count];
-				for (int i = 0; i < args.Count; i++)
-					values[i] = Convert.ChangeType(args[i], parameters[i].ParameterType, CultureInfo.InvariantCulture);
+				object[] values = new object[parameters.Length];
+				try {
+					for (int i = 0; i < parameters.Length; i++)
+						values[i] = i < args.Count ? Argument(args[i], parameters[i].ParameterType) : parameters[i].DefaultValue;
+				}
+				catch (Exception e) when (e is FormatException || e is InvalidCastException || e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException) {
+					continue;
+				}
 				try {
 					method.Invoke(component, values);
 				}
@@ -111,7 +140,26 @@ namespace Example
 				}
 				return;
 			}
-			throw new InvalidOperationException("no public method " + componentName + "." + methodName + " taking " + args.Count + " arguments");
+			throw new InvalidOperationException("no public method " + componentName + "." + methodName + " taking " + string.Join(" ", args));
+		}
+
+		// What a button or an event trigger passes: "x,y" is a pointer event at that screen point pressed through
+		// the main camera; an enum by name; else the value converted.
+		static object Argument(string arg, Type type)
+		{
+			if (typeof(BaseEventData).IsAssignableFrom(type)) {
+				string[] xy = arg.Split(',');
+				Vector2 point = new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+				Camera camera = Camera.main;
+				return new PointerEventData(EventSystem.current) {
+					position = point,
+					pressPosition = point,
+					pointerPressRaycast = new RaycastResult { module = camera == null ? null : camera.GetComponent<PhysicsRaycaster>() }
+				};
+			}
+			if (type.IsEnum)
+				return Enum.Parse(type, arg);
+			return Convert.ChangeType(arg, type, CultureInfo.InvariantCulture);
 		}
 
 		static T Find<T>(string path) where T : Component

@@ -503,8 +503,9 @@ public class Zomon : MonoBehaviour {
 			if (pendingScreenWait > 0) {
 				pendingScreenWait--;
 			} else {
-				ShowScreen (pendingScreen);
+				Screen screen = pendingScreen;
 				pendingScreen = Screen.NONE;
+				ShowScreen (screen);
 			}
 		}
 
@@ -2132,11 +2133,10 @@ public class Zomon : MonoBehaviour {
 			// was last set.
 			UnityEngine.Screen.sleepTimeout = SleepTimeout.SystemSetting;
 		}
-		// Wait until any screen leave animation is completed
+		// Wait until any screen leave animation is completed: the screen is queued, and Update shows it
 		if (leavingCurrentScreen) {
-			// The caller's callback still runs, so code waiting on it continues even though no
-			// navigation happened.
-			Debug.LogError ("ShowScreen called while already leaving current screen");
+			// The caller's callback still runs now, so code waiting on it continues.
+			pendingScreen = where.screen;
 			if (callback != null) {
 				callback();
 			}

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: Animator, its state info and StateMachineBehaviour. No controllers are
-// loaded, so the parameters are kept and every state asked for counts as the current one, played through.
+// loaded, so the parameters are kept while the object is active (a deactivated one forgets them and its
+// state, as Unity's does) and every state asked for counts as the current one, played through.
 using System;
 using System.Collections.Generic;
 
@@ -29,6 +30,12 @@ namespace UnityEngine
 		public void Play(string stateName) { m_State = stateName; }
 		public void Play(string stateName, int layer) { m_State = stateName; }
 		public void Play(string stateName, int layer, float normalizedTime) { m_State = stateName; }
+
+		internal void ResetState()
+		{
+			m_Parameters.Clear();
+			m_State = "";
+		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
 	}

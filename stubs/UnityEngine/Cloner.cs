@@ -48,6 +48,7 @@ namespace UnityEngine
 			dst.m_IsAsset = false;
 			dst.SetActiveQuiet(src.activeSelf);
 			dst.m_FilledDepth = src.m_FilledDepth;
+			dst.tag = src.tag;
 			map[src] = dst;
 			foreach (Component c in src.m_Components)
 			{

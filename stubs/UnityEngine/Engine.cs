@@ -161,29 +161,13 @@ namespace UnityEngine
 		}
 
 		// What GetComponent* add when the object has none of the type asked for: not abstract types or
-		// interfaces, and not marker components (see IsMarker).
+		// interfaces, and not where the calling code only tests whether the object holds one (see CallSites).
 		internal static Component AutoAdd(GameObject go, Type type)
 		{
 			if (go == null || go.m_Destroyed) return null;
 			if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface) return null;
-			if (IsMarker(type)) return null;
+			if (CallSites.OnlyTested(type)) return null;
 			return AddComponent(go, type, true);
-		}
-
-		static readonly Dictionary<Type, bool> s_MarkerCache = new Dictionary<Type, bool>();
-
-		// A game component type that declares no methods only holds values; code asks for it to test
-		// whether an object is marked with it, so it is there only where a scene (builder) or field put it.
-		static bool IsMarker(Type type)
-		{
-			bool marker;
-			if (s_MarkerCache.TryGetValue(type, out marker)) return marker;
-			marker = type.Assembly != typeof(Object).Assembly;
-			for (Type t = type; marker && t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component); t = t.BaseType)
-				foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-					if (!m.IsSpecialName) { marker = false; break; }
-			s_MarkerCache[type] = marker;
-			return marker;
 		}
 
 		// Replaces a GameObject's Transform by a RectTransform keeping its place and values (as Unity does
@@ -231,6 +215,8 @@ namespace UnityEngine
 			{
 				foreach (Component c in o.m_Components.ToArray())
 				{
+					// As Unity, a deactivated Animator forgets its parameters and state.
+					if (!active && c is Animator) ((Animator)c).ResetState();
 					MonoBehaviour b = c as MonoBehaviour;
 					if (b == null || b.m_Destroyed) continue;
 					if (active)

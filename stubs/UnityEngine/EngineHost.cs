@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the small host-facing API that Unity itself does not have (run frames,
-// register scene builders, settings). See /tmp/team/CONTRACTS.md "Engine host API".
+// register scene builders, settings).
 using System;
 using System.IO;
 

@@ -42,6 +42,8 @@ namespace UnityEngine
 		public Transform transform { get { return m_Transform; } }
 		public GameObject gameObject { get { return this; } }
 
+		public string tag { get; set; } = "Untagged";
+
 		public bool activeSelf { get { return m_ActiveSelf; } }
 
 		public bool activeInHierarchy

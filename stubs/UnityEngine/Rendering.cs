@@ -13,6 +13,17 @@ namespace UnityEngine
 
 	public sealed class Camera : Behaviour
 	{
+		// The first active and enabled camera whose object is tagged "MainCamera".
+		public static Camera main
+		{
+			get
+			{
+				foreach (Camera c in FindObjectsOfType<Camera>())
+					if (c.enabled && c.gameObject.tag == "MainCamera") return c;
+				return null;
+			}
+		}
+
 		public float fieldOfView { get; set; } = 60f;
 		public TransparencySortMode transparencySortMode { get; set; }
 		public int pixelWidth { get { return Screen.width; } }

@@ -73,4 +73,12 @@ namespace UnityEngine.EventSystems
 
 		public abstract Camera eventCamera { get; }
 	}
+
+	// Sits on a camera and reports it as the press camera of the pointer events it raises; hits no colliders here.
+	public class PhysicsRaycaster : BaseRaycaster
+	{
+		public override Camera eventCamera { get { return GetComponent<Camera>(); } }
+
+		public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
+	}
 }
