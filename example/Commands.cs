@@ -71,6 +71,9 @@ namespace Example
 						args.Add(arg);
 					Call(path, target[0], target[1], args);
 					break;
+				case "push":
+					Push(line, pos);
+					break;
 				default:
 					throw new InvalidOperationException("unknown command");
 				}
@@ -112,6 +115,17 @@ namespace Example
 				return;
 			}
 			throw new InvalidOperationException("no public method " + componentName + "." + methodName + " taking " + args.Count + " arguments");
+		}
+
+		// A push notification with the given key=value pairs (a pair with spaces in quotes), delivered as the push service would: values as text.
+		static void Push(string line, int pos)
+		{
+			Dictionary<string, object> notification = new Dictionary<string, object>();
+			for (string pair = Next(line, ref pos); pair != null; pair = Next(line, ref pos)) {
+				string[] keyValue = pair.Split('=', 2);
+				notification[keyValue[0]] = keyValue.Length > 1 ? keyValue[1] : "";
+			}
+			Prime31.GoogleCloudMessagingManager.DeliverNotification(notification);
 		}
 
 		static T Find<T>(string path) where T : Component

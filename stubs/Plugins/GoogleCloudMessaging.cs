@@ -1,7 +1,8 @@
 // Stand-in for the Prime31 Google Cloud Messaging (push) plugin: Prime31.GoogleCloudMessaging,
 // Prime31.GoogleCloudMessagingManager, and Prime31.Utils (the plugins' shared helper that the push
 // listener logs with). Nothing is pushed to this machine: register succeeds at once with an id made
-// here, unRegister succeeds at once, and checkForNotifications finds nothing pending.
+// here, unRegister succeeds at once, and checkForNotifications finds nothing pending. The host
+// delivers a notification as the push service would with DeliverNotification (an example command).
 using System;
 using System.Collections.Generic;
 using MiniJSON;
@@ -21,6 +22,11 @@ namespace Prime31 {
 
 		internal static void RaiseUnregistrationSucceeded() {
 			if (unregistrationSucceededEvent != null) unregistrationSucceededEvent();
+		}
+
+		/// <summary>Host-facing: a notification with these keys arrives as the push service delivers it.</summary>
+		public static void DeliverNotification(Dictionary<string, object> notification) {
+			if (notificationReceivedEvent != null) notificationReceivedEvent(notification);
 		}
 	}
 

@@ -122,7 +122,12 @@ namespace Server
 			if (selected == c.A.Id) {
 				other.FacebookToken = null;
 				c.A.FacebookToken = token;
-			} else if (selected != other.Id) {
+			} else if (selected == other.Id) {
+				// The session goes on as the chosen account: its token now signs in the other one.
+				other.Tokens.AddRange(c.A.Tokens);
+				c.A.Tokens.Clear();
+				c.A = other;
+			} else {
 				throw new GameError("user_not_found", "The selected account is not one of the linked accounts");
 			}
 			return new JsonObject();

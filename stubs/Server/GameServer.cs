@@ -82,6 +82,7 @@ namespace Server
 			int minClientVersion = 0;
 			int.TryParse(Environment.GetEnvironmentVariable("MIN_CLIENT_VERSION"), out minClientVersion);
 			State state = new State(JsonNode.Parse(File.ReadAllText(seedPath)).AsObject(), minClientVersion);
+			state.SeedPath = seedPath;
 
 			Dictionary<string, Func<Call, JsonObject>> endpoints = new Dictionary<string, Func<Call, JsonObject>>();
 			AccountEndpoints.Register(endpoints);
@@ -134,7 +135,7 @@ namespace Server
 								answer["level_up_soft_coins"] = state.LevelUpCoins[0];
 								answer["level_up_hard_coins"] = state.LevelUpCoins[1];
 							}
-							answer["player"] = state.PlayerBlock(account);
+							answer["player"] = state.PlayerBlock(call.A);
 						} catch (GameError e) {
 							answer = new JsonObject { ["error"] = e.Code, ["error_description"] = e.Message };
 						}
@@ -186,7 +187,7 @@ namespace Server
 				bundles.Add(new JsonObject { ["bundle"] = name, ["version"] = State.I(settings, "bundle_version", 1) });
 			return new JsonObject {
 				["base_url"] = ctx.Request.Scheme + "://" + ctx.Request.Host + "/bundles/",
-				["version"] = State.S(settings, "data_version"),
+				["version"] = state.DataVersion(),
 				["bundles"] = bundles
 			};
 		}

@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -208,6 +209,8 @@ namespace Server
 	class State
 	{
 		public JsonObject Seed;
+		/// <summary>The seed file, whose data version is read again on each answer so that it can change while the server runs.</summary>
+		public string SeedPath;
 		public int MinClientVersion;
 		public Random Rng = new Random();
 		public List<Account> Accounts = new List<Account>();
@@ -970,8 +973,14 @@ namespace Server
 				["pvp_season_name"] = S(Seed["league"], "name"),
 				["pvp_season_type"] = S(Seed["league"], "type"),
 				["maintenance_in"] = null,
-				["data_version"] = S(Seed["settings"], "data_version")
+				["data_version"] = DataVersion()
 			};
+		}
+
+		/// <summary>settings.data_version as the seed file holds it now (a changed file means new data to download).</summary>
+		public string DataVersion()
+		{
+			return S(JsonNode.Parse(File.ReadAllText(SeedPath))["settings"], "data_version");
 		}
 
 		#endregion
