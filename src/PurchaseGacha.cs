@@ -59,14 +59,15 @@ public class PurchaseGacha : Message {
 						Machine.List[i] = machine;
 						found = true;
 						break;
-					} else if (this.machine.id == machine.id) {
-						this.machine = machine;
-						if (this.pack.id == machine.pack1.id) {
-							this.pack = machine.pack1;
-						}
-						if (machine.pack2 != null && this.pack.id == machine.pack2.id) {
-							this.pack = machine.pack2;
-						}
+					}
+				}
+				if (this.machine.id == machine.id) {
+					this.machine = machine;
+					if (this.pack.id == machine.pack1.id) {
+						this.pack = machine.pack1;
+					}
+					if (machine.pack2 != null && this.pack.id == machine.pack2.id) {
+						this.pack = machine.pack2;
 					}
 				}
 				if (!found) {

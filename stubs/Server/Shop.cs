@@ -19,7 +19,7 @@ namespace Server
 			e["get_user_specific_goodies"] = c => new JsonObject { ["goodies"] = GoodieTable(c.S, new[] { Midas(c.S, c.A) }) };
 			e["get_special_shop"] = c => new JsonObject { ["special_shop"] = SpecialShop(c.S, c.A) };
 			e["purchase_special_shop_refill"] = PurchaseSpecialShopRefill;
-			e["purchase_google_play"] = c => throw new GameError("purchase_not_verified", "The store purchase cannot be verified by this server");
+			e["purchase_google_play"] = PurchaseGooglePlay;
 			e["get_daily_rewards"] = GetDailyRewards;
 			e["open_daily_reward"] = OpenDailyReward;
 			e["purchase_daily_reward_missed_day"] = PurchaseDailyRewardMissedDay;
@@ -147,6 +147,8 @@ namespace Server
 			};
 			if (!OpenMachines(s).Contains(m))
 				answer["remove_machine_id"] = machineId;
+			if (currency == "EVENT_COINS")
+				answer["event"] = DungeonEndpoints.EventInfo(s, c.A);
 			return answer;
 		}
 
@@ -319,6 +321,41 @@ namespace Server
 					break;
 			}
 			return State.Merge(answer, s.Inventory(a));
+		}
+
+		#endregion
+
+		#region Store purchases
+
+		/// <summary>
+		/// A store purchase of a known product is credited once per order: jewels (with the VIP
+		/// bonus) count towards the VIP level, a VIP product sets that level. No store signs
+		/// purchases on this machine, so the signature is not checked.
+		/// </summary>
+		static JsonObject PurchaseGooglePlay(Call c)
+		{
+			State s = c.S;
+			JsonNode data;
+			try {
+				data = JsonNode.Parse(c.Str("purchase_data") ?? "");
+			} catch (System.Text.Json.JsonException) {
+				throw new GameError("invalid_parameter", "Invalid purchase data");
+			}
+			JsonObject product = s.Rows("store_products").FirstOrDefault(p => State.S(p, "google_play_id") == State.S(data, "productId"));
+			if (product == null || State.I(data, "purchaseState") != 0)
+				throw new GameError("purchase_not_available", "Unknown or unpaid store product");
+			if (!s.StoreOrders.Add(State.S(data, "orderId") ?? ""))
+				return new JsonObject { ["result"] = "already_processed" };
+			string[] kind = State.S(product, "product").Split('/');
+			int amount = int.Parse(kind[1]);
+			if (kind[0] == "vip") {
+				c.A.Vip = Math.Max(c.A.Vip, amount);
+			} else {
+				c.A.Hard += (int)(amount * (1 + State.D(s.VipRow(c.A.Vip), "jewels_purchase_bonus")));
+				c.A.JewelsPurchased += amount;
+				c.A.Vip = Math.Max(c.A.Vip, State.I(s.Rows("vip").Where(r => State.I(r, "jewels") <= c.A.JewelsPurchased).LastOrDefault(), "level"));
+			}
+			return new JsonObject { ["result"] = "success" };
 		}
 
 		#endregion

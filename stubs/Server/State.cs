@@ -214,6 +214,7 @@ namespace Server
 		public List<ImMessage> ImMessages = new List<ImMessage>();
 		public List<JsonObject> Winners = new List<JsonObject>();
 		public Dictionary<int, int> LimitedRemaining = new Dictionary<int, int>();
+		public HashSet<string> StoreOrders = new HashSet<string>();
 		public DateTime EventEnds;
 		/// <summary>Level-up coins granted during the current call.</summary>
 		public int[] LevelUpCoins = new int[2];
@@ -441,6 +442,9 @@ namespace Server
 			a.Soft = I(n, "soft_coins");
 			a.Hard = I(n, "hard_coins");
 			a.Pal = I(n, "pal_coins");
+			a.PvpCoins = I(n, "pvp_coins");
+			a.ColiseumCoins = I(n, "coliseum_coins");
+			a.EventCoins = I(n, "event_coins");
 			a.Settings = I(n, "settings");
 			a.InTutorial = B(n, "in_tutorial");
 			a.TeamDiceSlots = I(n, "team_dice_slots", 2);
