@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 namespace Example
 {
@@ -9,6 +11,43 @@ namespace Example
 	{
 		static partial void BuildTeams(Zomon zomon)
 		{
+			// Team editor, saved inactive: its pages' OnEnable reads the tables, which exist only after
+			// Zomon.Start. One page a team under contents (child i is team i), each with its four member
+			// slots (tapped to edit the member, held for the 3D viewer) and its five dice slots (Dice,
+			// Frame and Rarity images, tapped to pick a die).
+			zomon.teamEditor.gameObject.SetActive(false);
+			for (int team = 0; team < 5; team++) {
+				GameObject page = zomon.teamEditor.contents.Find("Team" + (team + 1)).gameObject;
+				TeamEditor editor = page.AddComponent<TeamEditor>();
+				editor.teamIndex = team;
+				editor.memberSlots = new List<GameObject>();
+				editor.diceSlots = new List<GameObject>();
+				for (int i = 0; i < 4; i++) {
+					int slot = i;
+					GameObject member = page.transform.Find("MemberSlots/" + i).gameObject;
+					member.AddComponent<HoldButton>().onClick.AddListener(() => editor.EditTeamMember(slot));
+					editor.memberSlots.Add(member);
+				}
+				for (int i = 0; i < 5; i++) {
+					int slot = i;
+					GameObject dice = page.transform.Find("DiceSlots/" + i).gameObject;
+					foreach (string child in new[] { "Dice", "Frame", "Rarity" })
+						dice.transform.Find(child).gameObject.AddComponent<Image>();
+					dice.AddComponent<Button>().onClick.AddListener(() => editor.EditDiceSlot(slot));
+					editor.diceSlots.Add(dice);
+				}
+			}
+			// Inventory: the count label sits inside its panel, which the selling and item modes hide.
+			zomon.inventoryScreen.countLabel.transform.SetParent(zomon.inventoryScreen.countPanel, false);
+			// Charm: five sacrifice places around the target, each an Image in its own slot, and the
+			// particle effect that flies from each into the target.
+			for (int i = 0; i < 5; i++) {
+				zomon.charmScreen.runeSprites.Add(zomon.charmScreen.transform.Find("Runes/" + i + "/Rune").gameObject.AddComponent<Image>());
+				GameObject fx = zomon.charmScreen.transform.Find("RuneFX/" + i).gameObject;
+				fx.AddComponent<ParticleSystem>();
+				fx.AddComponent<Renderer>();
+				zomon.charmScreen.runeFX.Add(fx.transform);
+			}
 			// Enhance: the level-up button's hold goes through its EventTrigger.
 			WirePointerHold(zomon.enhanceScreen.levelUpButton.gameObject, zomon.enhanceScreen.LevelUp_PointerDown, zomon.enhanceScreen.LevelUp_PointerUp);
 			// Confirm use item (potions): the pressable button's hold, routed to the popup.

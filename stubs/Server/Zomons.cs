@@ -198,7 +198,8 @@ namespace Server
 			return answer;
 		}
 
-		/// <summary>An engraved rune can be replaced (the old one is lost) but not removed.</summary>
+		/// <summary>An engraved rune can be replaced (the old one goes back to the inventory, as the
+		/// client keeps it) but not removed.</summary>
 		static JsonObject Engrave(Call c)
 		{
 			RuneInst rune;
@@ -210,14 +211,17 @@ namespace Server
 				throw new GameError("invalid_parameter", "Engrave slot " + slot + " out of range");
 			if (rune.ZomonInstanceId != 0)
 				throw new GameError("rune_instance_engraved", "The rune is already engraved");
-			foreach (RuneInst old in c.A.Runes.Values.Where(r => r.ZomonInstanceId == z.Id && r.Slot == slot).ToList())
-				c.A.Runes.Remove(old.Id);
+			List<RuneInst> replaced = c.A.Runes.Values.Where(r => r.ZomonInstanceId == z.Id && r.Slot == slot).ToList();
+			foreach (RuneInst old in replaced) {
+				old.ZomonInstanceId = 0;
+				old.Slot = 0;
+			}
 			rune.ZomonInstanceId = z.Id;
 			rune.Slot = slot;
 			z.UpdatedAt = State.Now;
 			return new JsonObject {
 				["zomon_instances"] = c.S.ZomonTable(c.A, new[] { z }),
-				["rune_instances"] = c.S.RuneTable(new[] { rune })
+				["rune_instances"] = c.S.RuneTable(replaced.Prepend(rune))
 			};
 		}
 
