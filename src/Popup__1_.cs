@@ -12,7 +12,7 @@ public partial class Popup : PopupController
             if (Player.HardCoins < DailyReward.Instance.multiplyPrice)
             {
                 Zomon.Popup.NotEnoughHardCoins(DailyReward.Instance.multiplyPrice - Player.HardCoins, null, Zomon.Instance.ReopenDailyRewards);
-                return true;
+                return false;
             }
 
             int nextMultiplier = DailyReward.Instance.multiplier + 1;
@@ -36,7 +36,7 @@ public partial class Popup : PopupController
                 message.Send();
                                             });
             Zomon.Popup.ShowDialog(confirmDialog);
-            return true;
+            return false;
         }
 
         void Multiply()

@@ -777,8 +777,7 @@ namespace Server
 		static JsonObject GetLeaderboard(Call c)
 		{
 			State s = c.S;
-			List<Account> ranked = s.Accounts.OrderBy(a => a.PvpRank == 0 ? 0 : 1).ThenBy(a => a.PvpRank)
-				.ThenByDescending(a => a.PvpStars).ThenByDescending(a => a.PvpScore).ThenBy(a => a.Id).ToList();
+			List<Account> ranked = s.Ranked();
 			IEnumerable<Account> entries = DungeonEndpoints.Window(c, ranked);
 			return new JsonObject {
 				["leaderboard_entries"] = State.Table(new[] { "rank_legend", "user_id", "user_name", "score", "inventory" },
@@ -808,7 +807,6 @@ namespace Server
 			foreach (string prize in c.A.PvpFinalRewards)
 				c.S.Grant(c.A, prize);
 			c.A.PvpFinalRewards = null;
-			c.S.StartSeason(c.A);
 			return new JsonObject();
 		}
 

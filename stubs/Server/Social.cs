@@ -269,7 +269,9 @@ namespace Server
 		{
 			Account other = Counterpart(c);
 			c.A.Conversations[other.Id].Blocked = c.Bool("block");
-			return new JsonObject { ["conversation"] = ConversationJson(c.S, c.A, other.Id) };
+			JsonObject conversation = ConversationJson(c.S, c.A, other.Id);
+			conversation["messages"] = GetImMessages(c)["im_messages"].DeepClone();
+			return new JsonObject { ["conversation"] = conversation };
 		}
 
 		/// <summary>Hides the messages so far (for this player only), blocking too when asked.</summary>

@@ -441,6 +441,9 @@ namespace Server
 			a.Soft = I(n, "soft_coins");
 			a.Hard = I(n, "hard_coins");
 			a.Pal = I(n, "pal_coins");
+			a.PvpCoins = I(n, "pvp_coins");
+			a.ColiseumCoins = I(n, "coliseum_coins");
+			a.EventCoins = I(n, "event_coins");
 			a.Settings = I(n, "settings");
 			a.InTutorial = B(n, "in_tutorial");
 			a.TeamDiceSlots = I(n, "team_dice_slots", 2);
@@ -825,7 +828,7 @@ namespace Server
 			a.PvpScore = 0;
 		}
 
-		/// <summary>A finished season leaves its final rewards pending until claimed.</summary>
+		/// <summary>A finished season leaves its final rewards pending until claimed; the next one starts.</summary>
 		public void CheckSeason(Account a)
 		{
 			if (a.IsBot || a.PvpFinalRewards != null || DateTime.UtcNow < a.SeasonEnd)
@@ -846,14 +849,22 @@ namespace Server
 			a.PvpFinalRank = a.PvpRank;
 			a.PvpFinalLegend = LegendRank(a);
 			a.PvpFinalStars = a.PvpStars;
+			StartSeason(a);
 		}
 
-		/// <summary>Position among the legend players (rank 0) by score; 0 when not a legend.</summary>
+		/// <summary>Position among the legend players (rank 0), the leaderboard's; 0 when not a legend.</summary>
 		public int LegendRank(Account a)
 		{
 			if (a.PvpRank != 0)
 				return 0;
-			return Accounts.Count(o => o.PvpRank == 0 && o.PvpScore > a.PvpScore) + 1;
+			return Ranked().IndexOf(a) + 1;
+		}
+
+		/// <summary>The leaderboard's order: legends first, then by rank, stars, score and id.</summary>
+		public List<Account> Ranked()
+		{
+			return Accounts.OrderBy(a => a.PvpRank == 0 ? 0 : 1).ThenBy(a => a.PvpRank)
+				.ThenByDescending(a => a.PvpStars).ThenByDescending(a => a.PvpScore).ThenBy(a => a.Id).ToList();
 		}
 
 		public int Alerts(Account a)
