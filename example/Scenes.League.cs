@@ -7,7 +7,7 @@ namespace Example
 	{
 		// The League and Coliseum screens' scene content: the five team pages of their team scrollers
 		// (four creature slots with a level label, five dice slots), the League's three rival frames,
-		// rank and league backgrounds, and the Coliseum level template's foe slots.
+		// rank and league backgrounds, the Coliseum level template's foe slots; the friends list's empty panel.
 		static partial void BuildLeague(Zomon zomon)
 		{
 			// League
@@ -38,6 +38,9 @@ namespace Example
 			coliseum.teamScroller.rightArrow = coliseum.teamRightArrow;
 			for (int slot = 0; slot < 4; slot++)
 				coliseum.levelPrefab.Find("Foe Team/Content/Team Slot " + slot + "/Level").gameObject.AddComponent<Text>();
+
+			// Friends: the player's code shows in the panel of an empty list.
+			zomon.userListScreen.emptyFriendsUserCode.transform.SetParent(zomon.userListScreen.emptyFriendsPanel.transform, false);
 		}
 
 		// Five pages of a team scroller, one team each.
