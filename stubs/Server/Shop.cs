@@ -402,6 +402,11 @@ namespace Server
 				throw new GameError("purchase_not_available", "The multiplier is at its maximum");
 			c.S.Pay(c.A, "hard_coins", (int)prices[c.A.CardMultiplier - 1].Num());
 			c.A.CardMultiplier++;
+			// Boxes opened before receive their contents once more, up to the new multiplier (as the client says).
+			foreach (int day in c.A.CardOpened) {
+				JsonNode cell = c.S.Seed["daily_rewards"]["cells"][day - 1];
+				c.S.Grant(c.A, State.S(cell, "item"), State.I(cell, "amount", 1));
+			}
 			return c.S.Inventory(c.A);
 		}
 

@@ -469,7 +469,7 @@ namespace Server
 			StartSeason(a);
 			a.PvpEnergy = I(LevelRow(a.Level), "pvp_energy_max");
 			a.PvpEnergyAt = DateTime.UtcNow;
-			a.CardStart = DateTime.UtcNow.Date;
+			a.CardStart = DateTime.UtcNow.Date.AddDays(1 - I(n, "daily_reward_day", 1));
 			a.SpecialShopExpires = DateTime.UtcNow.AddSeconds(I(Seed["special_shop"], "refresh_seconds"));
 			foreach (JsonNode g in Arr(Seed["gifts"]))
 				a.Gifts.Add(new Gift { Id = NewMessageId(), Item = S(g, "item"), Amount = I(g, "amount", 1), Title = S(g, "title") });
