@@ -473,7 +473,7 @@ namespace Server
 			StartSeason(a);
 			a.PvpEnergy = I(LevelRow(a.Level), "pvp_energy_max");
 			a.PvpEnergyAt = DateTime.UtcNow;
-			a.CardStart = DateTime.UtcNow.Date;
+			a.CardStart = DateTime.UtcNow.Date.AddDays(1 - I(n, "daily_reward_day", 1));
 			a.SpecialShopExpires = DateTime.UtcNow.AddSeconds(I(Seed["special_shop"], "refresh_seconds"));
 			foreach (JsonNode g in Arr(Seed["gifts"]))
 				a.Gifts.Add(new Gift { Id = NewMessageId(), Item = S(g, "item"), Amount = I(g, "amount", 1), Title = S(g, "title") });
@@ -832,7 +832,7 @@ namespace Server
 			a.PvpScore = 0;
 		}
 
-		/// <summary>A finished season leaves its final rewards pending until claimed.</summary>
+		/// <summary>A finished season leaves its final rewards pending until claimed; the next one starts.</summary>
 		public void CheckSeason(Account a)
 		{
 			if (a.IsBot || a.PvpFinalRewards != null || DateTime.UtcNow < a.SeasonEnd)
@@ -853,14 +853,22 @@ namespace Server
 			a.PvpFinalRank = a.PvpRank;
 			a.PvpFinalLegend = LegendRank(a);
 			a.PvpFinalStars = a.PvpStars;
+			StartSeason(a);
 		}
 
-		/// <summary>Position among the legend players (rank 0) by score; 0 when not a legend.</summary>
+		/// <summary>Position among the legend players (rank 0), the leaderboard's; 0 when not a legend.</summary>
 		public int LegendRank(Account a)
 		{
 			if (a.PvpRank != 0)
 				return 0;
-			return Accounts.Count(o => o.PvpRank == 0 && o.PvpScore > a.PvpScore) + 1;
+			return Ranked().IndexOf(a) + 1;
+		}
+
+		/// <summary>The leaderboard's order: legends first, then by rank, stars, score and id.</summary>
+		public List<Account> Ranked()
+		{
+			return Accounts.OrderBy(a => a.PvpRank == 0 ? 0 : 1).ThenBy(a => a.PvpRank)
+				.ThenByDescending(a => a.PvpStars).ThenByDescending(a => a.PvpScore).ThenBy(a => a.Id).ToList();
 		}
 
 		public int Alerts(Account a)
