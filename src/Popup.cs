@@ -365,7 +365,10 @@ public partial class Popup : PopupController
 				}
 			}
 			else
-				ShowDungeonLeaveConfirmation();
+			{
+				Hide();
+				ShowDungeonLeaveConfirmation(false);
+			}
 		};
 		dialog.left += leaveDungeonAction;
 		dialog.close += leaveDungeonAction;

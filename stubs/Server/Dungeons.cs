@@ -95,7 +95,7 @@ namespace Server
 			List<int> zomonIds = State.Arr(content["zomon_ids"]).Select(z => (int)z.Num()).ToList();
 			int boss = IsEventDungeon(s, dungeon) ? State.I(s.Seed["event"], "boss_zomon_id") : State.I(row, "boss_zomon_id");
 			int score;
-			bool played = c.A.DungeonScores.TryGetValue(dungeon, out score);
+			c.A.DungeonScores.TryGetValue(dungeon, out score);
 			return new JsonObject {
 				["name"] = State.S(row, "name"),
 				["description"] = State.S(content, "description"),
@@ -109,8 +109,8 @@ namespace Server
 				["boss_zomon_id"] = boss,
 				["boss_zomon_ids"] = new JsonArray(boss),
 				["semi_boss_zomon_id"] = 0,
-				["completion_level"] = played ? score : (int?)null,
-				["previous_completion_level"] = played ? score : (int?)null,
+				["completion_level"] = score,
+				["previous_completion_level"] = score,
 				["level"] = level,
 				["xp"] = State.I(content, "xp"),
 				["bonus_xp"] = State.I(content, "bonus_xp"),
