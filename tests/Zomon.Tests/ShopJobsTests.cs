@@ -65,6 +65,7 @@ public class ShopJobsTests : PlayedGame
 	[Fact]
 	public void GoldPullPaysGoldAndEachCurrencyShortSaysSoAndReopensTheMachine()
 	{
+		Rich("event_coins", 0);
 		PlayFirstGame();
 		Play("tap mainMenuToggle/Gacha\nwait 2\n" + Machine + Right);
 		Shows("You need 200 more jewels! Do you want to buy them?");
