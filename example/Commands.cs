@@ -75,6 +75,9 @@ namespace Example
 						args.Add(arg);
 					Call(path, target[0], target[1], args);
 					break;
+				case "push":
+					Push(line, pos);
+					break;
 				default:
 					throw new InvalidOperationException("unknown command");
 				}
@@ -160,6 +163,17 @@ namespace Example
 			if (type.IsEnum)
 				return Enum.Parse(type, arg);
 			return Convert.ChangeType(arg, type, CultureInfo.InvariantCulture);
+		}
+
+		// A push notification with the given key=value pairs (a pair with spaces in quotes), delivered as the push service would: values as text.
+		static void Push(string line, int pos)
+		{
+			Dictionary<string, object> notification = new Dictionary<string, object>();
+			for (string pair = Next(line, ref pos); pair != null; pair = Next(line, ref pos)) {
+				string[] keyValue = pair.Split('=', 2);
+				notification[keyValue[0]] = keyValue.Length > 1 ? keyValue[1] : "";
+			}
+			Prime31.GoogleCloudMessagingManager.DeliverNotification(notification);
 		}
 
 		static T Find<T>(string path) where T : Component
