@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Example;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Battles and events (jobs 23-29) played as a player does: a dungeon board's monster tapped at its
+/// screen point, Roll pressed until the battle ends, figures tapped at the points `objects` gives.
+/// </summary>
+public class BattleJobsTests : PlayedGame
+{
+	const string Battle = "Zomon/battleScene BattleScene.";
+
+	// Quest tab, a dungeon's Play, Start, the first team and (normal dungeons) the first helper.
+	void EnterDungeon(string dungeon, bool helper = true)
+	{
+		Play("tap \"Zomon/" + (helper ? "mapRoot" : "backgroundMapRoot") + "/contentDungeons/" + dungeon + "/Start Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		if (helper)
+			Play("tap \"UID101: Aria/prefab(Clone)\"\nwait 4");
+	}
+
+	// The screen point of a board cell, as the board places its blocks between its corners.
+	static Vector2 Cell(int column, int row)
+	{
+		DungeonBoard board = Zomon.Instance.dungeonBoard;
+		Vector3 local = board.topLeftCoordinate + (board.topRightCoordinate - board.topLeftCoordinate) * column / (Board.COLUMNS - 1)
+			+ (board.bottomLeftCoordinate - board.topLeftCoordinate) * row / (Board.ROWS - 1);
+		return Camera.main.WorldToScreenPoint(board.contents.TransformPoint(local));
+	}
+
+	static (int, int) CellAt(Vector2 point)
+	{
+		var cells = from c in Enumerable.Range(0, Board.COLUMNS) from r in Enumerable.Range(0, Board.ROWS) select (c, r);
+		return cells.OrderBy(cell => (Cell(cell.c, cell.r) - point).sqrMagnitude).First();
+	}
+
+	static Vector2 Point(string objectLine)
+	{
+		string[] xy = objectLine.Substring(objectLine.LastIndexOf(' ') + 1).Split(',');
+		return new Vector2(float.Parse(xy[0]), float.Parse(xy[1]));
+	}
+
+	/// <summary>
+	/// From the stairs, the player breaks the blocks on a way to the board's first monster (the
+	/// board's holes are its empty blocks) and taps the monster: the battle starts.
+	/// </summary>
+	void FightFirstMonster()
+	{
+		Match added = Regex.Match(output.ToString().Substring(output.ToString().LastIndexOf("> ")), @"Added .+ at \((\d+),(\d+)\)");
+		(int, int) monster = (int.Parse(added.Groups[1].Value), int.Parse(added.Groups[2].Value));
+		List<string> objects = Commands.Objects();
+		(int, int) stairs = CellAt(Point(objects.First(o => o.Contains("/stairs(Clone) "))));
+		HashSet<(int, int)> holes = new HashSet<(int, int)>(objects.Where(o => o.Contains("/emptyBlock(Clone) ")).Select(o => CellAt(Point(o))));
+		Dictionary<(int, int), (int, int)> from = new Dictionary<(int, int), (int, int)> { [stairs] = stairs };
+		Queue<(int, int)> queue = new Queue<(int, int)>(new[] { stairs });
+		while (!from.ContainsKey(monster)) {
+			(int c, int r) at = queue.Dequeue();
+			foreach ((int, int) next in new[] { (at.c + 1, at.r), (at.c - 1, at.r), (at.c, at.r + 1), (at.c, at.r - 1) })
+				if (next.Item1 >= 0 && next.Item1 < Board.COLUMNS && next.Item2 >= 0 && next.Item2 < Board.ROWS && !holes.Contains(next) && from.TryAdd(next, at))
+					queue.Enqueue(next);
+		}
+		List<(int, int)> way = new List<(int, int)> { monster };
+		while (way[0] != stairs)
+			way.Insert(0, from[way[0]]);
+		foreach ((int c, int r) cell in way.Skip(1).Append(monster)) {
+			Vector2 p = Cell(cell.c, cell.r);
+			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + (int)p.x + "," + (int)p.y + "\nwait 2");
+			if (InBattle)
+				break;
+		}
+		Play("wait 6");
+		Assert.True(InBattle);
+	}
+
+	static bool InBattle { get { return Zomon.Instance.battleScene.gameObject.activeInHierarchy; } }
+
+	static bool Shows(string text)
+	{
+		return Commands.Screen().Any(line => line.Contains(text));
+	}
+
+	// Roll (or End Turn) until the battle ends: the result shows in the turn banner or the capture dialog.
+	void RollUntilTheEnd()
+	{
+		for (int turn = 0; turn < 30 && !Shows("YOU WIN") && !Shows("YOU LOSE") && !Shows("Capture/Title"); turn++)
+			Play("call " + Battle + "ButtonPressed\nwait 6");
+	}
+
+	void TapBattle(string point = "540,960")
+	{
+		Play("call " + Battle + "UserTap " + point + "\ncall " + Battle + "PointerUp " + point + "\nwait 3");
+	}
+
+	// The screen point of a figure as `objects` lists it.
+	static string FigurePoint(string figure)
+	{
+		string line = Commands.Objects().First(o => o.Contains("/figures/" + figure));
+		return line.Substring(line.LastIndexOf(' ') + 1);
+	}
+
+	[Fact]
+	public void Job23_ASoloBattleGoesFromTheCoinTossToItsResultAndBackToTheBoard()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 3");
+		EnterDungeon("dungeon_1");
+		FightFirstMonster();
+		Play("wait 6");
+
+		Assert.True(Shows("youGoFirstLabel: You go first") || Shows("youGoFirstLabel: Enemy goes first"));
+		RollUntilTheEnd();
+		Assert.True(Shows("yourTurnFrame: YOU WIN"), string.Join("\n", Commands.Screen()));
+		Assert.Contains("Battle won", output.ToString());
+		TapBattle();
+		Play("wait 3");
+		Assert.False(InBattle);
+		Assert.Contains("Zomon/dungeonBoard/boardNumber: 1/2", Commands.Screen());
+	}
+}
