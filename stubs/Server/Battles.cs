@@ -677,7 +677,7 @@ namespace Server
 			return answer;
 		}
 
-		/// <summary>A full skill bar lets a figure strike one enemy for skill_damage_factor times its attack.</summary>
+		/// <summary>A full skill bar lets a figure strike one enemy for skill_damage_factor times its attack; its bar empties.</summary>
 		static JsonObject UseSkill(Call c)
 		{
 			State s = c.S;
@@ -695,8 +695,8 @@ namespace Server
 				["skill_use_id"] = s.NewMessageId(),
 				["effect"] = "apply_status",
 				["image"] = "",
-				["zomons"] = new JsonArray("e" + target),
-				["text_overlays"] = new JsonArray("damage/" + damage),
+				["zomons"] = new JsonArray("e" + target, "p" + source),
+				["text_overlays"] = new JsonArray("damage/" + damage, ""),
 				["duration"] = 1.0
 			};
 			JsonObject answer = new JsonObject {

@@ -45,12 +45,15 @@ public class BattleJobsTests : PlayedGame
 
 	/// <summary>
 	/// From the stairs, the player breaks the blocks on a way to the board's first monster (the
-	/// board's holes are its empty blocks) and taps the monster: the battle starts.
+	/// board's holes are its empty blocks) and taps a monster not fought yet: the battle starts.
 	/// </summary>
-	void FightFirstMonster()
+	readonly HashSet<(int, int)> fought = new HashSet<(int, int)>();
+
+	void FightAMonster()
 	{
-		Match added = Regex.Match(output.ToString().Substring(output.ToString().LastIndexOf("> ")), @"Added .+ at \((\d+),(\d+)\)");
-		(int, int) monster = (int.Parse(added.Groups[1].Value), int.Parse(added.Groups[2].Value));
+		(int, int) monster = Regex.Matches(output.ToString(), @"Added .+ at \((\d+),(\d+)\)")
+			.Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).Last(cell => !fought.Contains(cell));
+		fought.Add(monster);
 		List<string> objects = Commands.Objects();
 		(int, int) stairs = CellAt(Point(objects.First(o => o.Contains("/stairs(Clone) "))));
 		HashSet<(int, int)> holes = new HashSet<(int, int)>(objects.Where(o => o.Contains("/emptyBlock(Clone) ")).Select(o => CellAt(Point(o))));
@@ -107,7 +110,7 @@ public class BattleJobsTests : PlayedGame
 		PlayFirstGame();
 		Play("tap mainMenuToggle/Quest\nwait 3");
 		EnterDungeon("dungeon_1");
-		FightFirstMonster();
+		FightAMonster();
 		Play("wait 6");
 
 		Assert.True(Shows("youGoFirstLabel: You go first") || Shows("youGoFirstLabel: Enemy goes first"));
@@ -118,5 +121,54 @@ public class BattleJobsTests : PlayedGame
 		Play("wait 3");
 		Assert.False(InBattle);
 		Assert.Contains("Zomon/dungeonBoard/boardNumber: 1/2", Commands.Screen());
+	}
+
+	// From a new start to the first monster of the first dungeon, Roll pressable.
+	void ToFirstBattle()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 3");
+		EnterDungeon("dungeon_1");
+		FightAMonster();
+		for (int turn = 0; turn < 5 && !Shows("buttonLabel: Roll"); turn++)
+			Play("wait 3");
+	}
+
+	static bool SkillButtonsShown { get { return Zomon.Instance.battleScene.skillBox.Find("Buttons").gameObject.activeInHierarchy; } }
+
+	[Fact]
+	public void Job24_ATappedFigureShowsItsSkillBoxAndAFullBarLetsThePlayerUseTheSkill()
+	{
+		ToFirstBattle();
+
+		// Charges 0: the box shows the figure without Yes/No, a tap closes it; an enemy's box (held) neither.
+		TapBattle(FigurePoint("Player creature 0"));
+		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: 0/6", Commands.Screen());
+		Assert.Contains("Zomon/battleScene/skillBox/Creature Name/Text: Sharkellion", Commands.Screen());
+		Assert.False(SkillButtonsShown);
+		TapBattle();
+		Assert.False(Zomon.Instance.battleScene.skillBox.gameObject.activeInHierarchy);
+		string enemy = Commands.Objects().First(o => o.Contains("/figures/Enemy creature 0: ")).Split(": ")[1].Split(' ')[0];
+		Play("call " + Battle + "UserTap " + FigurePoint("Enemy creature 0") + "\nwait 2");
+		Assert.Contains("Zomon/battleScene/skillBox/Creature Name/Text: " + enemy, Commands.Screen());
+		Assert.False(SkillButtonsShown);
+		TapBattle();
+
+		// The debug panel's skill bar hack fills the bars from the next battle on.
+		RollUntilTheEnd();
+		TapBattle();
+		Zomon.Instance.GODModeSkillBarHack.isOn = true;
+		Play("call Zomon Zomon.GODModeSkillBarHackChanged\nwait 1");
+		FightAMonster();
+		for (int turn = 0; turn < 5 && !Shows("buttonLabel: Roll"); turn++)
+			Play("wait 3");
+		TapBattle(FigurePoint("Player creature 0"));
+		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: 6/6", Commands.Screen());
+		Assert.True(SkillButtonsShown);
+		Play("call " + Battle + "SkillBoxYesButtonPressed\nwait 6");
+		Assert.Contains("Executing player active skill (direct use): PLAYER_LEADER", output.ToString());
+		Assert.Matches(@"Team ENEMY figure 0 changed: currentHealth\(260 => \d+\)", output.ToString());
+		TapBattle(FigurePoint("Player creature 0"));
+		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: 0/6", Commands.Screen());
 	}
 }
