@@ -171,4 +171,39 @@ public class BattleJobsTests : PlayedGame
 		TapBattle(FigurePoint("Player creature 0"));
 		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: 0/6", Commands.Screen());
 	}
+
+	// The first board's last monster is the dungeon's boss; the basic ball never catches.
+	void BossOnTheFirstBoard()
+	{
+		UseSeed(seed => {
+			seed["dungeon_content"]["1"]["boards"][0]["boss_zomon_index"] = 1;
+			seed["tables"]["vip"]["rows"][0][2] = 0.0;
+		});
+	}
+
+	[Fact]
+	public void Job25_ABeatenBossIsCapturedWithTheBallsThePlayerHasOrBuys()
+	{
+		BossOnTheFirstBoard();
+		ToFirstBattle();
+		RollUntilTheEnd();
+
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Capture/Title: Batwing", Commands.Screen());
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Capture/BasicChance: 0% Chance", Commands.Screen());
+		// No air ball: the type button offers to buy one; No goes back to the capture.
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 2");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Description: Exchange for 20 Jewels?", Commands.Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Capture/Title: Batwing", Commands.Screen());
+		// The basic ball fails and the dialog comes back; the master ball catches.
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 6");
+		Assert.Contains("Entering state CAPTURE_FAILURE", output.ToString());
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Capture/Title: Batwing", Commands.Screen());
+		Assert.Equal(4, Player.ItemCount(Item.Type.BALL_B));
+		Play("call Zomon/popup Popup.ExtraButtonPressed\nwait 8");
+		Assert.Contains("Entering state CAPTURE_SUCCESS", output.ToString());
+		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Batwing", Commands.Screen());
+		Assert.Equal(0, Player.ItemCount(Item.Type.BALL_M));
+		Assert.Equal(2, Player.Inventory.Values.Count(z => z.Creature.name == "Batwing"));
+	}
 }
