@@ -74,7 +74,6 @@ public class BattleJobsTests : PlayedGame
 			if (InBattle)
 				break;
 		}
-		Play("wait 6");
 		Assert.True(InBattle);
 	}
 
@@ -111,7 +110,7 @@ public class BattleJobsTests : PlayedGame
 		Play("tap mainMenuToggle/Quest\nwait 3");
 		EnterDungeon("dungeon_1");
 		FightAMonster();
-		Play("wait 6");
+		Play("wait 7");
 
 		Assert.True(Shows("youGoFirstLabel: You go first") || Shows("youGoFirstLabel: Enemy goes first"));
 		RollUntilTheEnd();
@@ -130,8 +129,13 @@ public class BattleJobsTests : PlayedGame
 		Play("tap mainMenuToggle/Quest\nwait 3");
 		EnterDungeon("dungeon_1");
 		FightAMonster();
-		for (int turn = 0; turn < 5 && !Shows("buttonLabel: Roll"); turn++)
-			Play("wait 3");
+		WaitForRoll();
+	}
+
+	void WaitForRoll()
+	{
+		for (int turn = 0; turn < 8 && !Shows("buttonLabel: Roll"); turn++)
+			Play("wait 2");
 	}
 
 	static bool SkillButtonsShown { get { return Zomon.Instance.battleScene.skillBox.Find("Buttons").gameObject.activeInHierarchy; } }
@@ -160,8 +164,7 @@ public class BattleJobsTests : PlayedGame
 		Zomon.Instance.GODModeSkillBarHack.isOn = true;
 		Play("call Zomon Zomon.GODModeSkillBarHackChanged\nwait 1");
 		FightAMonster();
-		for (int turn = 0; turn < 5 && !Shows("buttonLabel: Roll"); turn++)
-			Play("wait 3");
+		WaitForRoll();
 		TapBattle(FigurePoint("Player creature 0"));
 		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: 6/6", Commands.Screen());
 		Assert.True(SkillButtonsShown);
@@ -205,5 +208,34 @@ public class BattleJobsTests : PlayedGame
 		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Batwing", Commands.Screen());
 		Assert.Equal(0, Player.ItemCount(Item.Type.BALL_M));
 		Assert.Equal(2, Player.Inventory.Values.Count(z => z.Creature.name == "Batwing"));
+	}
+
+	[Fact]
+	public void Job26_APauseDuringTheCoinTossLetsThePlayerLeaveButNotOnceTheRollIsOffered()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 3");
+		EnterDungeon("dungeon_1");
+		FightAMonster();
+
+		// Paused in the coin toss: Leave, then No: back to the battle.
+		Play("call " + Battle + "Pause\nwait 1");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Description: Beware! Any rewards would be lost if you leave the dungeon!", Commands.Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 1");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: Leave Dungeon", Commands.Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed");
+		WaitForRoll();
+		Assert.Contains("Zomon/battleScene/button/buttonLabel: Roll", Commands.Screen());
+		// Once the roll is offered, pause is refused.
+		Play("call " + Battle + "Pause\nwait 1");
+		Assert.False(Shows("Frame/Message/Title: Pause"));
+		RollUntilTheEnd();
+		TapBattle();
+
+		// The next battle's pause: Leave, Yes: the dungeon is left for the map.
+		FightAMonster();
+		Play("call " + Battle + "Pause\nwait 1\ncall Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 4");
+		Assert.False(InBattle);
+		Assert.Contains("Zomon/mapRoot/contentDungeons/dungeon_1/Background/Text: Misty Shore", Commands.Screen());
 	}
 }
