@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Example;
 using UnityEngine;
@@ -13,6 +15,36 @@ using Xunit;
 public class BattleJobsTests : PlayedGame
 {
 	const string Battle = "Zomon/battleScene BattleScene.";
+	readonly string previousFacebookToken = FB.TestToken;
+
+	public override void Dispose()
+	{
+		FB.TestToken = previousFacebookToken;
+		base.Dispose();
+	}
+
+	// The special map (and its event) is for Facebook players: the sample's first game, signed in with Facebook.
+	void PlayFirstGameWithFacebook([CallerFilePath] string here = null)
+	{
+		FB.TestToken = "battle-" + Guid.NewGuid().ToString("N");
+		string sample = File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "..", "example", "first-game.txt"));
+		Start(server).Run(new StringReader(sample.Replace("Zomon.ConnectAsGuest", "Zomon.ConnectUsingFacebook")));
+		Play("tap mainMenuToggle/Quest\nwait 3\ntap \"Special Dungeons Toggle\"\nwait 3");
+	}
+
+	// The event dungeon's first board holds its boss: the event's boss, of this kind and level.
+	void EventBossOnTheFirstBoard(int zomonId, int level, int energyCost = 5)
+	{
+		UseSeed(seed => {
+			seed["dungeon_content"]["300"]["boards"][0]["boss_zomon_index"] = 1;
+			seed["event"]["boss_zomon_id"] = zomonId;
+			seed["event"]["boss_level"] = level;
+			seed["event"]["boss_health_multiplier"] = 1;
+			seed["event"]["energy_cost"] = energyCost;
+		});
+	}
+
+	const string EventDungeon = "tap \"Zomon/backgroundMapRoot/contentDungeons/dungeon_300/Start Button\"\nwait 3";
 
 	// Quest tab, a dungeon's Play, Start, the first team and (normal dungeons) the first helper.
 	void EnterDungeon(string dungeon, bool helper = true)
@@ -237,5 +269,99 @@ public class BattleJobsTests : PlayedGame
 		Play("call " + Battle + "Pause\nwait 1\ncall Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 4");
 		Assert.False(InBattle);
 		Assert.Contains("Zomon/mapRoot/contentDungeons/dungeon_1/Background/Text: Misty Shore", Commands.Screen());
+	}
+
+	[Fact]
+	public void Job27_AnEventDungeonOnTheSpecialMapEndsWithEventCoinsAndPoints()
+	{
+		EventBossOnTheFirstBoard(5, 1);
+		PlayFirstGameWithFacebook();
+		Play(EventDungeon);
+
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/DungeonInfo/Layout/Event Title/Name: Magma Rising Magma Rift", Commands.Screen());
+		Assert.True(Shows("Event Title/Remaining: Expires in 29d"));
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 4");
+		FightAMonster();
+		RollUntilTheEnd();
+		// The beaten event boss can be captured; the player skips it.
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Capture/Title: Froggle", Commands.Screen());
+		Play("call Zomon/popup Popup.XButtonPressed\nwait 3");
+		TapBattle();
+		Play("wait 3");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/DungeonInfo/Layout/Event Results/Coins: 40", Commands.Screen());
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/DungeonInfo/Layout/Event Results/Points: 100", Commands.Screen());
+		Assert.Contains("Zomon/backgroundMapRoot/eventBar/Panel/Points: 100 points", Commands.Screen());
+	}
+
+	[Fact]
+	public void Job28_ABossThatLivesIsSharedAndFoughtAgainUntilTheEnergyRunsOut()
+	{
+		EventBossOnTheFirstBoard(12, 20, 20);
+		PlayFirstGameWithFacebook();
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 4");
+		FightAMonster();
+		RollUntilTheEnd();
+		Assert.Contains("Zomon/battleScene/yourTurnFrame: YOU LOSE", Commands.Screen());
+		TapBattle();
+		Play("wait 3");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: The boss lives!", Commands.Screen());
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
+
+		// The event dungeon now opens the boss: Fight (energy 20 of 25), then the battle is left.
+		Play(EventDungeon);
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/EventBossFight/Contents/Boss Info/Status: You found a special event boss!", Commands.Screen());
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/EventBossFight/Buttons/Fight/Price: x20  Fight!", Commands.Screen());
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Assert.True(InBattle);
+		Play("call " + Battle + "Pause\nwait 1");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Description: Beware! Any rewards would be lost if you leave the battle!", Commands.Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 4");
+		Assert.False(InBattle);
+		Assert.Equal(5, Player.Energy);
+
+		// Another fight: not enough energy left.
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Assert.False(InBattle);
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: Not Enough Energy", Commands.Screen());
+	}
+
+	[Fact]
+	public void Job28_ABeatenBossIsClaimedAndTheEventDungeonOpensAgain()
+	{
+		EventBossOnTheFirstBoard(5, 1);
+		PlayFirstGameWithFacebook();
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 4");
+		FightAMonster();
+		RollUntilTheEnd();
+		Play("call Zomon/popup Popup.XButtonPressed\nwait 3");
+		TapBattle();
+		Play("wait 3\ncall Zomon/popup Popup.RightButtonPressed\nwait 3");
+		while (Shows("Frame/LevelUp/"))
+			Play("call Zomon/popup Popup.RightButtonPressed\nwait 2");
+
+		Play(EventDungeon);
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/EventBossFight/Status2: The boss has been defeated!", Commands.Screen());
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/EventBossFight/Buttons/Close/Label: Claim", Commands.Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 3");
+		Play(EventDungeon);
+		Assert.False(Shows("Frame/EventBossFight/"));
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/DungeonInfo/Layout/Event Title/Name: Magma Rising Magma Rift", Commands.Screen());
+	}
+
+	[Fact]
+	public void Job29_TheEventLeaderboardShowsRanksRulesAndRewards()
+	{
+		PlayFirstGameWithFacebook();
+		Play("call Zomon Zomon.EventRanksButtonPressed\nwait 3");
+
+		Assert.Contains("Zomon/eventLeaderboardsScreen/eventFinishesLabel: Event ends in 29 days", Commands.Screen());
+		Assert.Contains("Zomon/eventLeaderboardsScreen/contents/rankLinePrefab(Clone)/Line/Player: " + Player.Name, Commands.Screen());
+		Play("call Zomon/eventLeaderboardsScreen EventLeaderboardScreen.TabButtonPressed 1\nwait 2");
+		Assert.Contains("Data received for tab TOP_RANKS", output.ToString());
+		Assert.Contains("Zomon/eventLeaderboardsScreen/contents/rankLinePrefab(Clone)/Line/Position: 1", Commands.Screen());
+		Play("call Zomon/eventLeaderboardsScreen EventLeaderboardScreen.RulesButtonPressed\nwait 3");
+		Assert.Contains("Zomon/helpContentsScreen/topicTitle: Special Events", Commands.Screen());
+		Play("call Zomon Zomon.Back\nwait 3\ncall Zomon/eventLeaderboardsScreen EventLeaderboardScreen.RewardsButtonPressed\nwait 3");
+		Assert.True(Shows("Champion"));
 	}
 }
