@@ -364,4 +364,26 @@ public class BattleJobsTests : PlayedGame
 		Play("call Zomon Zomon.Back\nwait 3\ncall Zomon/eventLeaderboardsScreen EventLeaderboardScreen.RewardsButtonPressed\nwait 3");
 		Assert.True(Shows("Champion"));
 	}
+
+	// Rules the battles rest on: the coin toss decides who rolls first, and each face of a figure's
+	// first type that the player rolls adds one charge to its skill.
+	[Fact]
+	public void TheCoinTossDecidesWhoRollsFirstAndTheFiguresTypeFacesChargeItsSkill()
+	{
+		EventBossOnTheFirstBoard(12, 5);
+		PlayFirstGameWithFacebook();
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 4");
+		FightAMonster();
+		WaitForRoll();
+
+		string battle = output.ToString().Substring(output.ToString().LastIndexOf("Entering state COIN_TOSS"));
+		string afterToss = Regex.Matches(battle, @"Entering state (\w+)")[1].Groups[1].Value;
+		Assert.Equal(Shows("youGoFirstLabel: You go first") ? "PLAYER_ROLL_BUTTON" : "ENEMY_WAITING_FOR_DICE", afterToss);
+
+		Play("call " + Battle + "ButtonPressed");
+		WaitForRoll();
+		string rolled = Regex.Match(output.ToString(), @"Server roll received, expected results: ([A-Z,]+)").Groups[1].Value;
+		TapBattle(FigurePoint("Player creature 0"));
+		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: " + rolled.Split(',').Count(face => face == "W") + "/6", Commands.Screen());
+	}
 }
