@@ -40,7 +40,8 @@ namespace Example
 			// Inventory: the count label sits inside its panel, which the selling and item modes hide.
 			zomon.inventoryScreen.countLabel.transform.SetParent(zomon.inventoryScreen.countPanel, false);
 			// Charm: five sacrifice places around the target, each an Image in its own slot, and the
-			// particle effect that flies from each into the target.
+			// particle effect that flies from each into the target; the missing-runes text and the price
+			// belong to the widgets of their modes.
 			for (int i = 0; i < 5; i++) {
 				zomon.charmScreen.runeSprites.Add(zomon.charmScreen.transform.Find("Runes/" + i + "/Rune").gameObject.AddComponent<Image>());
 				GameObject fx = zomon.charmScreen.transform.Find("RuneFX/" + i).gameObject;
@@ -48,6 +49,8 @@ namespace Example
 				fx.AddComponent<Renderer>();
 				zomon.charmScreen.runeFX.Add(fx.transform);
 			}
+			zomon.charmScreen.missingTextLabel.transform.SetParent(zomon.charmScreen.missingModeWidgets.transform, false);
+			zomon.charmScreen.costLabel.transform.SetParent(zomon.charmScreen.availableModeWidgets.transform, false);
 			// Enhance: the level-up button's hold goes through its EventTrigger.
 			WirePointerHold(zomon.enhanceScreen.levelUpButton.gameObject, zomon.enhanceScreen.LevelUp_PointerDown, zomon.enhanceScreen.LevelUp_PointerUp);
 			// Confirm use item (potions): the pressable button's hold, routed to the popup.
