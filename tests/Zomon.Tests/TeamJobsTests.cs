@@ -251,4 +251,67 @@ public class TeamJobsTests : PlayedGame
 		Assert.Equal(2, Creature("Rockbeetle").level);
 		Assert.DoesNotContain("No potions left!", output.ToString());
 	}
+
+	[Fact]
+	public void TeamCostCountsTheOtherMembersOnlyAndInUseIsPerTeamButBlocksSelling()
+	{
+		PlayRicherFirstGame();
+		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap teamEditor/contents/Team1/MemberSlots/0\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+
+		Assert.Null(Overlay(Cells("inventoryScreen", "Magmagor")[0]));
+		Assert.Null(Overlay(Cells("inventoryScreen", "Sharkellion")[0]));
+		Assert.Equal("In Use", Overlay(Cells("inventoryScreen", "Batwing")[0]));
+
+		Play("call Zomon Zomon.Back\nwait 2\ntap teamEditor/contents/Team2/MemberSlots/0\nwait 2");
+
+		Assert.Null(Overlay(Cells("inventoryScreen", "Batwing")[0]));
+
+		Play("call Zomon Zomon.Back\nwait 2\ncall Zomon Zomon.SellZomonsButtonPressed\nwait 2");
+
+		Assert.Equal("In Use", Overlay(Cells("inventoryScreen", "Batwing")[0]));
+		Play("tap " + Cells("inventoryScreen", "Batwing")[0] + "\nwait 1");
+		Assert.DoesNotContain(Commands.Screen(), line => line.Contains("Zomons for"));
+	}
+
+	[Fact]
+	public void EvolveNeedsADuplicateToAddAndEnoughAddedToEvolve()
+	{
+		PlayRicherFirstGame();
+		Play("call Zomon Zomon.ShowEnhance\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 2\ncall enhanceScreen EnhanceScreen.PremiumEnhance\nwait 1\ncall popup Popup.LeftButtonPressed\nwait 3");
+		Play("call Zomon Zomon.Back\nwait 2\ncall Zomon Zomon.ShowEvolve\nwait 2");
+		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 2\ncall Zomon Zomon.ShowEvolveAddZomons\nwait 1");
+
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: No Zomons to add!", Commands.Screen());
+
+		Play("call popup Popup.RightButtonPressed\nwait 1\ncall evolveScreen EvolveScreen.Evolve\nwait 3");
+
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: Evolve Failed", Commands.Screen());
+		Assert.Equal(0, Creature("Rockbeetle").evolution);
+	}
+
+	[Fact]
+	public void CharmNeedsFreeCopiesAndGoldAndRefusesAFinalRune()
+	{
+		UseSeed(seed => {
+			seed["new_account"]["soft_coins"] = 100;
+			seed["new_account"]["runes"] = new JsonArray(4, 4, 4, 4, 6);
+		});
+		PlayFirstGame();
+		Play("call Zomon Zomon.ShowCharm\nwait 2\ncall Zomon Zomon.ShowCharmRuneInventoryForTarget\nwait 2");
+
+		Assert.Contains(Commands.Screen(), line => line.StartsWith(Cells("runeInventoryScreen", "Draco++")[0].Trim('"')) && line.EndsWith(": Final\\nEvolution"));
+
+		Play("tap " + Cells("runeInventoryScreen", "Draco")[0] + "\nwait 1\ntap runeInventoryScreen/runePopup/Button\nwait 2\ncall charmScreen CharmScreen.Charm\nwait 1");
+
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Title: Not enough money", Commands.Screen());
+
+		Play("call popup Popup.LeftButtonPressed\nwait 1\ncall Zomon Zomon.ShowEngrave\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 2\ncall engraveScreen EngraveScreen.SelectRuneSlot 1\nwait 2");
+		Play("tap " + Cells("runeInventoryScreen", "Draco")[0] + "\nwait 1\ncall popup Popup.RightButtonPressed\nwait 3");
+		Play("call Zomon Zomon.ShowCharm\nwait 2\ncall Zomon Zomon.ShowCharmRuneInventoryForTarget\nwait 2");
+		Play("tap " + Cells("runeInventoryScreen", "Draco")[0] + "\nwait 1\ntap runeInventoryScreen/runePopup/Button\nwait 2");
+
+		Assert.Contains("Zomon/charmScreen/missingModeWidgets/missingTextLabel: 1 Draco runes missing!", Commands.Screen());
+	}
 }
