@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -208,12 +209,15 @@ namespace Server
 	class State
 	{
 		public JsonObject Seed;
+		/// <summary>The seed file, whose data version is read again on each answer so that it can change while the server runs.</summary>
+		public string SeedPath;
 		public int MinClientVersion;
 		public Random Rng = new Random();
 		public List<Account> Accounts = new List<Account>();
 		public List<ImMessage> ImMessages = new List<ImMessage>();
 		public List<JsonObject> Winners = new List<JsonObject>();
 		public Dictionary<int, int> LimitedRemaining = new Dictionary<int, int>();
+		public HashSet<string> StoreOrders = new HashSet<string>();
 		public DateTime EventEnds;
 		/// <summary>Level-up coins granted during the current call.</summary>
 		public int[] LevelUpCoins = new int[2];
@@ -441,6 +445,9 @@ namespace Server
 			a.Soft = I(n, "soft_coins");
 			a.Hard = I(n, "hard_coins");
 			a.Pal = I(n, "pal_coins");
+			a.PvpCoins = I(n, "pvp_coins");
+			a.ColiseumCoins = I(n, "coliseum_coins");
+			a.EventCoins = I(n, "event_coins");
 			a.Settings = I(n, "settings");
 			a.InTutorial = B(n, "in_tutorial");
 			a.TeamDiceSlots = I(n, "team_dice_slots", 2);
@@ -466,7 +473,7 @@ namespace Server
 			StartSeason(a);
 			a.PvpEnergy = I(LevelRow(a.Level), "pvp_energy_max");
 			a.PvpEnergyAt = DateTime.UtcNow;
-			a.CardStart = DateTime.UtcNow.Date;
+			a.CardStart = DateTime.UtcNow.Date.AddDays(1 - I(n, "daily_reward_day", 1));
 			a.SpecialShopExpires = DateTime.UtcNow.AddSeconds(I(Seed["special_shop"], "refresh_seconds"));
 			foreach (JsonNode g in Arr(Seed["gifts"]))
 				a.Gifts.Add(new Gift { Id = NewMessageId(), Item = S(g, "item"), Amount = I(g, "amount", 1), Title = S(g, "title") });
@@ -825,7 +832,7 @@ namespace Server
 			a.PvpScore = 0;
 		}
 
-		/// <summary>A finished season leaves its final rewards pending until claimed.</summary>
+		/// <summary>A finished season leaves its final rewards pending until claimed; the next one starts.</summary>
 		public void CheckSeason(Account a)
 		{
 			if (a.IsBot || a.PvpFinalRewards != null || DateTime.UtcNow < a.SeasonEnd)
@@ -846,14 +853,22 @@ namespace Server
 			a.PvpFinalRank = a.PvpRank;
 			a.PvpFinalLegend = LegendRank(a);
 			a.PvpFinalStars = a.PvpStars;
+			StartSeason(a);
 		}
 
-		/// <summary>Position among the legend players (rank 0) by score; 0 when not a legend.</summary>
+		/// <summary>Position among the legend players (rank 0), the leaderboard's; 0 when not a legend.</summary>
 		public int LegendRank(Account a)
 		{
 			if (a.PvpRank != 0)
 				return 0;
-			return Accounts.Count(o => o.PvpRank == 0 && o.PvpScore > a.PvpScore) + 1;
+			return Ranked().IndexOf(a) + 1;
+		}
+
+		/// <summary>The leaderboard's order: legends first, then by rank, stars, score and id.</summary>
+		public List<Account> Ranked()
+		{
+			return Accounts.OrderBy(a => a.PvpRank == 0 ? 0 : 1).ThenBy(a => a.PvpRank)
+				.ThenByDescending(a => a.PvpStars).ThenByDescending(a => a.PvpScore).ThenBy(a => a.Id).ToList();
 		}
 
 		public int Alerts(Account a)
@@ -970,8 +985,14 @@ namespace Server
 				["pvp_season_name"] = S(Seed["league"], "name"),
 				["pvp_season_type"] = S(Seed["league"], "type"),
 				["maintenance_in"] = null,
-				["data_version"] = S(Seed["settings"], "data_version")
+				["data_version"] = DataVersion()
 			};
+		}
+
+		/// <summary>settings.data_version as the seed file holds it now (a changed file means new data to download).</summary>
+		public string DataVersion()
+		{
+			return S(JsonNode.Parse(File.ReadAllText(SeedPath))["settings"], "data_version");
 		}
 
 		#endregion
