@@ -230,8 +230,9 @@ public class TeamJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void PotionsAreDrunkWhileTheButtonIsHeldAndBallsHaveNoUse()
+	public void PotionsAreDrunkWhileTheButtonIsHeldDustCopiesACreatureAndBallsHaveNoUse()
 	{
+		UseSeed(seed => seed["new_account"]["items"]["DM"] = 1);
 		PlayFirstGame();
 		Play("call Zomon Zomon.ShowItemInventory\nwait 2");
 		Play("tap " + Cells("itemInventoryScreen", "Basic Ball")[0] + "\nwait 1");
@@ -250,6 +251,13 @@ public class TeamJobsTests : PlayedGame
 		Assert.Equal(0, Player.ItemCount(Item.Type.POTION_M));
 		Assert.Equal(2, Creature("Rockbeetle").level);
 		Assert.DoesNotContain("No potions left!", output.ToString());
+
+		Play("call Zomon Zomon.ShowItemInventory\nwait 2");
+		Play("tap " + Cells("itemInventoryScreen", "Dust")[0] + "\nwait 1\ncall popup Popup.RightButtonPressed\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("tap " + Cells("inventoryScreen", "Batwing")[0] + "\nwait 1\ncall popup Popup.RightButtonPressed\nwait 3");
+
+		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Batwing", Commands.Screen());
+		Assert.Equal(2, Player.Inventory.Values.Count(i => i.Creature.name == "Batwing"));
 	}
 
 	[Fact]
