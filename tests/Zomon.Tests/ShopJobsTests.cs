@@ -177,4 +177,99 @@ public class ShopJobsTests : PlayedGame
 		Shows("You need 20 more jewels! Do you want to buy them?");
 		Assert.Equal(0, Player.RuneCount(6));
 	}
+
+	[Fact]
+	public void MidasHandTurnsJewelsIntoGoldAndAgainAddsAHand()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Shop\nwait 2\ncall shopScreen ShopScreen.SelectTab OTHERS\nwait 1");
+		Buy("Midas hand");
+		Shows("Exchange for 10 Jewels?");
+		Play(Right + "wait 2");
+		Shows("Again: 2 hands");
+		Assert.Equal(90, Player.HardCoins);
+		int gold = Player.SoftCoins;
+		Assert.True(gold >= 5800);
+		Play(Right + "wait 3");
+		Shows("Again: 3 hands");
+		Assert.Equal(70, Player.HardCoins);
+		Assert.True(Player.SoftCoins >= gold + 1600);
+	}
+
+	[Fact]
+	public void LeagueAndColiseumShopsSellForTheirCoinsUntilTheyRunOut()
+	{
+		UseSeed(seed => {
+			seed["new_account"]["pvp_coins"] = 300;
+			seed["new_account"]["coliseum_coins"] = 150;
+		});
+		PlayFirstGame();
+		Play("tap mainMenuToggle/League\nwait 3\ncall Zomon Zomon.ShowPvpShop\nwait 2\ntap \"Cell 0: 0/prefab(Clone)/Purchase Button\"\nwait 1");
+		Shows("Exchange for 100 League Coins?");
+		Play(Right + Right + "tap \"Cell 1: 1/prefab(Clone)/Purchase Button\"\nwait 1\n" + Right + Right);
+		Shows("50");
+		Assert.Equal(3, Player.ItemCount(Item.Type.POTION_SM));
+		Assert.Equal(1, Player.RuneCount(4));
+		Play("tap \"Cell 0: 0/prefab(Clone)/Purchase Button\"\nwait 1");
+		Shows("Play League to earn League coins");
+
+		Play(Right + "call Zomon Zomon.ShowColiseumShop\nwait 2");
+		Shows("Coliseum shop is being updated");
+		Play(Left + "wait 1");
+		Assert.Equal(Zomon.Screen.ZOMONS, Zomon.CurrentScreen);
+	}
+
+	[Fact]
+	public void FullInventoryBlocksTheShopUntilItIsExtendedAndTheLargeTierIsSoldOut()
+	{
+		UseSeed(seed => {
+			seed["new_account"]["max_zomons"] = 3;
+			foreach (JsonNode row in seed["tables"]["game_variables"]["rows"].AsArray())
+				if ((string)row[0] == "max_inventory_zomons")
+					row[1] = 20;
+		});
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Shop\nwait 2");
+		Shows("You have <color=\"red\">1</color> Zomons too many");
+		Shows("Sold Out");
+		Play("tap InventoryFull/Layout/Buttons/2\nwait 1");
+		Shows("Sold Out");
+		Play("tap InventoryFull/Layout/Buttons/1\nwait 3");
+		Assert.Equal(7, Player.MaxZomons);
+		Assert.Equal(50, Player.HardCoins);
+		Shows("jewels_100");
+	}
+
+	[Fact]
+	public void LockedDiceSlotIsBoughtAndTheNextCostsMoreJewels()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/League\nwait 3\ncall pvpScreen PVPScreen.TeamDicePressed 0 2\nwait 1");
+		Shows("100");
+		Play(Right);
+		Assert.Equal(3, Player.TeamDiceSlots);
+		Assert.Equal(0, Player.HardCoins);
+		// The dialog stays open: its refresh of the League screen throws on the league screen's empty lists.
+		Play(Close + "call pvpScreen PVPScreen.TeamDicePressed 0 3\nwait 1\n" + Right);
+		Shows("You need 200 more jewels! Do you want to buy them?");
+	}
+
+	[Fact]
+	public void NameChangeFromTheShopRefusesBadAndTakenNamesThenShowsTheNewName()
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Shop\nwait 2\ncall shopScreen ShopScreen.SelectTab OTHERS\nwait 1");
+		Buy("Name change");
+		Shows("Enter new name:");
+		Play("type ChangeName/InputField ab\n" + Left);
+		Shows("Name not valid");
+		Play(Left + "type ChangeName/InputField Aria\n" + Left);
+		Shows("Name in use");
+		Play(Left + "type ChangeName/InputField Trainer Bo\n" + Left);
+		Shows("The name is available!\\nYour name change is ready.");
+		Play(Left + "wait 1");
+		Shows("Welcome to Zomon, Trainer Bo!");
+		Assert.Contains("Zomon/topBar/playerNameLabel: Trainer Bo", Commands.Screen());
+		Assert.Equal(0, Player.HardCoins);
+	}
 }

@@ -1,0 +1,16 @@
+using UnityEngine.UI;
+
+namespace Example
+{
+	public static partial class Scenes
+	{
+		// Gacha and shop: the full-inventory dialog's tier buttons call the popup's left and right
+		// buttons, as the scene wires them (a sold-out tier is not interactable).
+		static partial void BuildShop(Zomon zomon)
+		{
+			UnityEngine.Transform buttons = zomon.popup.frame.Find("InventoryFull/Layout/Buttons");
+			buttons.Find("1").gameObject.AddComponent<Button>().onClick.AddListener(zomon.popup.LeftButtonPressed);
+			buttons.Find("2").gameObject.AddComponent<Button>().onClick.AddListener(zomon.popup.RightButtonPressed);
+		}
+	}
+}
