@@ -125,7 +125,7 @@ public class AccountJobsTests : PlayedGame
 	}
 
 	// J5
-	[Fact(Skip = "needs the map-mode toggles under mapOverlay (issue 11)")]
+	[Fact]
 	public void GuestLinkingToAFacebookAccountInUsePicksItAndPlaysAsIt()
 	{
 		string facebook = FacebookPlayer("fb-j5", 3);
