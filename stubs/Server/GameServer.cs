@@ -93,7 +93,8 @@ namespace Server
 			SocialEndpoints.Register(endpoints);
 
 			WebApplicationBuilder builder = WebApplication.CreateBuilder(new WebApplicationOptions {
-				Args = new string[0],
+				// No file watching of appsettings: a test run starts many servers.
+				Args = new[] { "--hostBuilder:reloadConfigOnChange=false" },
 				ContentRootPath = AppContext.BaseDirectory
 			});
 			builder.Logging.ClearProviders();

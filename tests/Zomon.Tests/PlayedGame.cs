@@ -47,8 +47,8 @@ public abstract class PlayedGame : IDisposable
 		server = Server.GameServer.Start(0, path);
 	}
 
-	// The player's creatures and teams are statics of the game: a new process (or a later test)
-	// starts without them.
+	// The player's creatures and teams, and the coliseum and its shop last read, are statics of the game: a new
+	// process (or a later test) starts without them.
 	internal static void ForgetPlayer()
 	{
 		Player.Inventory = new Dictionary<long, CreatureInstance>();
@@ -56,6 +56,9 @@ public abstract class PlayedGame : IDisposable
 		Player.DiceInventory = new Dictionary<string, DiceInstance>();
 		Player.ItemInventory = new Dictionary<string, ItemInstance>();
 		Player.Teams = new Team[5];
+		Coliseum.Instance = null;
+		Player.coliseumShopResetDate = default(DateTime);
+		Player.coliseumShopExpired = false;
 	}
 
 	/// <summary>A new start of the program on the test's data folder.</summary>
