@@ -55,6 +55,10 @@ namespace Example
 			board.key = Prefab(prefabs, "key");
 			board.vessel = Prefab(prefabs, "vessel");
 			board.corpse = Prefab(prefabs, "corpse");
+			// The canvas that holds a monster or an object (potion, dust, dice, rune) standing on the board.
+			board.objectCanvasPrefab = Prefab(prefabs, "objectCanvas");
+			// The boss's particles, which mark it among the monsters.
+			board.bossFX = Prefab(prefabs, "bossFX");
 			// The board's corners (5 columns x 7 rows, one unit apart, the top row farthest away),
 			// placed in front of the board camera (OnEnable puts it at (0, -18.61, 89.69), 27.253
 			// degrees down, field of view 20).
