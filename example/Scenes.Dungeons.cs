@@ -59,6 +59,10 @@ namespace Example
 			board.objectCanvasPrefab = Prefab(prefabs, "objectCanvas");
 			// The boss's particles, which mark it among the monsters.
 			board.bossFX = Prefab(prefabs, "bossFX");
+			// The particles of the stairs opening once the key is taken.
+			board.doorFX = Prefab(prefabs, "doorFX");
+			// The lock on a block next to a monster.
+			board.lockPrefab = Prefab(prefabs, "lock");
 			// The board's corners (5 columns x 7 rows, one unit apart, the top row farthest away),
 			// placed in front of the board camera (OnEnable puts it at (0, -18.61, 89.69), 27.253
 			// degrees down, field of view 20).

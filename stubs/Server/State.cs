@@ -477,6 +477,8 @@ namespace Server
 			}
 			foreach (JsonNode id in Arr(n["ally_requests_from"]))
 				a.AllyRequests.Add((int)id.Num());
+			foreach (var score in (n["dungeon_scores"] ?? new JsonObject()).AsObject())
+				a.DungeonScores[int.Parse(score.Key)] = (int)score.Value.Num();
 			foreach (JsonNode m in Arr(n["welcome_messages"]))
 				SendIm(I(m, "from"), a, S(m, "content"));
 			Accounts.Add(a);

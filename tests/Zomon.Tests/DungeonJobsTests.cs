@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Example;
+using Xunit;
+
+/// <summary>
+/// The dungeon jobs as a player plays them: the map and the special map, a dungeon's info, entering
+/// with a team and a helper, the board from its first block to the stairs, energy, leaving, dying,
+/// assault, Ancient Ruins and the Black Market.
+/// </summary>
+public class DungeonJobsTests : PlayedGame
+{
+	const string Message = "Zomon/popup/FrameRoot/Frame/Message/";
+
+	// The Facebook identity signed in by a test is not the next test's.
+	public override void Dispose()
+	{
+		FB.Logout();
+		base.Dispose();
+	}
+
+	string Screen()
+	{
+		return string.Join("\n", Commands.Screen());
+	}
+
+	void OpenDungeonInfo(string dungeon = "dungeon_1")
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 2\ntap " + dungeon + "\nwait 1\ntap \"" + dungeon + "/Start Button\"\nwait 2");
+	}
+
+	// A guest links a Facebook account (the special map is for Facebook players) and opens the special map.
+	void OpenSpecialMap(Action turnedAway = null)
+	{
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 2\ntap \"mapOverlay/Special Dungeons Toggle\"\nwait 2");
+		turnedAway?.Invoke();
+		string token = FB.TestToken;
+		FB.TestToken = "dungeon-test-token";
+		try {
+			Play("call Zomon Zomon.ConnectUsingFacebook\nwait 3\ntap \"mapOverlay/Special Dungeons Toggle\"\nwait 3");
+		}
+		finally {
+			FB.TestToken = token;
+		}
+	}
+
+	// Start, the first team, the first helper listed: the board of the first dungeon.
+	void EnterDungeon()
+	{
+		OpenDungeonInfo();
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 2\ncall Zomon/teamEditor TeamEditorScreen.ChooseThisTeamButtonPressed\nwait 3");
+		string helper = Regex.Match(Screen(), @"contents/(UID\d+: \w+)/prefab\(Clone\)/Name").Groups[1].Value;
+		Play("tap \"" + helper + "/prefab(Clone)\"\nwait 5");
+	}
+
+	// Taps every block and object the board shows (monsters and floors left alone), round after round,
+	// until done.
+	void PlayBoardUntil(Func<bool> done, int rounds = 12)
+	{
+		for (int i = 0; i < rounds && !done(); i++) {
+			foreach (string point in Commands.Objects().Where(o => Regex.IsMatch(o, @"/contents/(block|coinsSack|potion|chest|key|vessel|corpse)\w*\(Clone\) "))
+				.Select(o => o.Split(' ').Last()).Distinct())
+				Play("call dungeonBoard DungeonBoard.UserClick " + point);
+			Play("wait 2");
+		}
+	}
+
+	static string Point(string objectName)
+	{
+		return Commands.Objects().First(o => o.Contains(objectName)).Split(' ').Last();
+	}
+
+	[Fact]
+	public void DungeonInfoShowsTheLootBoardsAndEnergyWithStartButNoAssault()
+	{
+		OpenDungeonInfo();
+
+		string screen = Screen();
+		Assert.Contains("DungeonInfo/Layout/Title/Name: Misty Shore", screen);
+		Assert.Contains("DungeonInfo/Layout/Prizes/potion/PM/Label: Potion", screen);
+		Assert.Contains("DungeonInfo/Layout/Bottom/Boards/Label: 2", screen);
+		Assert.Contains("DungeonInfo/Layout/Bottom/Energy/Label: 5", screen);
+		Assert.Contains("DungeonInfo/Layout/Buttons/Start/Label: Start", screen);
+		Assert.DoesNotContain("Buttons/Assault", screen);
+	}
+
+	[Fact]
+	public void TheSpecialMapTurnsAGuestAwayAndShowsAFacebookPlayerRuinsColiseumAndBlackMarket()
+	{
+		OpenSpecialMap(() => Assert.DoesNotContain("backgroundMapRoot", Screen()));
+
+		string screen = Screen();
+		Assert.Contains("backgroundMapRoot/contentDungeons/dungeon_-1/Background/Text: Ancient Ruins", screen);
+		Assert.Contains("backgroundMapRoot/contentDungeons/dungeon_-2/Background/Text: Coliseum", screen);
+		Assert.Contains("backgroundMapRoot/contentBackgroundIcons/map_icon_1/Background/Text: Black Market", screen);
+		Assert.DoesNotContain("mapRoot/contentDungeons/dungeon_1/", screen);
+	}
+
+	[Fact]
+	public void EnteringWithTeamAndHelperSpendsTheEnergyAndShowsTheFirstBoard()
+	{
+		EnterDungeon();
+
+		Assert.Contains("Zomon/dungeonBoard/boardNumber: 1/2", Screen());
+		Assert.Equal(25, Player.Energy);
+		Assert.Equal(35, Commands.Objects().Count(o => Regex.IsMatch(o, @"/contents/(block|emptyBlock|stairs)\w*\(Clone\) ")));
+	}
+
+	[Fact]
+	public void ATeamWithoutDiceIsNotLetIn()
+	{
+		UseSeed(seed => seed["startup_teams"]["W"]["team_dice"] = new JsonArray());
+		OpenDungeonInfo();
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 2\ncall Zomon/teamEditor TeamEditorScreen.ChooseThisTeamButtonPressed\nwait 2");
+
+		Assert.Contains(Message + "Title: No dice!", Screen());
+		Assert.DoesNotContain("dungeonBoard", Screen());
+	}
+
+	[Fact]
+	public void TheBoardIsPlayedFromTheFirstBlockThroughTheKeyAndStairsToTheNextBoard()
+	{
+		EnterDungeon();
+
+		PlayBoardUntil(() => Commands.Objects().Any(o => o.Contains("stairs(Clone)/doorFX(Clone)")));
+		Assert.DoesNotContain("Zomon/dungeonBoard/coinsLabel: 0", Screen());
+		Play("call dungeonBoard DungeonBoard.UserClick " + Point("/stairs(Clone) ") + "\nwait 5");
+
+		Assert.Contains("Zomon/dungeonBoard/boardNumber: 2/2", Screen());
+		Assert.DoesNotContain(Commands.Objects(), o => o.Contains("doorFX"));
+	}
+
+	[Fact]
+	public void TheLastBoardsBossIsMarkedAndBlocksNextToMonstersAreLocked()
+	{
+		EnterDungeon();
+		PlayBoardUntil(() => Commands.Objects().Any(o => o.Contains("doorFX")));
+		Play("call dungeonBoard DungeonBoard.UserClick " + Point("/stairs(Clone) ") + "\nwait 5");
+
+		PlayBoardUntil(() => false, 8);
+
+		Assert.Single(Commands.Objects(), o => o.Contains("/objectCanvas(Clone)/bossFX(Clone) "));
+		Assert.Contains(Commands.Objects(), o => o.Contains("/blockWater(Clone)/lock(Clone) "));
+	}
+
+	[Fact]
+	public void PausingAndLeavingAbandonsTheDungeonAndGoesBackToTheMap()
+	{
+		EnterDungeon();
+		Play("call dungeonBoard DungeonBoard.Pause\nwait 1");
+		Assert.Contains(Message + "Title: Pause", Screen());
+
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 1");
+		Assert.Contains(Message + "Title: Leave Dungeon", Screen());
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 4");
+
+		Assert.DoesNotContain("dungeonBoard", Screen());
+		Assert.Contains("Zomon/mapRoot/contentDungeons/dungeon_2/Background/Text: Ember Cave", Screen());
+	}
+
+	// Every chest is a bomb that takes all the health.
+	void DieOnTheBoard(int jewels)
+	{
+		UseSeed(seed => {
+			seed["chest_prizes"] = new JsonArray(new JsonArray("item/bomb", 1));
+			seed["rules"]["bomb_damage_pct"] = 100;
+			seed["new_account"]["hard_coins"] = jewels;
+		});
+		EnterDungeon();
+		PlayBoardUntil(() => Screen().Contains("Your Zomons are dead!"));
+	}
+
+	[Fact]
+	public void DeathOnTheBoardOffersReviveAndNoAsksToLeaveWithoutTheDeathDialogBehind()
+	{
+		DieOnTheBoard(100);
+		Assert.Contains(Message + "Title: Your Zomons are dead!", Screen());
+
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2");
+		Assert.Contains(Message + "Title: Are you sure?", Screen());
+		Assert.DoesNotContain("Your Zomons are dead!", Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2");
+		Assert.Contains(Message + "Title: Your Zomons are dead!", Screen());
+
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
+		Assert.DoesNotContain(Message + "Title", Screen());
+		Assert.Equal(70, Player.HardCoins);
+	}
+
+	[Fact]
+	public void DeathWithTooFewJewelsToReviveSaysSoAndLeavingAsksForHelp()
+	{
+		DieOnTheBoard(10);
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 2");
+		Assert.Contains(Message + "Description: You need 20 more jewels! Do you want to buy them?", Screen());
+
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2");
+		Assert.Contains(Message + "Title: Leaving the dungeon", Screen());
+		Play("call Zomon/popup Popup.ExtraButtonPressed\nwait 4");
+
+		Assert.DoesNotContain("dungeonBoard", Screen());
+		Assert.Contains("Zomon/mapRoot/contentDungeons/dungeon_2/Background/Text: Ember Cave", Screen());
+	}
+
+	// The first dungeon won once opens the second; both cost 20 of the 30 energy. The first is entered and
+	// left, then the second is started.
+	void StartASecondDungeonWithTooLittleEnergy(int jewels)
+	{
+		UseSeed(seed => {
+			seed["new_account"]["dungeon_scores"] = new JsonObject { ["1"] = 1 };
+			seed["new_account"]["hard_coins"] = jewels;
+			seed["dungeon_content"]["1"]["energy"] = 20;
+			seed["dungeon_content"]["2"]["energy"] = 20;
+		});
+		EnterDungeon();
+		Play("call dungeonBoard DungeonBoard.Pause\nwait 1\ncall Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 4");
+		Play("tap dungeon_2\nwait 1\ntap \"dungeon_2/Start Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2");
+	}
+
+	[Fact]
+	public void TooLittleEnergyIsRefilledWithJewelsAndTheEntryGoesOn()
+	{
+		StartASecondDungeonWithTooLittleEnergy(100);
+		Assert.Contains(Message + "Title: Not Enough Energy", Screen());
+
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 3");
+
+		Assert.Contains("Zomon/topBar/jewelsLabel: 80", Screen());
+		Assert.Contains("Zomon/teamEditor/titleLabel: CHOOSE A TEAM", Screen());
+	}
+
+	[Fact]
+	public void RefillWithTooFewJewelsSaysHowManyAreMissing()
+	{
+		StartASecondDungeonWithTooLittleEnergy(5);
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2");
+
+		Assert.Contains(Message + "Description: You need 15 more jewels! Do you want to buy them?", Screen());
+	}
+
+	[Fact]
+	public void AThreeStarDungeonIsAssaultedToTheRewardsDialog()
+	{
+		UseSeed(seed => seed["new_account"]["dungeon_scores"] = new JsonObject { ["1"] = 3 });
+		OpenDungeonInfo();
+		Assert.Contains("DungeonInfo/Layout/Buttons/Assault/Label: Assault", Screen());
+
+		Play("call Zomon/popup Popup.ExtraButtonPressed\nwait 4");
+
+		string screen = Screen();
+		Assert.Contains("DungeonInfo/Layout/Buttons/Start/Label: Close", screen);
+		Assert.Contains("DungeonInfo/Layout/Buttons/Assault/Label: Again", screen);
+		Assert.Contains("Zomon/topBar/energyLabel: 25/30", screen);
+	}
+
+	[Fact]
+	public void AncientRuinsOfferTheirElementsThenDifficultiesThenTheDungeonInfo()
+	{
+		UseSeed(seed => seed["new_account"]["level"] = 5);
+		OpenSpecialMap();
+		Play("tap dungeon_-1\nwait 1\ntap \"dungeon_-1/Start Button\"\nwait 2\ntap AncientRuins/Buttons/E/Button\nwait 2");
+		Assert.Contains("AncientRuinsDifficulty/Buttons/2/Text: Locked", Screen());
+
+		Play("tap AncientRuinsDifficulty/Buttons/1\nwait 2");
+
+		Assert.Contains("DungeonInfo/Layout/Title/Name: Rock Ruins", Screen());
+		Assert.DoesNotContain("DungeonInfo/Stars", Screen());
+	}
+
+	[Fact]
+	public void AncientRuinsAreLockedBelowTheirLevel()
+	{
+		OpenSpecialMap();
+		Play("tap dungeon_-1\nwait 1\ntap \"dungeon_-1/Start Button\"\nwait 2");
+
+		Assert.Contains(Message + "Title: Access locked!", Screen());
+		Assert.Contains(Message + "Description: You need to reach level 5 to enter.", Screen());
+	}
+
+	[Fact]
+	public void TheBlackMarketSellsForJewelsAndSaysHowManyAreMissing()
+	{
+		OpenSpecialMap();
+		Play("tap map_icon_1\nwait 1\ntap \"map_icon_1/Start Button\"\nwait 3");
+		Play("tap \"Cell 0: 0/prefab(Clone)/Purchase Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3");
+		Assert.Contains("Zomon/topBar/jewelsLabel: 20", Screen());
+		Assert.Contains("Cell 0: 0/prefab(Clone)/You have/Text: you have 2", Screen());
+
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 1\ntap \"Cell 1: 1/prefab(Clone)/Purchase Button\"\nwait 2");
+
+		Assert.Contains(Message + "Description: You need 280 more jewels! Do you want to buy them?", Screen());
+	}
+}
