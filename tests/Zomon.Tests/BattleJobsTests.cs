@@ -386,4 +386,28 @@ public class BattleJobsTests : PlayedGame
 		TapBattle(FigurePoint("Player creature 0"));
 		Assert.Contains("Zomon/battleScene/skillBox/Charges/Text: Charges: " + rolled.Split(',').Count(face => face == "W") + "/6", Commands.Screen());
 	}
+
+	[Fact]
+	public void Job23_AColiseumBattleFieldsSeveralEnemiesAndATapPicksTheTarget()
+	{
+		UseSeed(seed => seed["new_account"]["level"] = 3);
+		PlayFirstGame();
+		Play("call Zomon Zomon.ShowColiseum\nwait 3\ntap \"Level 1/Foe Team/Button\"\nwait 3");
+		WaitForRoll();
+
+		Assert.Contains(Commands.Objects(), o => o.Contains("/figures/Enemy creature 0: Froggle "));
+		string batwing = FigurePoint("Enemy creature 1: Batwing");
+		string attacks = "";
+		// A tap on an enemy targets it (a second tap would let it go again).
+		TapBattle(batwing);
+		for (int turn = 0; turn < 6 && attacks.Length == 0 && Shows("buttonLabel: Roll"); turn++) {
+			int from = output.ToString().Length;
+			Play("call " + Battle + "ButtonPressed");
+			WaitForRoll();
+			string played = output.ToString().Substring(from);
+			attacks = string.Join("\n", Regex.Matches(played.Substring(0, played.IndexOf("Enemy team after player attacks")), @"\w+ vs \w+:").Select(m => m.Value));
+		}
+		Assert.NotEqual("", attacks);
+		Assert.All(attacks.Split('\n'), attack => Assert.EndsWith(" vs Batwing:", attack));
+	}
 }
