@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Example;
 using Microsoft.AspNetCore.Builder;
