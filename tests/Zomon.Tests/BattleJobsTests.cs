@@ -19,6 +19,7 @@ public class BattleJobsTests : PlayedGame
 
 	public override void Dispose()
 	{
+		FB.Logout();
 		FB.TestToken = previousFacebookToken;
 		base.Dispose();
 	}
