@@ -76,12 +76,12 @@ public class BattleJobsTests : PlayedGame
 		return new Vector2(float.Parse(xy[0]), float.Parse(xy[1]));
 	}
 
-	/// <summary>
-	/// From the stairs, the player breaks the blocks on a way to the board's first monster (the
-	/// board's holes are its empty blocks) and taps a monster not fought yet: the battle starts.
-	/// </summary>
 	readonly HashSet<(int, int)> fought = new HashSet<(int, int)>();
 
+	/// <summary>
+	/// From the stairs, the player breaks the blocks on a way (round the board's holes, its empty
+	/// blocks) to the last monster the board placed and not fought yet, and taps it: the battle starts.
+	/// </summary>
 	void FightAMonster()
 	{
 		(int, int) monster = Regex.Matches(output.ToString(), @"Added .+ at \((\d+),(\d+)\)")
