@@ -19,6 +19,14 @@ namespace Example
 			}
 			// The special map is the background map.
 			zomon.backgroundMapRoot.GetComponent<Map>().isBackgroundMap = true;
+			// A map's dungeon icon: its "Selected" clip shows the name plate and the start button, "Unselected" hides them.
+			foreach (GameObject map in new[] { zomon.mapRoot, zomon.backgroundMapRoot }) {
+				Animator icon = map.GetComponent<Map>().dungeonObject.AddComponent<Animator>();
+				foreach (string path in new[] { "Start Button", "Background" }) {
+					icon.activations.Add(new StateActivation { state = "Selected", path = path, active = true });
+					icon.activations.Add(new StateActivation { state = "Unselected", path = path, active = false });
+				}
+			}
 
 			// Dungeon info dialog: the prize template, copied for each prize.
 			zomon.popup.transform.Find("FrameRoot/Frame/DungeonInfo/Layout/Prizes/0");

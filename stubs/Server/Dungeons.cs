@@ -141,9 +141,14 @@ namespace Server
 			int max = State.I(c.S.Rules, "helpers_count", 5);
 			List<Account> helpers = c.A.Allies.Select(c.S.ById).Where(h => h != null && c.S.Leader(h) != null).ToList();
 			helpers.AddRange(c.S.Accounts.Where(h => h != c.A && !helpers.Contains(h) && c.S.Leader(h) != null).OrderBy(h => c.S.Rng.Next()));
-			return new JsonObject {
-				["dungeon_helpers"] = c.S.UserTable(helpers.Take(max), h => HelperPalCoins(c.S, c.A, h))
-			};
+			helpers = helpers.Take(max).ToList();
+			// What each helper is to the player: the list shows it, and a FRIEND helper is offered an alliance after the dungeon.
+			JsonObject table = c.S.UserTable(helpers, h => HelperPalCoins(c.S, c.A, h));
+			table["fields"].AsArray().Add("player_type");
+			for (int i = 0; i < helpers.Count; i++)
+				table["rows"][i].AsArray().Add(c.A.Allies.Contains(helpers[i].Id) ? "ALLY"
+					: helpers[i].FacebookId != null && c.A.FacebookFriendIds.Contains(helpers[i].FacebookId) ? "FRIEND" : "USER");
+			return new JsonObject { ["dungeon_helpers"] = table };
 		}
 
 		static int[] MaxHealth(State s, Account a, TeamSlot team, Account helper)

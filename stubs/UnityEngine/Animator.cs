@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Animator, its state info and StateMachineBehaviour. No controllers are
 // loaded, so the parameters are kept while the object is active (a deactivated one forgets them and its
-// state, as Unity's does) and every state asked for counts as the current one, played through.
+// state, as Unity's does) and every state asked for counts as the current one, played through. What a
+// state's clip switches on or off (its m_IsActive curves) is the scene's to give (host-facing).
 using System;
 using System.Collections.Generic;
 
@@ -27,9 +28,18 @@ namespace UnityEngine
 		public void SetFloat(string name, float value) { m_Parameters[name] = value; }
 		public float GetFloat(string name) { object v; return m_Parameters.TryGetValue(name, out v) && v is float ? (float)v : 0f; }
 
-		public void Play(string stateName) { m_State = stateName; }
-		public void Play(string stateName, int layer) { m_State = stateName; }
-		public void Play(string stateName, int layer, float normalizedTime) { m_State = stateName; }
+		/// <summary>Host-facing: the child objects (by path) each state's clip shows or hides, given by the scene.</summary>
+		public List<StateActivation> activations = new List<StateActivation>();
+
+		public void Play(string stateName) { Play(stateName, 0); }
+		public void Play(string stateName, int layer) { Play(stateName, layer, 0f); }
+		public void Play(string stateName, int layer, float normalizedTime)
+		{
+			m_State = stateName;
+			if (!gameObject.activeInHierarchy) return;
+			foreach (StateActivation a in activations)
+				if (a.state == stateName) transform.Find(a.path).gameObject.SetActive(a.active);
+		}
 
 		internal void ResetState()
 		{
@@ -38,6 +48,13 @@ namespace UnityEngine
 		}
 
 		public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) { return new AnimatorStateInfo(); }
+	}
+
+	[Serializable]
+	public class StateActivation
+	{
+		public string state, path;
+		public bool active;
 	}
 
 	public abstract class StateMachineBehaviour : Object
