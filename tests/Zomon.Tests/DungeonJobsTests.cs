@@ -149,6 +149,70 @@ public class DungeonJobsTests : PlayedGame
 	}
 
 	[Fact]
+	public void AnAllysCorpseMarksItsDungeonWithHelpAndGivesPalCoinsOnTheBoard()
+	{
+		// Chests hold coins only, so the board is laid out the same each time.
+		UseSeed(seed => seed["chest_prizes"] = new JsonArray(new JsonArray("soft_coins/150", 1)));
+		PlayFirstGame();
+		const string search = "call userListScreen UserListScreen.GetAllies\nwait 1\ntype Zomon/popup/FrameRoot/Frame/SearchUser/InputField {0}\ncall Zomon/popup Popup.LeftButtonPressed\nwait 2";
+		Play("tap mainMenuToggle/Friends\nwait 3\n" + string.Format(search, "22222"));
+		Assert.Contains(Message + "Title: Invalid code", Screen());
+		// Bruno, whose team fell in the first dungeon, accepts allies at once.
+		Play("call Zomon/popup Popup.XButtonPressed\nwait 1\n" + string.Format(search, "222222") + "\ncall Zomon/popup Popup.XButtonPressed\nwait 1");
+		Play("tap mainMenuToggle/Quest\nwait 3\ntap dungeon_1\nwait 1");
+		Assert.Contains("dungeon_1/Start Button/Text: Help", Screen());
+
+		Play("tap \"dungeon_1/Start Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2\ncall Zomon/teamEditor TeamEditorScreen.ChooseThisTeamButtonPressed\nwait 3");
+		Assert.Contains("UID102: Bruno/prefab(Clone)/Type: ALLY", Screen());
+		Play("tap \"UID102: Bruno/prefab(Clone)\"\nwait 5");
+		PlayBoardUntil(() => Dungeon.Info.collectedPrizes.Any(p => p.type == Prize.Type.PAL_COINS));
+
+		Assert.Contains("prize: pal_coins/20", output.ToString());
+		Assert.DoesNotContain(Commands.Objects(), o => o.Contains("/corpse(Clone) "));
+	}
+
+	[Fact]
+	public void BeatingTheBossShowsTheRewardsAndOffersTheFacebookFriendWhoHelpedAnAlliance()
+	{
+		UseSeed(seed => {
+			seed["new_account"]["level"] = 3;
+			// One board that holds its boss alone.
+			seed["dungeon_content"]["1"]["boards"] = new JsonArray(new JsonObject {
+				["enemy_zomon_ids"] = new JsonArray(5), ["boss_zomon_index"] = 0, ["items"] = new JsonArray() });
+		});
+		// A new Facebook player; its next start signs in through Facebook and sends its friends (Aria).
+		FB.TestToken = "dungeon-friend-token";
+		FB.TestFriends = "fb-101:Aria";
+		try {
+			Start(server);
+			Play("wait 3\ncall Zomon Zomon.ConnectUsingFacebook\nwait 2\ncall Zomon/selectStartupTeam SelectStartupTeam.SelectTeam 0\nwait 1\ncall Zomon Zomon.CreateNewUser\nwait 3");
+			Start(server).Execute("wait 3");
+		}
+		finally {
+			FB.TestToken = null;
+			FB.TestFriends = null;
+		}
+		Play("tap mainMenuToggle/Quest\nwait 3\ntap dungeon_1\nwait 1\ntap \"dungeon_1/Start Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2\ncall Zomon/teamEditor TeamEditorScreen.ChooseThisTeamButtonPressed\nwait 3");
+		Assert.Contains("UID101: Aria/prefab(Clone)/Type: FRIEND", Screen());
+		Play("tap \"UID101: Aria/prefab(Clone)\"\nwait 5");
+
+		// The boss's block is broken (the blocks next to it lock and ignore taps), then the boss is fought.
+		string boss = Point("/bossFX(Clone) ");
+		PlayBoardUntil(() => !Commands.Objects().Any(o => Regex.IsMatch(o, @"/contents/block\w*\(Clone\) " + boss + "$")));
+		Play("call dungeonBoard DungeonBoard.UserClick " + boss + "\nwait 8");
+		for (int i = 0; i < 12 && !Screen().Contains("Capture/Title"); i++)
+			Play("call battleScene BattleScene.ButtonPressed\nwait 3");
+		Play("call Zomon/popup Popup.XButtonPressed\nwait 8\ncall battleScene BattleScene.UserTap 500,500\nwait 8");
+		Assert.Contains("DungeonInfo/Layout/Buttons/Start/Label: Close", Screen());
+		Assert.Contains("DungeonInfo/Layout/Results/XP: 60", Screen());
+
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
+		Assert.Contains("InviteAfterDungeon/Layout/Description: Aria helped you in this dungeon. Do you want to invite Aria as an ally?", Screen());
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
+		Assert.Contains(Message + "Title: Alliance requested", Screen());
+	}
+
+	[Fact]
 	public void PausingAndLeavingAbandonsTheDungeonAndGoesBackToTheMap()
 	{
 		EnterDungeon();
@@ -161,6 +225,9 @@ public class DungeonJobsTests : PlayedGame
 
 		Assert.DoesNotContain("dungeonBoard", Screen());
 		Assert.Contains("Zomon/mapRoot/contentDungeons/dungeon_2/Background/Text: Ember Cave", Screen());
+		// The map hid the left dungeon's start button; selecting it again brings it back.
+		Play("tap dungeon_1\nwait 1\ntap \"dungeon_1/Start Button\"\nwait 2");
+		Assert.Contains("DungeonInfo/Layout/Title/Name: Misty Shore", Screen());
 	}
 
 	// Every chest is a bomb that takes all the health.
