@@ -1,0 +1,67 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Example;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>
+/// The guided tutorial (job 61) played as a new guest does: each step's message frame tapped when it
+/// asks for a tap, else what the hand points at tapped (a button, a tab, a board block or a figure).
+/// </summary>
+public class TutorialTests : PlayedGame
+{
+	const string Battle = "Zomon/battleScene BattleScene.";
+
+	string State { get { return Regex.Matches(output.ToString(), @"\[TUTORIAL\] Entering state (\w+)").Last().Groups[1].Value; } }
+
+	static string PathOf(Transform t)
+	{
+		return t.parent == null ? "/" + t.name : PathOf(t.parent) + "/" + t.name;
+	}
+
+	static string Point(GameObject target)
+	{
+		Vector3 p = Camera.main.WorldToScreenPoint(target.transform.position);
+		return (int)p.x + "," + (int)p.y;
+	}
+
+	// What the tutorial asks for now: its frame's tap, or a tap on what its hand points at.
+	void DoWhatTheTutorialAsks()
+	{
+		Tutorial tutorial = Tutorial.Instance;
+		GameObject target = tutorial.handTarget;
+		if (Zomon.Instance.battleScene.gameObject.activeInHierarchy && !tutorial.tapToContinue && (target == null || target == Zomon.Instance.battleScene.button.gameObject)) {
+			bool won = Commands.Screen().Any(line => line.Contains("YOU WIN"));
+			Play(won ? "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4" : "call " + Battle + "ButtonPressed\nwait 6");
+		} else if (tutorial.tapToContinue)
+			Play("call Zomon/tutorial Tutorial.FrameTouched\nwait 3");
+		else if (target != null && (target.GetComponent<Button>() != null || target.GetComponent<Toggle>() != null))
+			Play("tap \"" + PathOf(target.transform) + "\"\nwait 3");
+		else if (target != null && Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy)
+			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + Point(target) + "\nwait 3");
+		else if (Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy) {
+			// No hand: the next closed block towards the board's monster, left of the stairs.
+			string block = Commands.Objects().Where(o => o.Contains("/blockWater(Clone) ") || o.Contains("/creaturePrefab")).OrderByDescending(o => int.Parse(o.Substring(o.LastIndexOf(' ') + 1).Split(',')[0])).First();
+			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + block.Substring(block.LastIndexOf(' ') + 1) + "\nwait 3");
+		} else
+			Play("wait 2");
+	}
+
+	[Fact]
+	public void Job61_ANewGuestPlaysTheTutorialToItsEnd()
+	{
+		UseSeed(seed => seed["new_account"]["in_tutorial"] = true);
+		Start(server);
+		Play("wait 3\ncall Zomon Zomon.ConnectAsGuest\nwait 1\ncall Zomon/selectStartupTeam SelectStartupTeam.SelectTeam 0\nwait 1\n"
+			+ "call Zomon Zomon.CreateNewUser\nwait 4");
+
+		for (int step = 0; step < 120 && Tutorial.Active; step++) {
+			if (State == "DUNGEON_1_TAP_BLOCK" && !output.ToString().Contains("refused"))
+				Play("# refused\ncall Zomon/dungeonBoard DungeonBoard.UserClick 266,935\nwait 2");
+			DoWhatTheTutorialAsks();
+		}
+
+		Assert.True(State == "FINISH", output.ToString().Substring(System.Math.Max(0, output.ToString().Length - 6000)));
+	}
+}
