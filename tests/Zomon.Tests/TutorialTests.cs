@@ -36,6 +36,9 @@ public class TutorialTests : PlayedGame
 			Play(won ? "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4" : "call " + Battle + "ButtonPressed\nwait 6");
 		} else if (tutorial.tapToContinue)
 			Play("call Zomon/tutorial Tutorial.FrameTouched\nwait 3");
+		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
+			// The dialog buttons: Left (basic ball), Right (confirm, start) and Extra (master ball).
+			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "Left" : target.name == "Master" ? "Extra" : "Right") + "ButtonPressed\nwait 4");
 		else if (target != null && (target.GetComponent<Button>() != null || target.GetComponent<Toggle>() != null))
 			Play("tap \"" + PathOf(target.transform) + "\"\nwait 3");
 		else if (target != null && Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy)
@@ -45,7 +48,7 @@ public class TutorialTests : PlayedGame
 			string block = Commands.Objects().Where(o => o.Contains("/blockWater(Clone) ") || o.Contains("/creaturePrefab")).OrderByDescending(o => int.Parse(o.Substring(o.LastIndexOf(' ') + 1).Split(',')[0])).First();
 			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + block.Substring(block.LastIndexOf(' ') + 1) + "\nwait 3");
 		} else
-			Play("wait 2");
+			Play("# " + State + " " + (target == null ? "" : PathOf(target.transform)) + " " + Zomon.CurrentScreen + "\nwait 2");
 	}
 
 	[Fact]
@@ -62,6 +65,7 @@ public class TutorialTests : PlayedGame
 			DoWhatTheTutorialAsks();
 		}
 
-		Assert.True(State == "FINISH", output.ToString().Substring(System.Math.Max(0, output.ToString().Length - 6000)));
+		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.Contains("Local notification")));
+		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
 	}
 }
