@@ -47,8 +47,14 @@ public class TutorialTests : PlayedGame
 			// No hand: the next closed block towards the board's monster, left of the stairs.
 			string block = Commands.Objects().Where(o => o.Contains("/blockWater(Clone) ") || o.Contains("/creaturePrefab")).OrderByDescending(o => int.Parse(o.Substring(o.LastIndexOf(' ') + 1).Split(',')[0])).First();
 			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + block.Substring(block.LastIndexOf(' ') + 1) + "\nwait 3");
-		} else
-			Play("# " + State + " " + (target == null ? "" : PathOf(target.transform)) + " " + Zomon.CurrentScreen + "\nwait 2");
+		} else if (target == null && Zomon.Popup.IsVisible())
+			Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
+		else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
+			Play("call Zomon Zomon.FigureViewerBackButtonPressed\nwait 3");
+		else {
+			output.WriteLine("# " + State + " " + (target == null ? "" : PathOf(target.transform)) + " " + Zomon.CurrentScreen);
+			Play("wait 2");
+		}
 	}
 
 	[Fact]
@@ -65,7 +71,7 @@ public class TutorialTests : PlayedGame
 			DoWhatTheTutorialAsks();
 		}
 
-		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.Contains("Local notification")));
+		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
 		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
 	}
 }
