@@ -87,6 +87,7 @@ namespace Example
 			BuildShop(zomon);
 			BuildTeams(zomon);
 			BuildLeague(zomon);
+			BuildTutorial(zomon);
 			main.SetActive(true);
 		}
 
@@ -98,5 +99,6 @@ namespace Example
 		static partial void BuildShop(Zomon zomon);
 		static partial void BuildTeams(Zomon zomon);
 		static partial void BuildLeague(Zomon zomon);
+		static partial void BuildTutorial(Zomon zomon);
 	}
 }
