@@ -39,6 +39,11 @@ public class TutorialTests : PlayedGame
 		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
 			// The dialog buttons: Left (basic ball), Right (confirm, start) and Extra (master ball).
 			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "Left" : target.name == "Master" ? "Extra" : "Right") + "ButtonPressed\nwait 4");
+		else if (target != null && target.name.StartsWith("Team Slot"))
+			// The team editor's pages are built as Team1..5 with MemberSlots/0..3 (the tutorial names Team0/Team Slot0..3).
+			Play("call Team1 TeamEditor.EditTeamMember " + target.name.Substring(9) + "\nwait 3");
+		else if (target != null && target.name == "Button" && target.transform.parent.name == "Team0")
+			Play("call Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
 		else if (target != null && (target.GetComponent<Button>() != null || target.GetComponent<Toggle>() != null))
 			Play("tap \"" + PathOf(target.transform) + "\"\nwait 3");
 		else if (target != null && Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy)
