@@ -39,6 +39,8 @@ public class TutorialTests : PlayedGame
 		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
 			// The dialog buttons: Left (basic ball), Right (confirm, start) and Extra (master ball).
 			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "Left" : target.name == "Master" ? "Extra" : "Right") + "ButtonPressed\nwait 4");
+		else if (target != null && tutorial.handTargetIsDungeon)
+			Play("tap \"" + PathOf(target.transform) + "/Start Button\"\nwait 3");
 		else if (target != null && target.name.StartsWith("Team Slot"))
 			// The team editor's pages are built as Team1..5 with MemberSlots/0..3 (the tutorial names Team0/Team Slot0..3).
 			Play("call Team1 TeamEditor.EditTeamMember " + target.name.Substring(9) + "\nwait 3");
@@ -49,9 +51,11 @@ public class TutorialTests : PlayedGame
 		else if (target != null && Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy)
 			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + Point(target) + "\nwait 3");
 		else if (Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy) {
-			// No hand: the next closed block towards the board's monster, left of the stairs.
-			string block = Commands.Objects().Where(o => o.Contains("/blockWater(Clone) ") || o.Contains("/creaturePrefab")).OrderByDescending(o => int.Parse(o.Substring(o.LastIndexOf(' ') + 1).Split(',')[0])).First();
-			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + block.Substring(block.LastIndexOf(' ') + 1) + "\nwait 3");
+			// No hand: the next closed block towards the board's monster (left of the stairs), the monster, the key, the stairs.
+			string block = Commands.Objects().Where(o => o.Contains("/contents/block")).OrderByDescending(o => int.Parse(o.Substring(o.LastIndexOf(' ') + 1).Split(',')[0])).FirstOrDefault();
+			GameObject monster = Zomon.DungeonBoard.GetAnyEnemyMonster(), key = Zomon.DungeonBoard.GetPickableKey(), stairs = Zomon.DungeonBoard.GetPickableDoor();
+			string point = block != null ? block.Substring(block.LastIndexOf(' ') + 1) : Point(monster ?? key ?? stairs);
+			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + point + "\nwait 3");
 		} else if (target == null && Zomon.Popup.IsVisible())
 			Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
 		else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
