@@ -41,6 +41,9 @@ public class TutorialTests : PlayedGame
 			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "Left" : target.name == "Master" ? "Extra" : "Right") + "ButtonPressed\nwait 4");
 		else if (target != null && tutorial.handTargetIsDungeon)
 			Play("tap \"" + PathOf(target.transform) + "/Start Button\"\nwait 3");
+		else if (target != null && target.name == "NextLevel Button")
+			// Held: the enhance scene's level-up button is enhanceScreen/levelUpButton (the tutorial names Bottom/NextLevel Button).
+			Play("call enhanceScreen/levelUpButton EventTrigger.OnPointerDown 0,0\nwait 5\ncall enhanceScreen/levelUpButton EventTrigger.OnPointerUp 0,0\nwait 3");
 		else if (target != null && target.name.StartsWith("Team Slot"))
 			// The team editor's pages are built as Team1..5 with MemberSlots/0..3 (the tutorial names Team0/Team Slot0..3).
 			Play("call Team1 TeamEditor.EditTeamMember " + target.name.Substring(9) + "\nwait 3");
@@ -74,13 +77,18 @@ public class TutorialTests : PlayedGame
 		Play("wait 3\ncall Zomon Zomon.ConnectAsGuest\nwait 1\ncall Zomon/selectStartupTeam SelectStartupTeam.SelectTeam 0\nwait 1\n"
 			+ "call Zomon Zomon.CreateNewUser\nwait 4");
 
-		for (int step = 0; step < 120 && Tutorial.Active; step++) {
-			if (State == "DUNGEON_1_TAP_BLOCK" && !output.ToString().Contains("refused"))
-				Play("# refused\ncall Zomon/dungeonBoard DungeonBoard.UserClick 266,935\nwait 2");
+		bool refused = false;
+		for (int step = 0; step < 400 && Tutorial.Active; step++) {
+			if (State == "DUNGEON_1_TAP_BLOCK" && !refused) {
+				// A block far from the highlighted one (the board's first column) is refused.
+				Play("call Zomon/dungeonBoard DungeonBoard.UserClick 266,935\nwait 2");
+				Assert.Equal("DUNGEON_1_TAP_BLOCK", State);
+				refused = true;
+			}
 			DoWhatTheTutorialAsks();
 		}
 
-		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
+		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.StartsWith("> call Zomon/battleScene") && !l.StartsWith("[Log] Entering state") && !l.StartsWith("[Log] Roll") && !l.Contains("team after") && !l.Contains("hit targets") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
 		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
 	}
 }
