@@ -12,19 +12,27 @@ namespace Example
 		static partial void BuildTeams(Zomon zomon)
 		{
 			// Team editor, saved inactive: its pages' OnEnable reads the tables, which exist only after
-			// Zomon.Start. One page a team under contents (child i is team i), each with its four member
-			// slots (tapped to edit the member, held for the 3D viewer) and its five dice slots (Dice,
-			// Frame and Rarity images, tapped to pick a die).
+			// Zomon.Start. The scroller sits in its container (moved by mode) and holds the contents.
+			// One page a team under contents (child i is team i), each with its four member slots
+			// (tapped to edit the member, held for the 3D viewer), its five dice slots (Dice, Frame and
+			// Rarity images, tapped to pick a die) and its choose button (shown when choosing a team).
 			zomon.teamEditor.gameObject.SetActive(false);
+			Object.Destroy(zomon.teamEditor.scroller.gameObject);
+			Object.Destroy(zomon.teamEditor.contents.gameObject);
+			zomon.teamEditor.scroller = zomon.teamEditor.transform.Find("Container/Scroller").gameObject.AddComponent<ScrollRect>();
+			zomon.teamEditor.contents = zomon.teamEditor.scroller.transform.Find("Inside/Content");
 			for (int team = 0; team < 5; team++) {
-				GameObject page = zomon.teamEditor.contents.Find("Team" + (team + 1)).gameObject;
+				GameObject page = zomon.teamEditor.contents.Find("Team" + team).gameObject;
+				Button choose = page.transform.Find("Button").gameObject.AddComponent<Button>();
+				choose.onClick.AddListener(zomon.teamEditor.ChooseThisTeamButtonPressed);
+				zomon.teamEditor.chooseButtons.Add(choose);
 				TeamEditor editor = page.AddComponent<TeamEditor>();
 				editor.teamIndex = team;
 				editor.memberSlots = new List<GameObject>();
 				editor.diceSlots = new List<GameObject>();
 				for (int i = 0; i < 4; i++) {
 					int slot = i;
-					GameObject member = page.transform.Find("MemberSlots/" + i).gameObject;
+					GameObject member = page.transform.Find("Team Slot" + i).gameObject;
 					member.AddComponent<HoldButton>().onClick.AddListener(() => editor.EditTeamMember(slot));
 					editor.memberSlots.Add(member);
 				}
@@ -51,7 +59,9 @@ namespace Example
 			}
 			zomon.charmScreen.missingTextLabel.transform.SetParent(zomon.charmScreen.missingModeWidgets.transform, false);
 			zomon.charmScreen.costLabel.transform.SetParent(zomon.charmScreen.availableModeWidgets.transform, false);
-			// Enhance: the level-up button's hold goes through its EventTrigger.
+			// Enhance: the level-up button (Bottom/NextLevel Button)'s hold goes through its EventTrigger.
+			zomon.enhanceScreen.levelUpButton.transform.SetParent(zomon.enhanceScreen.transform.Find("Bottom"), false);
+			zomon.enhanceScreen.levelUpButton.name = "NextLevel Button";
 			WirePointerHold(zomon.enhanceScreen.levelUpButton.gameObject, zomon.enhanceScreen.LevelUp_PointerDown, zomon.enhanceScreen.LevelUp_PointerUp);
 			// Confirm use item (potions): the pressable button's hold, routed to the popup.
 			WirePointerHold(zomon.popup.frame.Find("ConfirmUseItem/Buttons/Pressable").gameObject, zomon.popup.ConfirmUseItemPressableButton_PointerDown, zomon.popup.ConfirmUseItemPressableButton_PointerUp);

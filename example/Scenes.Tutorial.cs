@@ -15,6 +15,8 @@ namespace Example
 			zomon.tutorial.zomonsMenu.Find("Bottom/Enhance").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowEnhance);
 			zomon.tutorial.zomonsMenu.Find("Bottom/Engrave").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowEngrave);
 			zomon.tutorial.zomonsMenu.Find("Bottom/Charm").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowCharm);
+			// The message label sits inside its frame.
+			zomon.tutorial.messageLabel.transform.SetParent(zomon.tutorial.messageFrame, false);
 		}
 	}
 }

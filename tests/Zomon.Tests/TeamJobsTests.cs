@@ -63,7 +63,7 @@ public class TeamJobsTests : PlayedGame
 	public void TeamEditorFillsTheFourthSlotAndRefusesACreatureOverTheCost()
 	{
 		PlayRicherFirstGame();
-		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap teamEditor/contents/Team1/MemberSlots/3\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap \"teamEditor/Container/Scroller/Inside/Content/Team0/Team Slot3\"\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
 
 		string magmagor = Cells("inventoryScreen", "Magmagor")[0];
 		Assert.Equal("Cost\\nExceeded", Overlay(magmagor));
@@ -74,18 +74,18 @@ public class TeamJobsTests : PlayedGame
 		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 1\ncall popup Popup.OnSelectButtonPressed\nwait 3");
 
 		Assert.Equal(Creature("Rockbeetle").id, Player.Teams[0].members[3]);
-		Assert.Contains("Zomon/teamEditor/contents/Team1/costLabel: Cost: 14/20", Commands.Screen());
+		Assert.Contains("Zomon/teamEditor/Container/Scroller/Inside/Content/Team0/costLabel: Cost: 14/20", Commands.Screen());
 	}
 
 	[Fact]
 	public void DiceGoIntoAnOpenSlotAndALockedSlotOffersToBuyIt()
 	{
 		PlayRicherFirstGame();
-		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap teamEditor/contents/Team1/DiceSlots/4\nwait 1");
+		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap teamEditor/Container/Scroller/Inside/Content/Team0/DiceSlots/4\nwait 1");
 
 		Assert.Contains(Commands.Screen(), line => line.StartsWith("Zomon/popup/FrameRoot/Frame/BuyDiceSlot/"));
 
-		Play("call popup Popup.XButtonPressed\nwait 1\ntap teamEditor/contents/Team1/DiceSlots/1\nwait 2");
+		Play("call popup Popup.XButtonPressed\nwait 1\ntap teamEditor/Container/Scroller/Inside/Content/Team0/DiceSlots/1\nwait 2");
 		Play("tap " + Cells("diceInventoryScreen", "Fire die")[0] + "\nwait 3");
 
 		Assert.Equal("d0F", Player.Teams[0].dice[1]);
@@ -96,7 +96,7 @@ public class TeamJobsTests : PlayedGame
 	public void HoldingATeamSlotOrAnInventoryCellShowsThatCreatureIn3D()
 	{
 		PlayFirstGame();
-		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ncall teamEditor/contents/Team1/MemberSlots/0 HoldButton.OnPointerDown 0,0\nwait 1.5");
+		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ncall \"teamEditor/Container/Scroller/Inside/Content/Team0/Team Slot0\" HoldButton.OnPointerDown 0,0\nwait 1.5");
 
 		List<string> screen = Commands.Screen();
 		Assert.Contains("Zomon/figureViewerOverlay/Top/Label: Sharkellion", screen);
@@ -132,7 +132,7 @@ public class TeamJobsTests : PlayedGame
 	{
 		PlayFirstGame();
 		Play("call Zomon Zomon.ShowEnhance\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
-		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 2\ncall enhanceScreen/levelUpButton EventTrigger.OnPointerDown 0,0\nwait 5");
+		Play("tap " + Cells("inventoryScreen", "Rockbeetle")[0] + "\nwait 2\ncall \"enhanceScreen/Bottom/NextLevel Button\" EventTrigger.OnPointerDown 0,0\nwait 5");
 
 		Assert.Equal(2, Creature("Rockbeetle").level);
 		Assert.Contains("Zomon/topBar/goldLabel: 4,840", Commands.Screen());
@@ -264,13 +264,13 @@ public class TeamJobsTests : PlayedGame
 	public void TeamCostCountsTheOtherMembersOnlyAndInUseIsPerTeamButBlocksSelling()
 	{
 		PlayRicherFirstGame();
-		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap teamEditor/contents/Team1/MemberSlots/0\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("call Zomon Zomon.ShowTeamEditor\nwait 2\ntap \"teamEditor/Container/Scroller/Inside/Content/Team0/Team Slot0\"\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
 
 		Assert.Null(Overlay(Cells("inventoryScreen", "Magmagor")[0]));
 		Assert.Null(Overlay(Cells("inventoryScreen", "Sharkellion")[0]));
 		Assert.Equal("In Use", Overlay(Cells("inventoryScreen", "Batwing")[0]));
 
-		Play("call Zomon Zomon.Back\nwait 2\ntap teamEditor/contents/Team2/MemberSlots/0\nwait 2");
+		Play("call Zomon Zomon.Back\nwait 2\ntap \"teamEditor/Container/Scroller/Inside/Content/Team1/Team Slot0\"\nwait 2");
 
 		Assert.Null(Overlay(Cells("inventoryScreen", "Batwing")[0]));
 

@@ -42,13 +42,8 @@ public class TutorialTests : PlayedGame
 		else if (target != null && tutorial.handTargetIsDungeon)
 			Play("tap \"" + PathOf(target.transform) + "/Start Button\"\nwait 3");
 		else if (target != null && target.name == "NextLevel Button")
-			// Held: the enhance scene's level-up button is enhanceScreen/levelUpButton (the tutorial names Bottom/NextLevel Button).
-			Play("call enhanceScreen/levelUpButton EventTrigger.OnPointerDown 0,0\nwait 5\ncall enhanceScreen/levelUpButton EventTrigger.OnPointerUp 0,0\nwait 3");
-		else if (target != null && target.name.StartsWith("Team Slot"))
-			// The team editor's pages are built as Team1..5 with MemberSlots/0..3 (the tutorial names Team0/Team Slot0..3).
-			Play("call Team1 TeamEditor.EditTeamMember " + target.name.Substring(9) + "\nwait 3");
-		else if (target != null && target.name == "Button" && target.transform.parent.name == "Team0")
-			Play("call Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+			// Held until the level is reached.
+			Play("call \"" + PathOf(target.transform) + "\" EventTrigger.OnPointerDown 0,0\nwait 5\ncall \"" + PathOf(target.transform) + "\" EventTrigger.OnPointerUp 0,0\nwait 3");
 		else if (target != null && (target.GetComponent<Button>() != null || target.GetComponent<Toggle>() != null))
 			Play("tap \"" + PathOf(target.transform) + "\"\nwait 3");
 		else if (target != null && Zomon.Instance.dungeonBoard.gameObject.activeInHierarchy)
