@@ -57,8 +57,12 @@ namespace Server
 		{
 			State s = c.S;
 			JsonObject scores = new JsonObject();
-			foreach (var kv in c.A.DungeonScores.Where(kv => kv.Value > 0))
+			foreach (var kv in c.A.DungeonScores.Where(kv => kv.Value > 0)) {
 				scores[kv.Key.ToString()] = kv.Value;
+				// The tutorial plays dungeon d as its training dungeon d + 5000 (Tutorial.TrainingDungeon): won there, d is won.
+				if (State.S(s.DungeonRow(kv.Key), "section") == "training" && s.DungeonRow(kv.Key - 5000) != null)
+					scores[(kv.Key - 5000).ToString()] = kv.Value;
+			}
 			JsonObject answer = new JsonObject { ["dungeons"] = scores };
 			if (DateTime.UtcNow < s.EventEnds) {
 				answer["event_expires_in"] = State.SecondsUntil(s.EventEnds);

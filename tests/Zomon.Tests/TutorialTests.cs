@@ -31,7 +31,10 @@ public class TutorialTests : PlayedGame
 	{
 		Tutorial tutorial = Tutorial.Instance;
 		GameObject target = tutorial.handTarget;
-		if (Zomon.Instance.battleScene.gameObject.activeInHierarchy && !tutorial.tapToContinue && (target == null || target == Zomon.Instance.battleScene.button.gameObject)) {
+		if (target == null && !tutorial.tapToContinue && Zomon.Popup.IsVisible())
+			// No hand on a dialog: a capture that failed is skipped, any other dialog is closed by its right button.
+			Play("call Zomon/popup Popup." + (Zomon.Popup.GetCurrentDialog() is Popup.CaptureDialog ? "X" : "Right") + "ButtonPressed\nwait 3");
+		else if (Zomon.Instance.battleScene.gameObject.activeInHierarchy && !tutorial.tapToContinue && (target == null || target == Zomon.Instance.battleScene.button.gameObject)) {
 			bool won = Commands.Screen().Any(line => line.Contains("YOU WIN"));
 			Play(won ? "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4" : "call " + Battle + "ButtonPressed\nwait 6");
 		} else if (tutorial.tapToContinue)
@@ -54,9 +57,7 @@ public class TutorialTests : PlayedGame
 			GameObject monster = Zomon.DungeonBoard.GetAnyEnemyMonster(), key = Zomon.DungeonBoard.GetPickableKey(), stairs = Zomon.DungeonBoard.GetPickableDoor();
 			string point = block != null ? block.Substring(block.LastIndexOf(' ') + 1) : Point(monster ?? key ?? stairs);
 			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + point + "\nwait 3");
-		} else if (target == null && Zomon.Popup.IsVisible())
-			Play("call Zomon/popup Popup.RightButtonPressed\nwait 3");
-		else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
+		} else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
 			Play("call Zomon Zomon.FigureViewerBackButtonPressed\nwait 3");
 		else {
 			output.WriteLine("# " + State + " " + (target == null ? "" : PathOf(target.transform)) + " " + Zomon.CurrentScreen);
@@ -83,6 +84,7 @@ public class TutorialTests : PlayedGame
 			DoWhatTheTutorialAsks();
 		}
 
+		System.IO.File.WriteAllText("/tmp/tut16.log", output.ToString()); // TEMP
 		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.StartsWith("> call Zomon/battleScene") && !l.StartsWith("[Log] Entering state") && !l.StartsWith("[Log] Roll") && !l.Contains("team after") && !l.Contains("hit targets") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
 		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
 	}
