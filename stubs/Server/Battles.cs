@@ -368,6 +368,9 @@ namespace Server
 				b.Player.Set(s, 4, helper, s.Leader(helper), run.Health[4]);
 			if (b.Player.AllDead)
 				throw new GameError("battle_not_allowed", "Your zomons are dead");
+			// A dungeon whose content says leader_skill_full (the tutorial's rune dungeon) starts its first battle with the leader's skill bar full.
+			if (State.B(DungeonEndpoints.Content(s, run.DungeonId), "leader_skill_full") && b.BoardNumber == 0 && b.EnemyNumber == 0)
+				b.Player.Skill[0] = b.Player.MaxSkill[0];
 			b.PlayerDice = TeamDice(team);
 			if (b.Boss && DungeonEndpoints.IsEventDungeon(s, run.DungeonId))
 				SetBoss(s, b, OwnFight(s, c.A));

@@ -37,7 +37,11 @@ public class TutorialTests : PlayedGame
 		else if (Zomon.Instance.battleScene.gameObject.activeInHierarchy && !tutorial.tapToContinue && (target == null || target == Zomon.Instance.battleScene.button.gameObject)) {
 			bool won = Commands.Screen().Any(line => line.Contains("YOU WIN"));
 			Play(won ? "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4" : "call " + Battle + "ButtonPressed\nwait 6");
-		} else if (tutorial.tapToContinue)
+		} else if (target != null && target.transform.parent.parent == Zomon.Instance.battleScene.skillBox)
+			Play("call " + Battle + "SkillBox" + target.name + "ButtonPressed\nwait 4");
+		else if (target != null && target.transform.parent == Zomon.Instance.battleScene.figures)
+			Play("call " + Battle + "UserTap " + Point(target) + "\ncall " + Battle + "PointerUp " + Point(target) + "\nwait 2");
+		else if (tutorial.tapToContinue)
 			Play("call Zomon/tutorial Tutorial.FrameTouched\nwait 3");
 		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
 			// The dialog buttons: Left (basic ball), Right (confirm, start) and Extra (master ball).
