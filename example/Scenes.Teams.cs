@@ -59,6 +59,20 @@ namespace Example
 			}
 			zomon.charmScreen.missingTextLabel.transform.SetParent(zomon.charmScreen.missingModeWidgets.transform, false);
 			zomon.charmScreen.costLabel.transform.SetParent(zomon.charmScreen.availableModeWidgets.transform, false);
+			// Its mode widgets sit under Top: the selector's Engraved Button picks an engraved rune as the target,
+			// the available mode's Charm Button charms it.
+			Transform top = zomon.charmScreen.transform.Find("Top");
+			zomon.charmScreen.selectorModeWidgets.transform.SetParent(top, false);
+			zomon.charmScreen.selectorModeWidgets.name = "Selector";
+			zomon.charmScreen.availableModeWidgets.transform.SetParent(top, false);
+			zomon.charmScreen.availableModeWidgets.name = "Available";
+			top.Find("Selector/Engraved Button").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowCharmCreatureInventoryForTarget);
+			top.Find("Available/Charm Button").gameObject.AddComponent<Button>().onClick.AddListener(zomon.charmScreen.Charm);
+			// Engrave: the four rune slots under Bottom, tapped to pick a rune for the slot.
+			for (int i = 1; i <= 4; i++) {
+				int slot = i;
+				zomon.engraveScreen.transform.Find("Bottom/Engrave Slot " + i).gameObject.AddComponent<Button>().onClick.AddListener(() => zomon.engraveScreen.SelectRuneSlot(slot));
+			}
 			// Enhance: the level-up button (Bottom/NextLevel Button)'s hold goes through its EventTrigger.
 			zomon.enhanceScreen.levelUpButton.transform.SetParent(zomon.enhanceScreen.transform.Find("Bottom"), false);
 			zomon.enhanceScreen.levelUpButton.name = "NextLevel Button";
