@@ -16,13 +16,14 @@ namespace Example
 			pvp.teamScroller.leftArrow = pvp.teamScroller.transform.Find("Left Arrow");
 			pvp.teamScroller.rightArrow = pvp.teamScroller.transform.Find("Right Arrow");
 			for (int i = 0; i < 3; i++) {
-				Transform foe = new GameObject("Foe " + i).transform;
-				foe.SetParent(pvp.transform.Find("Bottom/Contents"), false);
+				int index = i;
+				Transform foe = new GameObject(i == 0 ? "PVP Foe" : "PVP Foe (" + i + ")").transform;
+				foe.SetParent(pvp.transform.Find("Bottom/Contents/Inside"), false);
 				foreach (string part in new[] { "Slot", "Rank", "Label", "Button", "Wait" })
 					foe.Find(part);
 				foe.Find("Slot/Level").gameObject.AddComponent<Text>();
 				foe.Find("Label").gameObject.AddComponent<Text>();
-				foe.Find("Button").gameObject.AddComponent<HoldButton>();
+				foe.Find("Button").gameObject.AddComponent<HoldButton>().onClick.AddListener(() => pvp.FightButtonPressed(index));
 				pvp.foeContainers.Add(foe);
 			}
 			for (int rank = 0; rank <= 20; rank++)

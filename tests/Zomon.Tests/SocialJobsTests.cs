@@ -55,13 +55,13 @@ public class SocialJobsTests : PlayedGame
 		Assert.Contains("Zomon/pvpScreen/playerRankFrame/Label: 20", screen);
 		Assert.Contains("Zomon/pvpScreen/teamScroller/Teams/Team 0/Team Slot 0/Level: Lv.1", screen);
 		for (int foe = 0; foe < 3; foe++)
-			Assert.Contains("Zomon/pvpScreen/Bottom/Contents/Foe " + foe + "/Slot/Level: Lv.", screen);
+			Assert.Contains("Zomon/pvpScreen/Bottom/Contents/Inside/PVP Foe" + (foe == 0 ? "" : " (" + foe + ")") + "/Slot/Level: Lv.", screen);
 
 		Play("call pvpScreen PVPScreen.RefreshButtonPressed\nwait 1");
 		Assert.Contains(Message + "Title: Refresh rivals list", Screen());
 		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 3");
 		Assert.Contains("Zomon/topBar/jewelsLabel: 90", Screen());
-		Assert.Contains("Zomon/pvpScreen/Bottom/Contents/Foe 2/Label: ", Screen());
+		Assert.Contains("Zomon/pvpScreen/Bottom/Contents/Inside/PVP Foe (2)/Label: ", Screen());
 
 		// The second team page holds no dice.
 		Play("tap \"pvpScreen/teamScroller/Right Arrow\"\nwait 2\ncall pvpScreen PVPScreen.FightButtonPressed 0\nwait 1");
