@@ -35,8 +35,9 @@ public class TutorialTests : PlayedGame
 			// No hand on a dialog: a capture that failed is skipped, any other dialog is closed by its right button.
 			Play("call Zomon/popup Popup." + (Zomon.Popup.GetCurrentDialog() is Popup.CaptureDialog ? "X" : "Right") + "ButtonPressed\nwait 3");
 		else if (Zomon.Instance.battleScene.gameObject.activeInHierarchy && !tutorial.tapToContinue && (target == null || target == Zomon.Instance.battleScene.button.gameObject)) {
-			bool won = Commands.Screen().Any(line => line.Contains("YOU WIN"));
-			Play(won ? "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4" : "call " + Battle + "ButtonPressed\nwait 6");
+			// The roll button when it shows, else a tap on the scene (past the battle's end and its rank).
+			bool roll = Zomon.Instance.battleScene.button.gameObject.activeInHierarchy;
+			Play(roll ? "call " + Battle + "ButtonPressed\nwait 6" : "call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 2");
 		} else if (target != null && target.transform.parent.parent == Zomon.Instance.battleScene.skillBox)
 			Play("call " + Battle + "SkillBox" + target.name + "ButtonPressed\nwait 4");
 		else if (target != null && target.transform.parent == Zomon.Instance.battleScene.figures)
