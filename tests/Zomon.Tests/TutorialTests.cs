@@ -42,6 +42,8 @@ public class TutorialTests : PlayedGame
 			Play("call " + Battle + "SkillBox" + target.name + "ButtonPressed\nwait 4");
 		else if (target != null && target.transform.parent == Zomon.Instance.battleScene.figures)
 			Play("call " + Battle + "UserTap " + Point(target) + "\ncall " + Battle + "PointerUp " + Point(target) + "\nwait 2");
+		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Instance.gachaScreen.transform) + "/"))
+			Play("call gachaScreen GachaScreen.OnTouch " + Point(target) + "\nwait 3");
 		else if (tutorial.tapToContinue)
 			Play("call Zomon/tutorial Tutorial.FrameTouched\nwait 3");
 		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
