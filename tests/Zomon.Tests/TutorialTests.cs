@@ -64,7 +64,10 @@ public class TutorialTests : PlayedGame
 			GameObject monster = Zomon.DungeonBoard.GetAnyEnemyMonster(), key = Zomon.DungeonBoard.GetPickableKey(), stairs = Zomon.DungeonBoard.GetPickableDoor();
 			string point = block != null ? block.Substring(block.LastIndexOf(' ') + 1) : Point(monster ?? key ?? stairs);
 			Play("call Zomon/dungeonBoard DungeonBoard.UserClick " + point + "\nwait 3");
-		} else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
+		} else if (target == null && Zomon.CurrentScreen == Zomon.Screen.GACHA && !tutorial.disableInput)
+			// The pulled creature's viewer, left by its back button.
+			Play("call gachaScreen GachaScreen.BackButtonPressed\nwait 3");
+		else if (Zomon.CurrentScreen == Zomon.Screen.FIGURE_VIEWER)
 			Play("call Zomon Zomon.FigureViewerBackButtonPressed\nwait 3");
 		else {
 			output.WriteLine("# " + State + " " + (target == null ? "" : PathOf(target.transform)) + " " + Zomon.CurrentScreen);
