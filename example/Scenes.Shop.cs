@@ -11,6 +11,8 @@ namespace Example
 			UnityEngine.Transform buttons = zomon.popup.frame.Find("InventoryFull/Layout/Buttons");
 			buttons.Find("1").gameObject.AddComponent<Button>().onClick.AddListener(zomon.popup.LeftButtonPressed);
 			buttons.Find("2").gameObject.AddComponent<Button>().onClick.AddListener(zomon.popup.RightButtonPressed);
+			// The gacha viewer's fade: black (the viewer destroyed) at 0.3 s of its 0.5 s, the prize sliding in after.
+			zomon.gachaScreen.fadeToBlackTime = 0.3f;
 		}
 	}
 }

@@ -86,9 +86,11 @@ public class TutorialTests : PlayedGame
 		bool refused = false;
 		for (int step = 0; step < 400 && Tutorial.Active; step++) {
 			if (State == "DUNGEON_1_TAP_BLOCK" && !refused) {
-				// A block far from the highlighted one (the board's first column) is refused.
+				// A block far from the highlighted one (the board's first column) is refused: it stays closed.
+				Assert.Contains(Commands.Objects(), o => o.Contains("/contents/block") && o.EndsWith(" 266,935"));
 				Play("call Zomon/dungeonBoard DungeonBoard.UserClick 266,935\nwait 2");
 				Assert.Equal("DUNGEON_1_TAP_BLOCK", State);
+				Assert.Contains(Commands.Objects(), o => o.Contains("/contents/block") && o.EndsWith(" 266,935"));
 				refused = true;
 			}
 			DoWhatTheTutorialAsks();
@@ -97,5 +99,13 @@ public class TutorialTests : PlayedGame
 		System.IO.File.WriteAllText("/tmp/tut16.log", output.ToString()); // TEMP
 		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.StartsWith("> call Zomon/battleScene") && !l.StartsWith("[Log] Entering state") && !l.StartsWith("[Log] Roll") && !l.Contains("team after") && !l.Contains("hit targets") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
 		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
+		Assert.True(refused);
+		// The player's screens are free again, and the server was told: the next start resumes outside the tutorial.
+		Play("wait 2\ntap mainMenuToggle/Zomons\nwait 2\ncall Zomon Zomon.ShowTeamEditor\nwait 2");
+		Assert.Equal(Zomon.Screen.TEAM_EDITOR, Zomon.CurrentScreen);
+		Start(server).Execute("wait 5");
+		Assert.False(Tutorial.Active);
+		Assert.False(Player.InTutorial);
+		Assert.Equal(Zomon.Screen.ZOMONS, Zomon.CurrentScreen);
 	}
 }
