@@ -96,7 +96,6 @@ public class TutorialTests : PlayedGame
 			DoWhatTheTutorialAsks();
 		}
 
-		System.IO.File.WriteAllText("/tmp/tut16.log", output.ToString()); // TEMP
 		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.StartsWith("> call Zomon/battleScene") && !l.StartsWith("[Log] Entering state") && !l.StartsWith("[Log] Roll") && !l.Contains("team after") && !l.Contains("hit targets") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
 		Assert.True(State == "FINISH", log.Substring(System.Math.Max(0, log.Length - 5000)));
 		Assert.True(refused);
