@@ -14,13 +14,6 @@ public class AccountJobsTests : PlayedGame
 {
 	const string Dialog = "Zomon/popup/FrameRoot/Frame/";
 
-	public override void Dispose()
-	{
-		FB.Logout();
-		FB.TestToken = null;
-		base.Dispose();
-	}
-
 	static bool Shows(string path)
 	{
 		return GameObject.Find(path) != null;

@@ -15,15 +15,6 @@ using Xunit;
 public class BattleJobsTests : PlayedGame
 {
 	const string Battle = "Zomon/battleScene BattleScene.";
-	readonly string previousFacebookToken = FB.TestToken;
-
-	public override void Dispose()
-	{
-		FB.Logout();
-		FB.TestToken = previousFacebookToken;
-		base.Dispose();
-	}
-
 	// The special map (and its event) is for Facebook players: the sample's first game, signed in with Facebook.
 	void PlayFirstGameWithFacebook([CallerFilePath] string here = null)
 	{

@@ -15,13 +15,6 @@ public class DungeonJobsTests : PlayedGame
 {
 	const string Message = "Zomon/popup/FrameRoot/Frame/Message/";
 
-	// The Facebook identity signed in by a test is not the next test's.
-	public override void Dispose()
-	{
-		FB.Logout();
-		base.Dispose();
-	}
-
 	string Screen()
 	{
 		return string.Join("\n", Commands.Screen());

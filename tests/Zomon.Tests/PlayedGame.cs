@@ -19,9 +19,14 @@ public abstract class PlayedGame : IDisposable
 	protected readonly StringWriter output = new StringWriter();
 	protected Commands commands;
 	readonly Action<LogType, string> previousSink = EngineHost.LogSink;
+	readonly string previousFacebookToken = FB.TestToken, previousFacebookFriends = FB.TestFriends;
 
+	// The Facebook identity that a test signs in, and its settings, are not the next test's.
 	public virtual void Dispose()
 	{
+		FB.Logout();
+		FB.TestToken = previousFacebookToken;
+		FB.TestFriends = previousFacebookFriends;
 		EngineHost.Reset();
 		ForgetPlayer();
 		EngineHost.LogSink = previousSink;
