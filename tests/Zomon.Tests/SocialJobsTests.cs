@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using Example;
@@ -151,6 +152,101 @@ public class SocialJobsTests : PlayedGame
 		// The client knows the season is over before the server is asked again.
 		Play("tap mainMenuToggle/League\nwait 2");
 		Assert.Contains(Message + "Title: League under construction", Screen());
+	}
+
+	const string Battle = "Zomon/battleScene BattleScene.";
+
+	// Die faces set to misses only: rolling it never matches a figure's type.
+	static void NeverHits(JsonObject seed, params string[] dice)
+	{
+		foreach (JsonNode row in seed["tables"]["dice"]["rows"].AsArray())
+			if (Array.IndexOf(dice, (string)row[0]) >= 0)
+				for (int face = 4; face < 10; face++)
+					row[face] = face == 9 ? 6 : 0;
+	}
+
+	// Foes roll the darkness die only, which never hits; every rival's team is one Froggle of level 1.
+	static void WeakFoes(JsonObject seed)
+	{
+		NeverHits(seed, "d0D");
+		foreach (var type in seed["rules"]["enemy_dice_codes"].AsObject().ToArray())
+			seed["rules"]["enemy_dice_codes"][type.Key] = "d0D";
+		foreach (JsonNode player in seed["players"].AsArray())
+			player["team"] = JsonNode.Parse("[{\"zomon_id\": 5, \"level\": 1}]");
+	}
+
+	// Roll until the battle's result shows, then tap through it (and the League rank) back to the screen.
+	void FightToTheEnd(string result)
+	{
+		for (int turn = 0; turn < 40 && !Screen().Contains("yourTurnFrame: YOU "); turn++)
+			Play("call " + Battle + "ButtonPressed\nwait 6");
+		Assert.Contains("Zomon/battleScene/yourTurnFrame: " + result, Screen());
+	}
+
+	void TapBattle()
+	{
+		Play("call " + Battle + "UserTap 540,960\ncall " + Battle + "PointerUp 540,960\nwait 4");
+	}
+
+	[Fact]
+	public void LeagueFightIsWonItsRankStarShownAndBackInTheLeague()
+	{
+		UseSeed(WeakFoes);
+		PlayFirstGame();
+
+		Play("tap mainMenuToggle/League\nwait 3\ncall pvpScreen PVPScreen.FightButtonPressed 0\nwait 8");
+		FightToTheEnd("YOU WIN");
+		TapBattle();
+		Assert.Contains("Zomon/battleScene/rankFrame/Container/Right/Contents/Label: 20", Screen());
+		Assert.True(Zomon.Instance.battleScene.rankFrame.Find("Container/Right/Contents/Star0").gameObject.activeSelf);
+		TapBattle();
+
+		string screen = Screen();
+		Assert.False(Zomon.Instance.battleScene.gameObject.activeInHierarchy);
+		Assert.Contains("Zomon/pvpScreen/battlesLabel: 4/5", screen);
+		Assert.Contains("Zomon/pvpScreen/pvpCoinsLabel: 220", screen);
+		Assert.Contains("Zomon/pvpScreen/Bottom/Contents/Inside/PVP Foe/Label: ", screen);
+	}
+
+	[Fact]
+	public void LeagueFightIsLostAndLivesAreRefilledFromNone()
+	{
+		UseSeed(seed => {
+			NeverHits(seed, "d0W", "d1U");
+			foreach (JsonNode level in seed["player_levels"].AsArray())
+				level["pvp_energy_max"] = 1;
+		});
+		PlayFirstGame();
+
+		Play("tap mainMenuToggle/League\nwait 3\ncall pvpScreen PVPScreen.FightButtonPressed 0\nwait 8");
+		FightToTheEnd("YOU LOSE");
+		TapBattle();
+		TapBattle();
+		Assert.Contains("Zomon/pvpScreen/battlesLabel: <color=\"red\">0</color>/1", Screen());
+
+		Play("call pvpScreen PVPScreen.FightButtonPressed 0\nwait 1");
+		Assert.Contains(Message + "Title: Refill your lifes", Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 3");
+		Assert.Contains("Zomon/pvpScreen/battlesLabel: 1/1", Screen());
+		Assert.Contains("Zomon/topBar/jewelsLabel: 90", Screen());
+	}
+
+	[Fact]
+	public void ColiseumLevelIsWonAndItsChestOpened()
+	{
+		UseSeed(seed => { WeakFoes(seed); seed["new_account"]["level"] = 3; });
+		PlayFirstGame();
+
+		Play("call Zomon Zomon.ShowColiseum\nwait 3\ntap \"Level 1/Foe Team/Button\"\nwait 8");
+		FightToTheEnd("YOU WIN");
+		TapBattle();
+		Assert.Contains("Zomon/coliseumScreen/levelsContents/Level 1/Foe Team/State/Text: Win", Screen());
+
+		Play("tap \"Level 1/Chest/Button\"\nwait 3");
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/ColiseumRewards/Layout/Info/Gold: 500", Screen());
+		Play("call Zomon/popup Popup.RightButtonPressed\nwait 4");
+		Assert.Contains("Zomon/topBar/goldLabel: 5,500", Screen());
+		Assert.Contains("Zomon/coliseumScreen/coliseumCoinsLabel: 150", Screen());
 	}
 
 	[Fact]
