@@ -250,8 +250,11 @@ public class ShopJobsTests : PlayedGame
 		Play(Right);
 		Assert.Equal(3, Player.TeamDiceSlots);
 		Assert.Equal(0, Player.HardCoins);
-		// The dialog stays open: its refresh of the League screen throws on the league screen's empty lists.
-		Play(Close + "call pvpScreen PVPScreen.TeamDicePressed 0 3\nwait 1\n" + Right);
+		// The dialog closes and the third slot takes a die.
+		Assert.DoesNotContain(Commands.Screen(), line => line.StartsWith(Dialog + "BuyDiceSlot/"));
+		Play("call pvpScreen PVPScreen.TeamDicePressed 0 2\nwait 2");
+		Assert.Contains(Commands.Screen(), line => line.StartsWith("Zomon/diceInventoryScreen/"));
+		Play("call Zomon Zomon.Back\nwait 2\ncall pvpScreen PVPScreen.TeamDicePressed 0 3\nwait 1\n" + Right);
 		Shows("You need 200 more jewels! Do you want to buy them?");
 	}
 
