@@ -212,7 +212,8 @@ namespace Server
 		/// <summary>The seed file, whose data version is read again on each answer so that it can change while the server runs.</summary>
 		public string SeedPath;
 		public int MinClientVersion;
-		public Random Rng = new Random();
+		/// <summary>Seeded from the seed file's settings.random_seed, so that runs repeat.</summary>
+		public Random Rng;
 		public List<Account> Accounts = new List<Account>();
 		public List<ImMessage> ImMessages = new List<ImMessage>();
 		public List<JsonObject> Winners = new List<JsonObject>();
@@ -231,6 +232,7 @@ namespace Server
 		{
 			Seed = seed;
 			MinClientVersion = minClientVersion;
+			Rng = new Random(I(Seed["settings"], "random_seed"));
 			EventEnds = DateTime.UtcNow.AddSeconds(I(Seed["event"], "length_seconds"));
 			foreach (JsonObject machine in Arr(Seed["gachas"]))
 				if (I(machine, "limited_zomon_id") != 0)
