@@ -450,7 +450,7 @@ namespace Server
 			return StartAnswer(c, b);
 		}
 
-		/// <summary>A raid boss fight (own or an ally's shared one) for the event's energy cost; a retry omits team_slot.</summary>
+		/// <summary>A raid boss fight (own or an ally's shared one, not while another player fights it) for the event's energy cost; a retry omits team_slot.</summary>
 		static JsonObject BattleEvent(Call c)
 		{
 			State s = c.S;
@@ -458,6 +458,8 @@ namespace Server
 			if (fight == null || fight.Health <= 0 || fight.ExpiresAt < DateTime.UtcNow
 				|| (fight.OwnerId != c.A.Id && !(fight.Shared && c.A.Allies.Contains(fight.OwnerId))))
 				throw new GameError("battle_not_allowed", "That boss cannot be fought");
+			if (s.Accounts.Any(o => o != c.A && o.Battle != null && !o.Battle.Over && o.Battle.EventBoss && o.Battle.FightId == fight.Id))
+				throw new GameError("battle_not_allowed", "The boss is fighting another player");
 			int slot;
 			if (c.Has("team_slot"))
 				slot = c.Int("team_slot");
