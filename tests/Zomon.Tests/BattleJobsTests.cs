@@ -15,12 +15,14 @@ using Xunit;
 public class BattleJobsTests : PlayedGame
 {
 	const string Battle = "Zomon/battleScene BattleScene.";
-	// The special map (and its event) is for Facebook players: the sample's first game, signed in with Facebook.
-	void PlayFirstGameWithFacebook([CallerFilePath] string here = null)
+	// The special map (and its event) is for Facebook players: the sample's first game, signed in with Facebook
+	// (a new program: no Facebook session of an earlier one).
+	void PlayFirstGameWithFacebook(string folder = null, [CallerFilePath] string here = null)
 	{
+		FB.Logout();
 		FB.TestToken = "battle-" + Guid.NewGuid().ToString("N");
 		string sample = File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "..", "example", "first-game.txt"));
-		Start(server).Run(new StringReader(sample.Replace("Zomon.ConnectAsGuest", "Zomon.ConnectUsingFacebook")));
+		Start(server, folder).Run(new StringReader(sample.Replace("Zomon.ConnectAsGuest", "Zomon.ConnectUsingFacebook")));
 		Play("tap mainMenuToggle/Quest\nwait 3\ntap \"Special Dungeons Toggle\"\nwait 3");
 	}
 
@@ -338,6 +340,62 @@ public class BattleJobsTests : PlayedGame
 		Play(EventDungeon);
 		Assert.False(Shows("Frame/EventBossFight/"));
 		Assert.Contains("Zomon/popup/FrameRoot/Frame/DungeonInfo/Layout/Event Title/Name: Magma Rising Magma Rift", Commands.Screen());
+	}
+
+	// A later start of a Facebook player's program on its data folder, on the special map.
+	void StartAgain(string token, string folder = null)
+	{
+		FB.Logout();
+		FB.TestToken = token;
+		Start(server, folder).Execute("wait 3");
+		Play("tap mainMenuToggle/Quest\nwait 3\ntap \"Special Dungeons Toggle\"\nwait 3");
+	}
+
+	[Fact]
+	public void Job28_ABossThatAnAllyIsFightingIsBusyUntilTheAllysBattleEnds()
+	{
+		EventBossOnTheFirstBoard(12, 20);
+		// The ally: a new Facebook player on a data folder of its own.
+		string ally = Path.Combine(dataFolder, "ally");
+		PlayFirstGameWithFacebook(ally);
+		string allyToken = FB.TestToken, allyCode = Player.SearchCode;
+		// The owner asks the ally for an alliance by its code, finds the boss, loses and shares it.
+		PlayFirstGameWithFacebook();
+		string ownerToken = FB.TestToken, owner = "UID" + Player.ID + ": " + Player.Name;
+		Play("tap mainMenuToggle/Friends\nwait 3\ncall userListScreen UserListScreen.GetAllies\nwait 1\ntype Zomon/popup/FrameRoot/Frame/SearchUser/InputField " + allyCode
+			+ "\ncall Zomon/popup Popup.LeftButtonPressed\nwait 2\ntap mainMenuToggle/Quest\nwait 3\ntap \"Special Dungeons Toggle\"\nwait 3\n"
+			+ EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 4");
+		FightAMonster();
+		RollUntilTheEnd();
+		TapBattle();
+		Play("wait 3\ncall Zomon/popup Popup.RightButtonPressed\nwait 3");
+
+		// The ally accepts; its next start sees the shared boss, whose map icon opens it: Fight, then the program is left mid-battle.
+		StartAgain(allyToken, ally);
+		Play("tap mainMenuToggle/Friends\nwait 3\ntap \"userListScreen/Viewport/contents/" + owner + "/prefab(Clone)/AcceptRequest\"\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 3");
+		FightTheAllysBoss(allyToken, ally);
+
+		// The owner's Fight: the boss is busy.
+		StartAgain(ownerToken);
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Assert.False(InBattle);
+		Assert.Contains("Zomon/popup/FrameRoot/Frame/Message/Description: Sorry, but the boss seems to be busy fighting with an ally!", Commands.Screen());
+
+		// Once the ally's next battle on it is left (pause, Leave), the owner fights it again.
+		FightTheAllysBoss(allyToken, ally);
+		Play("call " + Battle + "Pause\nwait 1\ncall Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 4");
+		StartAgain(ownerToken);
+		Play(EventDungeon + "\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Assert.True(InBattle);
+	}
+
+	// The ally's program started anew; the owner's boss icon on the special map opens the boss (its listener), Fight.
+	void FightTheAllysBoss(string token, string folder)
+	{
+		StartAgain(token, folder);
+		Zomon.Popup.ShowEventBossFight(Dungeon.Event.allyFights.Single());
+		Play("wait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Assert.True(InBattle);
 	}
 
 	[Fact]

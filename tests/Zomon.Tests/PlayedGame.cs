@@ -66,13 +66,13 @@ public abstract class PlayedGame : IDisposable
 		Player.coliseumShopExpired = false;
 	}
 
-	/// <summary>A new start of the program on the test's data folder.</summary>
-	protected Commands Start(WebApplication against)
+	/// <summary>A new start of the program on the test's data folder (or another one, e.g. a second player's).</summary>
+	protected Commands Start(WebApplication against, string folder = null)
 	{
 		EngineHost.Reset();
 		ForgetPlayer();
 		EngineHost.LogSink = (type, line) => output.WriteLine("[" + type + "] " + line);
-		Scenes.Register(new Example.Settings { ServerUrl = against.Urls.First(), DataFolder = dataFolder });
+		Scenes.Register(new Example.Settings { ServerUrl = against.Urls.First(), DataFolder = folder ?? dataFolder });
 		EngineHost.LoadScene(Scenes.Loader);
 		return commands = new Commands(output);
 	}
