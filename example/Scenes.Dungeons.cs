@@ -26,6 +26,17 @@ namespace Example
 					icon.activations.Add(new StateActivation { state = "Selected", path = path, active = true });
 					icon.activations.Add(new StateActivation { state = "Unselected", path = path, active = false });
 				}
+				// The player icon (also an ally's event boss) is a button with a start button; it and the dungeon
+				// icon's event boss (hidden until the event has one) hold a health bar with its mask and a dead mark.
+				GameObject player = map.GetComponent<Map>().playerIconObject;
+				player.AddComponent<Button>();
+				player.transform.Find("Start Button").gameObject.AddComponent<Button>();
+				Transform boss = map.GetComponent<Map>().dungeonObject.transform.Find("Button/EventBoss");
+				boss.gameObject.SetActive(false);
+				foreach (Transform bossIcon in new[] { player.transform, boss }) {
+					bossIcon.Find("Health Bar/Mask").parent.gameObject.SetActive(false);
+					bossIcon.Find("Dead").gameObject.SetActive(false);
+				}
 			}
 
 			// Dungeon info dialog: the prize template, copied for each prize.

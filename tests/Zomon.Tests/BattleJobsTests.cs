@@ -389,12 +389,11 @@ public class BattleJobsTests : PlayedGame
 		Assert.True(InBattle);
 	}
 
-	// The ally's program started anew; the owner's boss icon on the special map opens the boss (its listener), Fight.
+	// The ally's program started anew; a tap on the owner's boss icon on the special map opens the boss, Fight.
 	void FightTheAllysBoss(string token, string folder)
 	{
 		StartAgain(token, folder);
-		Zomon.Popup.ShowEventBossFight(Dungeon.Event.allyFights.Single());
-		Play("wait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
+		Play("tap \"dungeon_300/playerIconObject(Clone)\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon Zomon.DungeonTeamChoosed 0\nwait 3");
 		Assert.True(InBattle);
 	}
 
