@@ -466,7 +466,7 @@ public partial class Popup : PopupController
 			var wasNormalDungeon = dungeon != null && dungeon.section == Dungeon.Section.NORMAL;
 			if (wasNormalDungeon)
 			{
-				ShowAskForHelp();
+				ShowAskForHelp(afterBattle);
 			}
 			else
 			{
@@ -480,13 +480,13 @@ public partial class Popup : PopupController
 		ShowDialog(dialog, false);
 	}
 
-	public void ShowAskForHelp()
+	public void ShowAskForHelp(bool afterBattle = true)
 	{
 		MessageDialog dialog = new MessageDialog("Leaving the dungeon", "Do you want to send a help request?\n\nIf a friend finds your corpse soon, you could still recover your loot!", "Back", "Leave", "Yes");
 		
 		System.Action backAction = () => {
 			Hide();
-			ShowDungeonLeaveConfirmation();
+			ShowDungeonLeaveConfirmation(afterBattle);
 		};
 		dialog.close += backAction;
 		dialog.left += backAction;

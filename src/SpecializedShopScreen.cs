@@ -58,8 +58,9 @@ public class SpecializedShopScreen : MonoBehaviour
 		set {
 			if (!dirty && value && GetComponent<AutoHide> ().IsVisibleInHierarchy ()) {
 				UpdateContents ();
+			} else {
+				dirty = value;
 			}
-			dirty = value;
 		}
 	}
 

@@ -261,6 +261,10 @@ public class DungeonJobsTests : PlayedGame
 
 		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2");
 		Assert.Contains(Message + "Title: Leaving the dungeon", Screen());
+		// Back, then No: the death dialog again, as no battle was fought.
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.LeftButtonPressed\nwait 2");
+		Assert.Contains(Message + "Title: Your Zomons are dead!", Screen());
+		Play("call Zomon/popup Popup.LeftButtonPressed\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 2");
 		Play("call Zomon/popup Popup.ExtraButtonPressed\nwait 4");
 
 		Assert.DoesNotContain("dungeonBoard", Screen());
@@ -354,5 +358,18 @@ public class DungeonJobsTests : PlayedGame
 		Play("call Zomon/popup Popup.RightButtonPressed\nwait 1\ntap \"Cell 1: 1/prefab(Clone)/Purchase Button\"\nwait 2");
 
 		Assert.Contains(Message + "Description: You need 280 more jewels! Do you want to buy them?", Screen());
+	}
+
+	[Fact]
+	public void TheBlackMarketsRefillLetsASoldOutItemBeBoughtAgainWithoutLeaving()
+	{
+		UseSeed(seed => seed["new_account"]["hard_coins"] = 200);
+		OpenSpecialMap();
+		const string buy = "tap \"Cell 0: 0/prefab(Clone)/Purchase Button\"\nwait 2\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall Zomon/popup Popup.RightButtonPressed\nwait 1\n";
+		Play("tap map_icon_1\nwait 1\ntap \"map_icon_1/Start Button\"\nwait 3\n" + buy);
+		Play("tap \"Black Market Panel/Button\"\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\n" + buy);
+
+		Assert.Contains("Zomon/topBar/jewelsLabel: 20", Screen());
+		Assert.Contains("Cell 0: 0/prefab(Clone)/You have/Text: you have 3", Screen());
 	}
 }
