@@ -519,7 +519,8 @@ namespace Server
 					if (!won || run == null)
 						break;
 					if (!b.Boss) {
-						string drop = s.Pick(s.Seed["enemy_drops"]);
+						// A board's own enemy_drops (the tutorial's first board: its enemy guards the key) go before the seed's.
+						string drop = s.Pick(DungeonEndpoints.Content(s, run.DungeonId)["boards"][b.BoardNumber]["enemy_drops"] ?? s.Seed["enemy_drops"]);
 						if (drop.Length > 0) {
 							result["earned_item"] = drop;
 							run.Offered[drop] = run.Offered.GetValueOrDefault(drop) + 1;

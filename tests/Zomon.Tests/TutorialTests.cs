@@ -93,6 +93,11 @@ public class TutorialTests : PlayedGame
 				Assert.Contains(Commands.Objects(), o => o.Contains("/contents/block") && o.EndsWith(" 266,935"));
 				refused = true;
 			}
+			// The highlighted second block brings out the enemy, which guards the key: none to pick before the battle, one after.
+			if (State == "DUNGEON_1_ENEMY_APPEARS")
+				Assert.True(Zomon.DungeonBoard.GetAnyEnemyMonster() != null && Zomon.DungeonBoard.GetAnyPickable(Prize.Type.KEY) == null);
+			if (State == "DUNGEON_1_KEY")
+				Assert.True(Tutorial.Instance.handTarget != null && Tutorial.Instance.handTarget == Zomon.DungeonBoard.GetPickableKey());
 			DoWhatTheTutorialAsks();
 		}
 
