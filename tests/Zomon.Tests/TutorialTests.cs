@@ -47,8 +47,9 @@ public class TutorialTests : PlayedGame
 		else if (tutorial.tapToContinue)
 			Play("call Zomon/tutorial Tutorial.FrameTouched\nwait 3");
 		else if (target != null && PathOf(target.transform).StartsWith(PathOf(Zomon.Popup.frame) + "/"))
-			// The dialog buttons: Left (basic ball), Right (confirm, start) and Extra (master ball).
-			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "Left" : target.name == "Master" ? "Extra" : "Right") + "ButtonPressed\nwait 4");
+			// The dialog buttons: Left (basic ball), Right (confirm, start), Extra (master ball) and the creature dialog's Select.
+			Play("call Zomon/popup Popup." + (target.name == "Basic" ? "LeftButtonPressed" : target.name == "Master" ? "ExtraButtonPressed"
+				: target.transform.parent.parent.name == "Creature" ? "OnSelectButtonPressed" : "RightButtonPressed") + "\nwait 4");
 		else if (target != null && tutorial.handTargetIsDungeon)
 			Play("tap \"" + PathOf(target.transform) + "/Start Button\"\nwait 3");
 		else if (target != null && target.name == "NextLevel Button")
@@ -98,7 +99,11 @@ public class TutorialTests : PlayedGame
 				Assert.True(Zomon.DungeonBoard.GetAnyEnemyMonster() != null && Zomon.DungeonBoard.GetAnyPickable(Prize.Type.KEY) == null);
 			if (State == "DUNGEON_1_KEY")
 				Assert.True(Tutorial.Instance.handTarget != null && Tutorial.Instance.handTarget == Zomon.DungeonBoard.GetPickableKey());
+			// The new member the hand chose is in the team once its dialog's Select is pressed.
+			long member = State == "TEAM_EDIT_CONFIRM_ZOMON" ? Player.GetFirstNonEquippedCreatureID() : 0;
 			DoWhatTheTutorialAsks();
+			if (member != 0)
+				Assert.Contains(member, Player.Teams[0].members);
 		}
 
 		string log = string.Join("\n", output.ToString().Split('\n').Where(l => !l.StartsWith("> wait") && !l.StartsWith("> call Zomon/battleScene") && !l.StartsWith("[Log] Entering state") && !l.StartsWith("[Log] Roll") && !l.Contains("team after") && !l.Contains("hit targets") && !l.Contains("figure ") && !l.Contains(" damage") && !l.Contains("Local notification")));
