@@ -43,6 +43,8 @@ namespace Example
 			LoadScene loadScene = loader.AddComponent<LoadScene>();
 			loadScene.sceneBundle = "scenes";
 			loadScene.sceneName = Main;
+			// The error text is part of the message popup that Retry hides.
+			loadScene.messageLabel.transform.SetParent(loadScene.messagePopup.transform, false);
 			loader.SetActive(true);
 		}
 
