@@ -13,6 +13,9 @@ namespace Example
 			buttons.Find("2").gameObject.AddComponent<Button>().onClick.AddListener(zomon.popup.RightButtonPressed);
 			// The gacha viewer's fade: black (the viewer destroyed) at 0.3 s of its 0.5 s, the prize sliding in after.
 			zomon.gachaScreen.fadeToBlackTime = 0.3f;
+			// The viewer the gacha shows and hides is the figure viewer's, the scene's one overlay.
+			UnityEngine.Object.Destroy(zomon.gachaScreen.viewerOverlay);
+			zomon.gachaScreen.viewerOverlay = zomon.figureViewerOverlay.gameObject;
 		}
 	}
 }
