@@ -15,6 +15,10 @@ namespace Example
 			zomon.tutorial.zomonsMenu.Find("Bottom/Enhance").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowEnhance);
 			zomon.tutorial.zomonsMenu.Find("Bottom/Engrave").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowEngrave);
 			zomon.tutorial.zomonsMenu.Find("Bottom/Charm").gameObject.AddComponent<Button>().onClick.AddListener(zomon.ShowCharm);
+			// The tutorial's canvas is the scene's foreground canvas, beside the map overlay under the name the tutorial looks up.
+			Object.Destroy(zomon.tutorial.mainCanvas.gameObject);
+			zomon.tutorial.mainCanvas = zomon.foreground.GetComponent<RectTransform>();
+			zomon.mapOverlay.name = "Map Overlay";
 			// The message label sits inside its frame.
 			zomon.tutorial.messageLabel.transform.SetParent(zomon.tutorial.messageFrame, false);
 		}

@@ -30,12 +30,12 @@ public class DungeonJobsTests : PlayedGame
 	void OpenSpecialMap(Action turnedAway = null)
 	{
 		PlayFirstGame();
-		Play("tap mainMenuToggle/Quest\nwait 2\ntap \"mapOverlay/Special Dungeons Toggle\"\nwait 2");
+		Play("tap mainMenuToggle/Quest\nwait 2\ntap \"Map Overlay/Special Dungeons Toggle\"\nwait 2");
 		turnedAway?.Invoke();
 		string token = FB.TestToken;
 		FB.TestToken = "dungeon-test-token";
 		try {
-			Play("call Zomon Zomon.ConnectUsingFacebook\nwait 3\ntap \"mapOverlay/Special Dungeons Toggle\"\nwait 3");
+			Play("call Zomon Zomon.ConnectUsingFacebook\nwait 3\ntap \"Map Overlay/Special Dungeons Toggle\"\nwait 3");
 		}
 		finally {
 			FB.TestToken = token;
