@@ -30,17 +30,39 @@ namespace UnityEngine
 		// give (false when the engine asked for itself, e.g. from a message it sent).
 		internal static bool OnlyTested(Type type)
 		{
-			foreach (StackFrame frame in new StackTrace(1, false).GetFrames())
+			MethodBase method = Caller();
+			if (method == null) return false;
+			bool tested;
+			if (!s_Cache.TryGetValue((method, type), out tested))
+				s_Cache[(method, type)] = tested = OnlyTestedIn(method, type);
+			return tested;
+		}
+
+		// The names of the fields of this type that the code that called into the engine sets itself.
+		internal static HashSet<string> SetByCaller(Type type)
+		{
+			HashSet<string> names = new HashSet<string>();
+			MethodBase method = Caller();
+			if (method == null || method.GetMethodBody() == null) return names;
+			foreach (Instruction i in Decode(method.GetMethodBody().GetILAsByteArray()))
+			{
+				FieldInfo f = i.Op == OpCodes.Stfld ? Member(method, (int)i.Operand) as FieldInfo : null;
+				if (f != null && f.DeclaringType.IsAssignableFrom(type)) names.Add(f.Name);
+			}
+			return names;
+		}
+
+		// The game's method that called into the engine (null when the engine asked for itself).
+		static MethodBase Caller()
+		{
+			foreach (StackFrame frame in new StackTrace(2, false).GetFrames())
 			{
 				MethodBase method = frame.GetMethod();
 				if (method != null && method.Module.Assembly == typeof(Object).Assembly) continue;
-				if (method == null || method.Module.Assembly.IsDynamic || method.Module.Assembly == typeof(object).Assembly) return false;
-				bool tested;
-				if (!s_Cache.TryGetValue((method, type), out tested))
-					s_Cache[(method, type)] = tested = OnlyTestedIn(method, type);
-				return tested;
+				if (method == null || method.Module.Assembly.IsDynamic || method.Module.Assembly == typeof(object).Assembly) return null;
+				return method;
 			}
-			return false;
+			return null;
 		}
 
 		struct Instruction
@@ -121,13 +143,15 @@ namespace UnityEngine
 			return -1;
 		}
 
-		static MethodBase Resolve(MethodBase method, int token)
+		static MethodBase Resolve(MethodBase method, int token) { return Member(method, token) as MethodBase; }
+
+		static MemberInfo Member(MethodBase method, int token)
 		{
 			try
 			{
 				Type[] typeArgs = method.DeclaringType != null && method.DeclaringType.IsGenericType ? method.DeclaringType.GetGenericArguments() : null;
 				Type[] methodArgs = method.IsGenericMethod ? method.GetGenericArguments() : null;
-				return method.Module.ResolveMethod(token, typeArgs, methodArgs);
+				return method.Module.ResolveMember(token, typeArgs, methodArgs);
 			}
 			catch (ArgumentException)
 			{

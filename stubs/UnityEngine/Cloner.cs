@@ -26,6 +26,7 @@ namespace UnityEngine
 			List<KeyValuePair<Component, Component>> pairs = new List<KeyValuePair<Component, Component>>();
 			GameObject root = CopyTree(srcGo, map, pairs);
 			root.m_IsAsset = true; // keeps the copy quiet while it is put together
+			root.m_PrefabCopy = !srcGo.InScene;
 			foreach (KeyValuePair<Component, Component> p in pairs) CopyFields(p.Key, p.Value, p.Key.GetType(), map);
 			root.name = srcGo.name + "(Clone)";
 

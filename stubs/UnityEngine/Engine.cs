@@ -125,7 +125,7 @@ namespace UnityEngine
 
 		// Components
 
-		internal static Component AddComponent(GameObject go, Type type, bool fill)
+		internal static Component AddComponent(GameObject go, Type type, bool fill, HashSet<string> callerSets = null)
 		{
 			if (go == null || go.m_Destroyed) return null;
 			if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface)
@@ -145,7 +145,7 @@ namespace UnityEngine
 			go.m_Components.Add(c);
 			MonoBehaviour b = c as MonoBehaviour;
 			if (b != null) s_Behaviours.Add(b);
-			if (fill) FieldFiller.Fill(c);
+			if (fill) FieldFiller.Fill(c, callerSets);
 			if (b != null && go.activeInHierarchy && !c.m_Destroyed)
 			{
 				SendAwake(b);
@@ -167,7 +167,8 @@ namespace UnityEngine
 			if (go == null || go.m_Destroyed) return null;
 			if (type == null || !typeof(Component).IsAssignableFrom(type) || type.IsAbstract || type.IsInterface) return null;
 			if (CallSites.OnlyTested(type)) return null;
-			return AddComponent(go, type, true);
+			// A prefab can't hold the scene's objects: on a copy of one, what the calling code sets itself stays unset.
+			return AddComponent(go, type, true, go.InPrefabCopy ? CallSites.SetByCaller(type) : null);
 		}
 
 		// Replaces a GameObject's Transform by a RectTransform keeping its place and values (as Unity does

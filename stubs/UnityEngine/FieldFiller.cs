@@ -2,6 +2,7 @@
 // prefabs are not written, so a component the stand-in creates gets its unset serialized fields filled:
 // GameObject/Component fields with a child object named after the field, asset fields with a blank
 // placeholder, strings with "", arrays and lists empty, [Serializable] classes with a new instance.
+// On a copy of a prefab, the fields that the code asking for the component sets itself are left to it (see Engine.AutoAdd).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -52,16 +53,18 @@ namespace UnityEngine
 			return d;
 		}
 
-		internal static void Fill(Component c)
+		// Fields named in leftUnset (those the caller gives) stay as they are.
+		internal static void Fill(Component c, HashSet<string> leftUnset = null)
 		{
 			Transform t = c.transform;
-			FillObject(c, c.GetType(), () => t, Depth(t));
+			FillObject(c, c.GetType(), () => t, Depth(t), leftUnset);
 		}
 
-		static void FillObject(object target, Type type, Func<Transform> owner, int depth)
+		static void FillObject(object target, Type type, Func<Transform> owner, int depth, HashSet<string> leftUnset = null)
 		{
 			foreach (FieldInfo f in SerializedFields(type))
 			{
+				if (leftUnset != null && leftUnset.Contains(f.Name)) continue;
 				object current = f.GetValue(target);
 				if (current != null)
 				{

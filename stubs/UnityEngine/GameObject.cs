@@ -13,6 +13,8 @@ namespace UnityEngine
 		[NonSerialized] internal bool m_DontDestroyOnLoad;
 		// A prefab/asset placeholder: not part of the scene, runs no messages; Instantiate gives a live copy.
 		[NonSerialized] internal bool m_IsAsset;
+		// A copy of a prefab asset made by Instantiate.
+		[NonSerialized] internal bool m_PrefabCopy;
 		// How many field fills deep this object was created (see FieldFiller).
 		[NonSerialized] internal int m_FilledDepth;
 		bool m_ActiveSelf = true;
@@ -67,6 +69,16 @@ namespace UnityEngine
 				for (Transform t = m_Transform; t != null; t = t.m_Parent)
 					if (t.m_GameObject.m_IsAsset) return false;
 				return true;
+			}
+		}
+
+		internal bool InPrefabCopy
+		{
+			get
+			{
+				for (Transform t = m_Transform; t != null; t = t.m_Parent)
+					if (t.m_GameObject.m_PrefabCopy) return true;
+				return false;
 			}
 		}
 
