@@ -89,6 +89,7 @@ namespace Server
 			return answer;
 		}
 
+		/// <summary>The first-clear bonuses are answered only while they can still be won (no completion yet).</summary>
 		static JsonObject GetDungeonInfo(Call c)
 		{
 			State s = c.S;
@@ -117,9 +118,9 @@ namespace Server
 				["previous_completion_level"] = score,
 				["level"] = level,
 				["xp"] = State.I(content, "xp"),
-				["bonus_xp"] = State.I(content, "bonus_xp"),
-				["bonus_soft_coins"] = State.I(content, "bonus_soft_coins"),
-				["bonus_pal_coins"] = State.I(content, "bonus_pal_coins")
+				["bonus_xp"] = score == 0 ? State.I(content, "bonus_xp") : 0,
+				["bonus_soft_coins"] = score == 0 ? State.I(content, "bonus_soft_coins") : 0,
+				["bonus_pal_coins"] = score == 0 ? State.I(content, "bonus_pal_coins") : 0
 			};
 		}
 
@@ -364,13 +365,20 @@ namespace Server
 				["boss_total_health"] = f.TotalHealth,
 				["coins"] = State.I(ev, "win_coins"),
 				["points"] = State.I(ev, "win_points"),
-				["fighting_user"] = 0,
+				["fighting_user"] = FightingUser(s, f),
 				["owner_user_id"] = f.OwnerId,
 				["position"] = 0,
 				["first_type"] = first,
 				["second_type"] = second,
 				["log"] = new JsonArray(f.Log.Select(l => (JsonNode)l.DeepClone()).ToArray())
 			};
+		}
+
+		/// <summary>Who fights the boss now (0: nobody).</summary>
+		static int FightingUser(State s, EventFight f)
+		{
+			Account fighter = s.Accounts.FirstOrDefault(o => o.Battle != null && !o.Battle.Over && o.Battle.EventBoss && o.Battle.FightId == f.Id);
+			return fighter == null ? 0 : fighter.Id;
 		}
 
 		public static IEnumerable<EventFight> AllyFights(State s, Account a)
@@ -396,6 +404,7 @@ namespace Server
 			HashSet<int> fighterIds = new HashSet<int> { a.Id };
 			foreach (EventFight f in allyFights.Concat(a.Fight == null ? new EventFight[0] : new[] { a.Fight })) {
 				fighterIds.Add(f.OwnerId);
+				fighterIds.Add(FightingUser(s, f));
 				foreach (JsonObject l in f.Log)
 					fighterIds.Add(State.I(l, "user_id"));
 			}

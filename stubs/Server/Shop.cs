@@ -378,7 +378,7 @@ namespace Server
 					["multiply_price"] = a.CardMultiplier < maxMultiplier ? (int)prices[a.CardMultiplier - 1].Num() : 0,
 					["recover_price"] = State.I(daily, "recover_price"),
 					["current_day"] = a.CardOpened.Contains(today) ? 0 : today,
-					["use_vip_multiplier"] = false
+					["use_vip_multiplier"] = State.B(daily, "use_vip_multiplier")
 				},
 				["rewards"] = State.Table(new[] { "item", "amount", "state" }, State.Arr(daily["cells"]).Select(cell => {
 					day++;

@@ -95,7 +95,7 @@ namespace Server
 		static JsonObject GetFriendList(Call c)
 		{
 			State s = c.S;
-			List<Account> friends = s.Accounts.Where(a => a != c.A && a.FacebookId != null && c.A.FacebookFriendIds.Contains(a.FacebookId)).ToList();
+			List<Account> friends = s.Accounts.Where(a => a != c.A && a.FacebookId != null && c.A.FacebookFriendIds.Contains(a.FacebookId) && !c.A.Allies.Contains(a.Id)).ToList();
 			return new JsonObject {
 				["user_search_code"] = c.A.SearchCode,
 				["max_allies"] = State.I(s.LevelRow(c.A.Level), "max_allies"),
@@ -126,7 +126,7 @@ namespace Server
 		static JsonObject SendAllyRequest(Call c)
 		{
 			State s = c.S;
-			Account target = c.Has("code") ? s.Accounts.FirstOrDefault(a => a.SearchCode == c.Str("code")) : s.ById(c.Int("user"));
+			Account target = c.Str("code") != null ? s.Accounts.FirstOrDefault(a => a.SearchCode == c.Str("code")) : s.ById(c.Int("user"));
 			if (target == null || target == c.A)
 				throw new GameError("user_not_found", "No player with that code");
 			if (c.A.Allies.Contains(target.Id))
@@ -177,7 +177,7 @@ namespace Server
 		{
 			Conversation conv;
 			long hidden = a.Conversations.TryGetValue(counterpart, out conv) ? conv.HiddenUpTo : 0;
-			return s.ImMessages.Where(m => m.Id > hidden && ((m.Sender == a.Id && m.Recipient == counterpart) || (m.Sender == counterpart && m.Recipient == a.Id)));
+			return s.ImMessages.Where(m => m.Id > hidden && !(m.Withheld && m.Recipient == a.Id) && ((m.Sender == a.Id && m.Recipient == counterpart) || (m.Sender == counterpart && m.Recipient == a.Id)));
 		}
 
 		static JsonObject ConversationJson(State s, Account a, int counterpart)
@@ -236,7 +236,7 @@ namespace Server
 			};
 		}
 
-		/// <summary>The message is stored for both; it is refused when either side blocked the other.</summary>
+		/// <summary>The message is stored for both; to a player who blocked the sender it is taken and kept for the sender only.</summary>
 		static JsonObject SendImMessage(Call c)
 		{
 			State s = c.S;
@@ -246,10 +246,11 @@ namespace Server
 				throw new GameError("user_not_found", "Player not found");
 			if (string.IsNullOrEmpty(content))
 				throw new GameError("invalid_parameter", "Empty message");
-			Conversation mine, theirs;
-			if ((c.A.Conversations.TryGetValue(to.Id, out mine) && mine.Blocked) || (to.Conversations.TryGetValue(c.A.Id, out theirs) && theirs.Blocked))
-				throw new GameError("conversation_blocked", "This conversation is blocked");
-			s.SendIm(c.A.Id, to, content);
+			Conversation theirs;
+			if (to.Conversations.TryGetValue(c.A.Id, out theirs) && theirs.Blocked)
+				s.ImMessages.Add(new ImMessage { Id = s.NewMessageId(), Sender = c.A.Id, Recipient = to.Id, Content = content, Date = State.Now, Withheld = true });
+			else
+				s.SendIm(c.A.Id, to, content);
 			return new JsonObject { ["im_messages"] = MessageTable(new[] { s.ImMessages.Last() }) };
 		}
 

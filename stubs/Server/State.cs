@@ -192,6 +192,8 @@ namespace Server
 		public int Recipient;
 		public string Content;
 		public long Date;
+		/// <summary>Kept for its sender only: the recipient had blocked the sender.</summary>
+		public bool Withheld;
 	}
 
 	class EventFight

@@ -316,6 +316,8 @@ public class DungeonJobsTests : PlayedGame
 		Assert.Contains("DungeonInfo/Layout/Buttons/Start/Label: Close", screen);
 		Assert.Contains("DungeonInfo/Layout/Buttons/Assault/Label: Again", screen);
 		Assert.Contains("Zomon/topBar/energyLabel: 25/30", screen);
+		// The first-clear bonuses were won before: the rewards show none.
+		Assert.DoesNotMatch("Results/(XP|Coins|PalCoins)Bonus:", screen);
 	}
 
 	[Fact]

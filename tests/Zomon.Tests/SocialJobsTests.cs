@@ -250,12 +250,13 @@ public class SocialJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void FriendsAcceptARequestAndAddAnotherPlayerByCode()
+	public void FriendsAcceptARequestAndAddAnotherPlayerByCodeWhoseMessageIsTakenThoughBlocked()
 	{
 		PlayFirstGame();
 		Play("tap mainMenuToggle/Friends\nwait 3\ncall userListScreen UserListScreen.GetAllies\nwait 1");
 		string code = Field(Screen(), "Zomon/popup/FrameRoot/Frame/SearchUser/YourCode");
 		string first = Player.Name;
+		long firstId = Player.ID;
 		SetPlayerAside("first");
 
 		PlayFirstGame();
@@ -272,12 +273,22 @@ public class SocialJobsTests : PlayedGame
 		Play("call Zomon/popup Popup.XButtonPressed\nwait 1\n" + string.Format(search, code));
 		Assert.Contains(Message + "Title: Alliance pending", Screen());
 		string second = Player.Name;
+		long secondId = Player.ID;
 		SetPlayerAside("second");
 
 		TakePlayerBack("first");
 		Play("tap mainMenuToggle/Friends\nwait 3\ncall userListScreen UserListScreen.FilterMenuOption 1\nwait 1");
 		Assert.Equal(first, Player.Name);
 		Assert.Contains("/prefab(Clone)/Name: " + second, Screen());
+
+		// The first accepts and blocks the second's chat; the second's message is still taken, with no error.
+		string secondCell = "\"userListScreen/Viewport/contents/UID" + secondId + ": " + second + "/prefab(Clone)/";
+		Play("tap " + secondCell + "AcceptRequest\"\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 3\ncall userListScreen UserListScreen.FilterMenuOption 0\nwait 1");
+		Play("tap " + secondCell + "Chat\"\nwait 2\ncall imMessagesScreen IMMessagesScreen.ShowOptionsPopup\nwait 1\ncall Zomon/popup Popup.LeftButtonPressed\nwait 1\ncall Zomon/popup Popup.RightButtonPressed\nwait 2");
+		TakePlayerBack("second");
+		Play("tap mainMenuToggle/Friends\nwait 3\ntap \"userListScreen/Viewport/contents/UID" + firstId + ": " + first + "/prefab(Clone)/Chat\"\nwait 2\ntype imMessagesScreen/textInput Still friends?\nwait 2");
+		Assert.Contains("/Panel/Contents: Still friends?", Screen());
+		Assert.DoesNotContain("Connection error reported", output.ToString());
 	}
 
 	[Fact]
