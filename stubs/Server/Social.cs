@@ -246,11 +246,7 @@ namespace Server
 				throw new GameError("user_not_found", "Player not found");
 			if (string.IsNullOrEmpty(content))
 				throw new GameError("invalid_parameter", "Empty message");
-			Conversation theirs;
-			if (to.Conversations.TryGetValue(c.A.Id, out theirs) && theirs.Blocked)
-				s.ImMessages.Add(new ImMessage { Id = s.NewMessageId(), Sender = c.A.Id, Recipient = to.Id, Content = content, Date = State.Now, Withheld = true });
-			else
-				s.SendIm(c.A.Id, to, content);
+			s.SendIm(c.A.Id, to, content);
 			return new JsonObject { ["im_messages"] = MessageTable(new[] { s.ImMessages.Last() }) };
 		}
 

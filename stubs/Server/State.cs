@@ -556,14 +556,14 @@ namespace Server
 				a.Runes.Remove(r.Id);
 		}
 
+		// To a player who blocked the sender, the message is kept for the sender only (Withheld).
 		public void SendIm(int from, Account to, string content)
 		{
-			ImMessage m = new ImMessage { Id = NewMessageId(), Sender = from, Recipient = to.Id, Content = content, Date = Now };
-			ImMessages.Add(m);
 			Conversation c;
 			if (!to.Conversations.TryGetValue(from, out c))
 				to.Conversations[from] = c = new Conversation();
-			c.Unread = true;
+			ImMessages.Add(new ImMessage { Id = NewMessageId(), Sender = from, Recipient = to.Id, Content = content, Date = Now, Withheld = c.Blocked });
+			c.Unread |= !c.Blocked;
 			Account sender = ById(from);
 			if (sender != null && !sender.Conversations.ContainsKey(to.Id))
 				sender.Conversations[to.Id] = new Conversation();
