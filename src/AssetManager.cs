@@ -177,7 +177,7 @@ public class AssetManager : MonoBehaviour
 
     IEnumerator Load<T>(string bundleName, string assetName, System.Action<T> callback) where T : UnityEngine.Object
     {
-        AssetBundleRequest op = assetManager.bundles[bundleName].LoadAssetAsync(assetName);
+        AssetBundleRequest op = assetManager.bundles[bundleName].LoadAssetAsync(assetName, typeof(T));
 
         yield return op;
 
@@ -504,8 +504,10 @@ public class AssetManager : MonoBehaviour
                 uint fakeCRC = 1; // whatever
 
                 // This call will delete the old cached version, as this method is the only way for the WWW object to detect outdated cache versions
-                WWW www = WWW.LoadFromCacheOrDownload(fakeUrl, v, fakeCRC);
-                yield return www;
+                using (WWW www = WWW.LoadFromCacheOrDownload(fakeUrl, v, fakeCRC))
+                {
+                    yield return www;
+                }
                 oldBundlesDeleted++;
             }
             yield return null;

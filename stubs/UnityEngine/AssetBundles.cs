@@ -75,11 +75,12 @@ namespace UnityEngine
 
 		public T LoadAsset<T>(string name) where T : Object { return (T)Load(name, typeof(T)); }
 
-		public AssetBundleRequest LoadAssetAsync(string name)
+		public AssetBundleRequest LoadAssetAsync(string name, Type type)
 		{
 			AssetBundleRequest r = new AssetBundleRequest();
 			r.m_Bundle = this;
 			r.m_Name = name;
+			r.m_Type = type;
 			r.m_IsDone = true;
 			return r;
 		}
@@ -93,9 +94,7 @@ namespace UnityEngine
 		internal string m_Name;
 		internal Type m_Type;
 
-		// Without an asked type, the asset takes the type that the coroutine waiting on this request loads
-		// (its generic argument, see Engine.Step), else GameObject.
-		public Object asset { get { return m_Bundle.Load(m_Name, m_Type ?? typeof(GameObject)); } }
+		public Object asset { get { return m_Bundle.Load(m_Name, m_Type); } }
 	}
 
 	public sealed class ResourceRequest : AsyncOperation

@@ -389,23 +389,7 @@ namespace UnityEngine
 				if (child == null) child = StartCoroutine(c.m_Owner, (IEnumerator)y);
 				if (!child.m_Done) c.m_Child = child;
 			}
-			else if (y is WWW || y is AsyncOperation)
-			{
-				c.m_Waiting = y;
-				AssetBundleRequest request = y as AssetBundleRequest;
-				if (request != null && request.m_Type == null) request.m_Type = AskedAssetType(c.m_Routine);
-			}
-		}
-
-		// An untyped asset request takes the asset type that the waiting coroutine loads: the Object type among
-		// the generic arguments of its iterator (e.g. a Load<T> coroutine), if any.
-		static Type AskedAssetType(IEnumerator routine)
-		{
-			Type t = routine.GetType();
-			if (!t.IsGenericType) return null;
-			foreach (Type arg in t.GetGenericArguments())
-				if (typeof(Object).IsAssignableFrom(arg)) return arg;
-			return null;
+			else if (y is WWW || y is AsyncOperation) c.m_Waiting = y;
 		}
 
 		static void Finish(Coroutine c)
