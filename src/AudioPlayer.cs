@@ -124,7 +124,8 @@ public class AudioPlayer : MonoBehaviour
 			if( playingMusic != null && fadingOut == false )
 			{
 				fadingOut = true;
-				fadeElapsed = 0;
+				fadingIn = false;
+				fadeElapsed = ( 1 - playingMusic.volume ) * fadeOutDuration;
 			}
 		}
 		
