@@ -139,6 +139,12 @@ public class AutoHide : MonoBehaviour
 		else if(gameObject.activeSelf)
 		{
 			gameObject.SetActive(false);
+			if(Closed != null)
+			{
+				Closed();
+				foreach(Callback callback in Closed.GetInvocationList())
+				    Closed -= callback;
+			}
 
 			if(showChildren)
 			{
