@@ -87,7 +87,7 @@ public class BattleTeam
 	public BattleTeam(BattleTeam b)
 	{
 		this.CopyStatsFrom(b);
-		if (this.debugName == "UNASSIGNED")
+		if (b.debugName == "UNASSIGNED")
 		{
 			Debug.LogWarning("A battle team in memory was replaced at some point by one straight from a JSON");
 		}
@@ -124,7 +124,7 @@ public class BattleTeam
 			{
 				c++;
 			}
-			if (i < minion)
+			if (i < minion && this[i] != null)
 			{
 				x++;
 			}
@@ -313,6 +313,12 @@ public class BattleTeam
 			{
 				result.Add("maxHealth(" + maxHealth[index] + " => " + team.maxHealth + ")");
 				maxHealth[index] = team.maxHealth;
+			}
+
+			if (currentSkillBar[index] != team.skillBar)
+			{
+				result.Add("currentSkillBar(" + currentSkillBar[index] + " => " + team.skillBar + ")");
+				currentSkillBar[index] = team.skillBar;
 			}
 
 			if (maxSkillBar[index] != team.maxSkillBar)
