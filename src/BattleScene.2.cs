@@ -157,7 +157,7 @@ public partial class BattleScene : MonoBehaviour
 									position);
 							break;
 						default:
-							Debug.LogError("Enemy team shouldn't have a second leader! " + i);
+							Debug.LogError("Enemy team shouldn't have a second leader! " + figureIndex);
 							enemyFigure.localPosition =
 								enemySlotBack.localPosition;
 							break;
@@ -237,14 +237,16 @@ public partial class BattleScene : MonoBehaviour
 			creature.GetComponentsInChildren<MeshRenderer>();
 		foreach(MeshRenderer meshRenderer in meshRenderers)
 		{
-			for(int i = 0; i < meshRenderer.materials.Count(); ++i)
+			Material[] materials = meshRenderer.materials;
+			for(int i = 0; i < materials.Count(); ++i)
 			{
-				if (meshRenderer.materials[i].HasProperty("_AddColor")) {
-					meshRenderer.materials[i] = 
+				if (materials[i].HasProperty("_AddColor")) {
+					materials[i] = 
 						(Material)Material.Instantiate(
-							meshRenderer.materials[i]);
+							materials[i]);
 				}
 			}
+			meshRenderer.materials = materials;
 		}
 	}
 
@@ -474,7 +476,7 @@ public partial class BattleScene : MonoBehaviour
 			return;
 		}
 		foreach(DyingAnimation anim in dying) {
-			if (anim.figure == go) {
+			if (anim.figure == go.transform.GetChild(0).gameObject) {
 				Debug.LogError("Attempt to kill a hidden figure");
 				return;
 			}
