@@ -196,6 +196,7 @@ if (status.activableSkill && status.charge >= 1f)
 {
 var highlight = Mathf.Abs(Mathf.Sin(Time.time * Mathf.PI * 2));
 
+((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Full")).gameObject.SetActive(true);
 ((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Glow")).gameObject.SetActive(true);
 ((Image) ((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Glow")).GetComponent<Image>()).color = new Color(1f, 1f, 1f, highlight);
 
