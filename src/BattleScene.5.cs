@@ -81,7 +81,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 
 			if (skillMode == SkillMode.ENEMY_LEADER_PRESENTATION)
 			{
-				if (Dungeon.Info.playerTeam[0].currentHealth == 0 || enemyLeaderActivationShown)
+				if (Dungeon.Info.enemyTeam[0].currentHealth == 0 || enemyLeaderActivationShown)
 				{
 					SetState(State.SKILL_ANIMATION);
 					return;
