@@ -261,9 +261,9 @@ public partial class BattleScene : MonoBehaviour {
 
 	public void SetPreviousPlayerPVPStats(int rank, int legend, int stars)
 	{
-		previousRank = Player.PVPRank;
-		previousStars = Player.PVPRankStars;
-		previousLegend = Player.PVPLegendRank;
+		previousRank = rank;
+		previousStars = stars;
+		previousLegend = legend;
 	}
 
 	private void EnablePostProcessing()
