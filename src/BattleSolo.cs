@@ -77,6 +77,8 @@ public class BattleSolo : BattleMessage {
     name = lastBattle.name;
     block = lastBattle.block;
     isBoss = lastBattle.isBoss;
+    isSemiBoss = lastBattle.isSemiBoss;
+    enemyIndex = lastBattle.enemyIndex;
     parameters = lastBattle.parameters;
     
     parameters["recharge_health"] = rechargeHealth;
