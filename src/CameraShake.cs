@@ -38,7 +38,7 @@ public class CameraShake : MonoBehaviour {
             lastValue = random;
 
             camTransform.localPosition = originalPos + random * shakeAmount * shake / shakeTime;
-            shake -= Time.deltaTime * shakeTime;
+            shake -= Time.deltaTime;
         }
         else
         {
