@@ -1,8 +1,8 @@
 /*
  * Presents an untyped IDictionary through the generic IDictionary<TKey, TValue> interface by
  * forwarding each call to the wrapped table and casting keys and values as they come out. The only
- * state held apart from the wrapped table is the Keys and Values lists, which are built by casting
- * on first access and then reused. Writes pass typed keys and values straight through, while reads
+ * state held apart from the wrapped table is the Keys and Values lists, which are rebuilt by casting
+ * on each access. Writes pass typed keys and values straight through, while reads
  * use direct casts, so an entry of another type fails only when it is read.
  */
 using System;
@@ -43,12 +43,12 @@ public class CastedDictionary<TKey, TValue> : IDictionary<TKey, TValue>
 
   public ICollection<TKey> Keys
   {
-    get { return keys ?? (keys = originalDictionary.Keys.Cast<TKey>().ToList()); }
+    get { return keys = originalDictionary.Keys.Cast<TKey>().ToList(); }
   }
 
   public ICollection<TValue> Values
   {
-    get { return values ?? (values = originalDictionary.Values.Cast<TValue>().ToList()); }
+    get { return values = originalDictionary.Values.Cast<TValue>().ToList(); }
   }
 
   public TValue this[TKey key]
@@ -88,7 +88,10 @@ public class CastedDictionary<TKey, TValue> : IDictionary<TKey, TValue>
 
   public void CopyTo(KeyValuePair<TKey,TValue>[] array, int arrayIndex)
   {
-    originalDictionary.CopyTo(array, arrayIndex);
+    foreach (KeyValuePair<TKey,TValue> pair in this)
+    {
+      array[arrayIndex++] = pair;
+    }
   }
 
   public bool Remove(KeyValuePair<TKey,TValue> item)
