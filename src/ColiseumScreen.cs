@@ -524,9 +524,6 @@ public class ColiseumScreen : MonoBehaviour
         Debug.Log("Entering fight into level " + level);
         Zomon.AudioPlayer.PlayFX(AudioPlayer.FX.BUTTON);
 
-        transform.Find("Chest/Button").gameObject.SetActive(false);
-        transform.Find("Chest/Wait").gameObject.SetActive(true);
-
         int? teamIndex = null;
         if (Coliseum.Instance.playerTeam == null)
         {
@@ -538,6 +535,9 @@ public class ColiseumScreen : MonoBehaviour
                 return;
             }
         }
+
+        transform.Find("Foe Team/Button").gameObject.SetActive(false);
+        transform.Find("Foe Team/Wait").gameObject.SetActive(true);
 
         new BattleColiseum(teamIndex).Send();
         Zomon.BattleScene.LoadBackground("Coliseum");
