@@ -185,6 +185,9 @@ public class Creature
 
 			case Type.DARKNESS:
 				return "Darkness";
+
+			case Type.NONE:
+				return "None";
 		}
 		return "Fire";
 	}
