@@ -42,7 +42,7 @@ public class CreatureInstance
 	public void GainXp(int xp)
 	{
 		var xpAmount = xp;
-		while (xpAmount > 0)
+		while (xpAmount > 0 && level < levelLimit)
 		{
 			var levelAmount = Mathf.Min(nextLevelPrice, xpAmount);
 			currentLevelExpended += levelAmount;
@@ -83,7 +83,7 @@ public class CreatureInstance
 	{
 		get
 		{
-			if (Creature == null || Creature.zomonsToEvolve.Length < evolution)
+			if (Creature == null || Creature.zomonsToEvolve.Length <= evolution)
 			{
 				return 0;
 			}
