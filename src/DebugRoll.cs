@@ -129,6 +129,8 @@ public class DebugRoll : MonoBehaviour
 
 	public void ViewRandom()
 	{
+		if(savedRolls.Count == 0)
+			return;
 		Reuse(Random.Range(0, savedRolls.Count));
 	}
 
