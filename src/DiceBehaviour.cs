@@ -332,6 +332,7 @@ public class DiceBehaviour : MonoBehaviour {
 		GetComponent<Rigidbody>().velocity = startupVelocity;
 		GetComponent<Rigidbody>().angularVelocity = startupAngularVelocity;
 		GetComponent<Rigidbody>().position = startupPosition;
+		GetComponent<Rigidbody>().rotation = startupRotation;
 		stopped = false;
 	}
 
