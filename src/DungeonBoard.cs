@@ -88,8 +88,8 @@ public class DungeonBoard : MonoBehaviour {
 		public void ColorizeLock(Color color) {
 			if (lockObject == null) return;
 			var r = lockObject.GetComponent<Renderer>();
-			if (r == null && model.transform.childCount > 0) 
-				r = model.transform.GetChild(0).GetComponent<Renderer>();
+			if (r == null && lockObject.transform.childCount > 0) 
+				r = lockObject.transform.GetChild(0).GetComponent<Renderer>();
 			if (r != null)
 				r.material.SetColor("_Color", color);
 		}
@@ -1350,6 +1350,7 @@ public class DungeonBoard : MonoBehaviour {
 					switch(touchedBlock.prize.type) {
 					case Prize.Type.CHEST:
 						new OpenItem(touchedBlock, touchedBlock.prize).Send();
+						touchedBlock.state = BlockState.OUT;
 						Debug.Log("Opening " + touchedBlock.pickable.name);
 						touchedBlock.pickable.GetComponent<Animator>().SetBool("Open", true);
 						Zomon.AudioPlayer.PlayFX("Chest");
@@ -1388,6 +1389,7 @@ public class DungeonBoard : MonoBehaviour {
 					case Prize.Type.CORPSE:
 						Debug.Log("Sending open item");
 						new OpenItem(touchedBlock, touchedBlock.prize).Send();
+						touchedBlock.state = BlockState.OUT;
 						Zomon.AudioPlayer.PlayFX("Object_click");
 						break;
 					case Prize.Type.RUNE:
