@@ -292,10 +292,11 @@ public partial class Popup : PopupController {
 					++prizeCount;
 				}
 			}
-			dialog.Find("Layout/Zomons").gameObject.SetActive(zomonCount > 0);
-			dialog.Find("Layout/ZomonsLabel").gameObject.SetActive(zomonCount > 0);
+			bool semiBossShown = rewardsMode && Dungeon.Info.semiBossWasCaptured;
+			dialog.Find("Layout/Zomons").gameObject.SetActive(zomonCount > 0 || semiBossShown);
+			dialog.Find("Layout/ZomonsLabel").gameObject.SetActive(zomonCount > 0 || semiBossShown);
 			dialog.Find("Layout/Loot Label").gameObject.SetActive(prizeCount > 0);
-			dialog.Find("Layout/Prize Separator").gameObject.SetActive(prizeCount > 0 || zomonCount > 0);
+			dialog.Find("Layout/Prize Separator").gameObject.SetActive(prizeCount > 0 || zomonCount > 0 || semiBossShown);
 			dialog.Find("Layout/Prize Line").gameObject.SetActive(!rewardsMode);
 			dialog.Find("Layout/Bottom").gameObject.SetActive(!rewardsMode);
 
