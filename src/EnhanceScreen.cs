@@ -131,6 +131,9 @@ public class EnhanceScreen : MonoBehaviour
                 Zomon.AudioPlayer.PlayFX("Enhance_explosion");
             }
 
+            expended = Mathf.Ceil(expended);
+            UpdateContents();
+
             if (expended > 0)
             {
                 if (expended > 0)
