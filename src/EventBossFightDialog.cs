@@ -90,13 +90,13 @@ public partial class EventBossFightDialog : Popup.Dialog {
 					Destroy(container.GetChild(j).gameObject);
 				}
 				for (int j = 0; j < fight.log.Length; j++) {
-					Transform logEntry = (Transform) Instantiate(logEntryPrefab);
 					User fighter = Dungeon.Event.Fighter(fight.log[j].userId);
 					if (fighter == null) {
 						Debug.LogError("Invalid log entry in boss fight: unknown user id " + fight.log[j].userId);
 						continue;
 					}
-					logEntry.Find("Label").GetComponent<Text>().text = string.Format(fighter.userName + " inflicted {0:n0} damage to {1}", fight.log[j].damage, zomon.name);
+					Transform logEntry = (Transform) Instantiate(logEntryPrefab);
+					logEntry.Find("Label").GetComponent<Text>().text = string.Format("{0} inflicted {1:n0} damage to {2}", fighter.userName, fight.log[j].damage, zomon.name);
 					logEntry.SetParent(container, false);
 					logEntry.gameObject.SetActive(true);
 				}
