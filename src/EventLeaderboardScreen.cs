@@ -173,7 +173,7 @@ public class EventLeaderboardScreen : MonoBehaviour
             }
 
             // Add top/bottom load more tiles if there is anything to load (don't forget to disable layout)
-            if (entries.Count > 0)
+            if (entries.Count > 0 && entries[0].rank > 1)
             {
                 loadMoreTop = Instantiate<GameObject>(loadMoreEntries).GetComponent<RectTransform>();
                 loadMoreTop.SetParent(contents, false);
