@@ -130,6 +130,10 @@ public class EvolveRune : Message
 			
 			foreach (RuneInstance instance in this.sacrifices)
 			{
+				if (instances.Exists (r => r.id == instance.id))
+				{
+					continue;
+				}
 				if (!Player.RuneInventory.ContainsKey (instance.id))
 				{
 					UnityEngine.Debug.LogWarning ("Rune instance " + instance.id + " was sacrificed in an evolve, but is no longer at player inventory");
