@@ -354,7 +354,7 @@ public class FigureViewer : MonoBehaviour
 	//------------------------------------------------------------------------------
 	void UpdateSceneryPosition(float zoom, float height)
 	{
-		float zoomCapped = Mathf.Clamp(zoom * zoomSpeed, minZoom, maxZoom);
+		float zoomCapped = Mathf.Clamp(zoom, minZoom, maxZoom);
 		float heightPullback = Mathf.Lerp(0, height, (zoomCapped - minZoom) / (maxZoom - minZoom));
 
 		Vector3 rotation = scenery.transform.localEulerAngles;
