@@ -63,7 +63,7 @@ public class GetInventory : Message
             if (teamData["dice"] != null)
             {
                 List<object> teamDice = teamData["dice"] as List<object>;
-                for (int d = 0; d < teamDice.Count && d < 7; d++)
+                for (int d = 0; d < teamDice.Count && d < Player.Teams[t].dice.Length; d++)
                 {
                     // Empty slots can be null
                     if (teamDice[d] is string)
