@@ -124,6 +124,8 @@ public class Goodie
 			return "League Coins";
 		case GoodieCurrency.COLISEUM_COINS:
 			return "Coliseum Coins";
+		case GoodieCurrency.EVENT_COINS:
+			return "Event Coins";
 		default:
 			return "???";
 		}
