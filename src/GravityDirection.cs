@@ -10,7 +10,7 @@ public class GravityDirection : MonoBehaviour
     public GameObject referenceObject;
     public float magnitude = 0.981f;
 
-    void Update()
+    void FixedUpdate()
     {
         Vector3 gravityDirection = referenceObject.transform.TransformDirection(Vector3.down);
         GetComponent<Rigidbody>().velocity += magnitude * gravityDirection;
