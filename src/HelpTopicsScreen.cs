@@ -24,7 +24,7 @@ public class HelpTopicsScreen : MonoBehaviour {
 	
 	void OnEnable() {
 		Debug.Log("HelpTopicsScreen OnEnable");
-		UpdateContents(false);
+		UpdateContents(dirty);
 	}
 	
 	// If rebuild is false, only update what's needed
@@ -36,6 +36,7 @@ public class HelpTopicsScreen : MonoBehaviour {
 				Destroy(contents.GetChild(i).gameObject);
 			}
 			contentsByUID.Clear();
+			dirty = false;
 		}
 		
 		updateHelpTopics(rebuild);
