@@ -14,6 +14,6 @@ public class IMMessage {
 	}
 
 	public bool IsValid {
-		get { return id > 0 && sender > 0 && !String.IsNullOrEmpty(content) && !ReferenceEquals(date, null); }
+		get { return id > 0 && sender > 0 && !String.IsNullOrEmpty(content) && date != default(DateTime); }
 	}
 }
