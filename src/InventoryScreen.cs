@@ -459,11 +459,12 @@ public class InventoryScreen:MonoBehaviour
             return dirty;
         }
         set {
-            if (dirty == false && value == true && GetComponent<AutoHide>().IsVisibleInHierarchy()) {
+            bool update = dirty == false && value == true && GetComponent<AutoHide>().IsVisibleInHierarchy();
+            dirty = value;
+            if (update) {
                 // if we happen to be visible at that moment we accept the changed value
                 UpdateContents();
             }
-            dirty = value;
         }
     }
 
@@ -1094,10 +1095,11 @@ public class InventoryScreen:MonoBehaviour
         case Mode.EVOLVE_ADD:
             if (selection.Count < maxSelectionCount) {
                 bool addedSomething = false;
+                string msg;
                 foreach (var i in Player.Inventory.Values) {
-                    if (i.zomonId == target.zomonId && i.level == 1 && !selection.Contains(i.id)) {
+                    if (i.zomonId == target.zomonId && i.level == 1 && !selection.Contains(i.id) && !ShouldBeDisabled(i, out msg)) {
                         Transform t;
-                        if (contentsByInstanceId.TryGetValue(i.id, out t) && t.gameObject.activeInHierarchy) {
+                        if (contentsByInstanceId.TryGetValue(i.id, out t) && t.parent.gameObject.activeSelf) {
                             addedSomething = true;
                             selection.Add(i.id);
                             Colorize(t, i);
