@@ -218,7 +218,7 @@ public class ItemIconBuilder : MonoBehaviour {
         var background = root.transform.Find("Background");
         if (background != null) {
             var backgroundImage = root.transform.Find("Background").GetComponent<UnityEngine.UI.Image>();
-            backgroundImage.sprite = (item != null) ? GetSpriteBackground(item.type) : sharedInstance.spriteBackgroundAir;
+            backgroundImage.sprite = (item != null) ? GetSpriteBackground(item.type) : sharedInstance.spriteBackgroundBasic;
         }
         
         if (root.transform.Find("Label") != null) {
@@ -238,7 +238,7 @@ public class ItemIconBuilder : MonoBehaviour {
                 Debug.LogError("Item " + item.type + " has no icon!");
             }
         } else {
-            Debug.LogError("No slot found to put an image for " + item.type + "!");
+            Debug.LogError("No slot found to put an image for " + ((item != null) ? item.type.ToString() : "empty") + "!");
         }
     }
 }
