@@ -39,6 +39,7 @@ public class LoadingOverlay : MonoBehaviour {
                 elapsedTime += Time.deltaTime;
                 if (elapsedTime > secondsUntilMessage && !string.IsNullOrEmpty(message)) {
                     visibleComponents.SetActive(true);
+                    visibleComponents.GetComponent<Animator>().SetBool("Hide", false);
                 }
             }
         }
@@ -56,7 +57,7 @@ public class LoadingOverlay : MonoBehaviour {
         if (lockCount == 0) {
             blockingWidget.SetActive(true);
 
-            if (!string.IsNullOrEmpty(message)) {
+            if (!string.IsNullOrEmpty(message) && secondsUntilMessage <= 0) {
                 if (!visibleComponents.activeSelf) {
                 	visibleComponents.SetActive(true);
                 }
