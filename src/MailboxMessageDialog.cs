@@ -74,6 +74,9 @@ public partial class Popup {
             var request = new DiscardMailboxMessage(msg);
             request.MessageFailed += (string error) => { // .MessageSent is Claim success
                 Zomon.LoadingOverlay.UnlockGUI();
+                Debug.Log("Received error in DiscardMailboxMessage: " + error);
+                layout.Find("Buttons/Claim").GetComponent<CanvasGroup>().alpha = 1.0f;
+                layout.Find("Buttons/Rotating Icon").gameObject.SetActive(false);
                 return true;
             };
             request.MessageSent += () => {
