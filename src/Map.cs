@@ -920,6 +920,11 @@ public class Map : MonoBehaviour
 			}
 		}
 
+		if(firstAvailableSequenceNumber == -1)
+		{
+			firstAvailableSequenceNumber = lastWonSequenceNumber;
+		}
+
 		if(firstAvailableSequenceNumber < 1)
 		{
 			firstAvailableSequenceNumber = 1;
