@@ -158,8 +158,8 @@ public class OAuth2Client : MonoBehaviour {
             return;
         }
 
-        string error = (string)response["error"];
-        string errorDescription = (string)response["error_description"];
+        string error = response.ContainsKey("error") ? (string)response["error"] : null;
+        string errorDescription = response.ContainsKey("error_description") ? (string)response["error_description"] : null;
         string errorURI = null;
 
         if (response.ContainsKey("error_uri"))
@@ -256,7 +256,7 @@ public class OAuth2Client : MonoBehaviour {
             callback(this);
             yield break;
         }
-        string code = (string)response["code"];
+        string code = response.ContainsKey("code") ? (string)response["code"] : null;
         if (string.IsNullOrEmpty(code)) {
             FillErrorFromResponse(response, query.url, form);
             callback(this);
