@@ -77,7 +77,7 @@ public class PVPScreen : MonoBehaviour
 		int minutesLeft = (int)timeLeft.TotalSeconds / 60;
 		int secondsLeft = (int)timeLeft.TotalSeconds % 60;
 		
-		if(minutesLeft <= 0)leagueRemainingLabel.text = string.Empty;
+		if(minutesLeft <= 0 && secondsLeft <= 0)leagueRemainingLabel.text = string.Empty;
 		else if(minutesLeft > 2880)leagueRemainingLabel.text = "Ends in " + daysLeft + " days";
 		else if(minutesLeft > 1440)leagueRemainingLabel.text = "Ends in 1 day";
 		else if(minutesLeft > 120)leagueRemainingLabel.text = "Ends in " + hoursLeft + " hours";
