@@ -34,8 +34,12 @@ public class PageDots : MonoBehaviour {
 
 		if(transform.childCount != pageCount)
 		{
-			for(var i=0; i<transform.childCount; i++)
-				Destroy(transform.GetChild(i).gameObject);
+			for(var i=transform.childCount-1; i>=0; i--)
+			{
+				Transform oldDot = transform.GetChild(i);
+				oldDot.SetParent(null, false);
+				Destroy(oldDot.gameObject);
+			}
 
 			if(pageCount <= 1)
 				return;
