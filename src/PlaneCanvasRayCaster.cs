@@ -77,8 +77,8 @@ public class PlaneCanvasRayCaster : GraphicRaycaster
 
         var hit = ray.GetPoint(distToPlane);
 
-        float hitDot = Vector3.Project(hit - topLeft, topRight - topLeft).magnitude;
-        float hitDot2 = Vector3.Project(hit - topRight, bottomRight - topRight).magnitude;
+        float hitDot = Vector3.Dot(hit - topLeft, (topRight - topLeft).normalized);
+        float hitDot2 = Vector3.Dot(hit - topRight, (bottomRight - topRight).normalized);
         float widthSqr = (topRight - topLeft).magnitude;
         float heightSqr = (bottomRight - topRight).magnitude;
 
@@ -164,9 +164,10 @@ public class PlaneCanvasRayCaster : GraphicRaycaster
         }
 
         if (topRaycasters != null) {
+            int countBefore = resultAppendList.Count;
             foreach (var raycaster in topRaycasters) {
                 raycaster.Raycast(eventData, resultAppendList);
-                if (resultAppendList.Count > 0) {
+                if (resultAppendList.Count > countBefore) {
                     return;
                 }
             }
