@@ -404,7 +404,7 @@ public partial class Popup : PopupController
 
             if (Player.Inventory.Count == Player.MaxZomons)
             {
-                dialog.Find("LaInfo").GetComponent<Text>().text = "Your inventory is full with " + Player.Inventory.Count + " Zomons";
+                dialog.Find("Info").GetComponent<Text>().text = "Your inventory is full with " + Player.Inventory.Count + " Zomons";
             }
             else
             {
