@@ -124,8 +124,8 @@ public partial class Popup : PopupController
 		dialog.left += () => ConfirmLeaveDungeon();
 		if (Zomon.BattleScene.isActiveAndEnabled)
 		{
-			dialog.right += () => Zomon.BattleScene.Pause();
-			dialog.close += () => Zomon.BattleScene.Pause();
+			dialog.right += () => Zomon.BattleScene.Resume();
+			dialog.close += () => Zomon.BattleScene.Resume();
 		}
 		ShowDialog(dialog, false);
 	}
