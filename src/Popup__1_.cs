@@ -482,7 +482,7 @@ public partial class Popup : PopupController
 
 			root.Find("YouHave").gameObject.SetActive(kind == 3);
 
-            root.GetComponent<Button>().targetGraphic = kind == 0 ? root.Find("Green").GetComponent<Image>() : kind == 1 ? root.Find("Purple").GetComponent<Image>() : root.Find("Red").GetComponent<Image>();
+            root.GetComponent<Button>().targetGraphic = kind == 0 ? root.Find("Green").GetComponent<Image>() : kind == 1 ? root.Find("Purple").GetComponent<Image>() : kind == 3 ? root.Find("Brown").GetComponent<Image>() : root.Find("Red").GetComponent<Image>();
             root.GetComponent<Button>().targetGraphic.color = Color.white;
 
             Text text = root.Find("Text").GetComponent<Text>();
