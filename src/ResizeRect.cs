@@ -9,7 +9,7 @@ public class ResizeRect : MonoBehaviour {
 		var parentRect = transform.parent.GetComponent<RectTransform>();
 		var rect = GetComponent<RectTransform>();
 
-		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, parentRect.rect.width/2);
-		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, parentRect.rect.height/2);
+		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, parentRect.rect.width*factor);
+		rect.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, parentRect.rect.height*factor);
 	}
 }
