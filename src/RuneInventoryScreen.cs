@@ -590,7 +590,8 @@ public class RuneInventoryScreen : MonoBehaviour
         selection = new Dictionary<int, int>();
         foreach (KeyValuePair<long, Transform> kvp in contentsByInstanceId)
         {
-            HideSelectedIcon(kvp.Value);
+            if (Player.RuneInventory.ContainsKey(kvp.Key))
+                Colorize(kvp.Value, Player.RuneInventory[kvp.Key]);
         }
         SelectionUpdated();
     }
@@ -684,9 +685,10 @@ public class RuneInventoryScreen : MonoBehaviour
             entry.timesSeen += 3;
         }
 
-        if(contentsByInstanceId.ContainsKey(rune.id))
+        Slot slot;
+        if(slotByRuneId != null && slotByRuneId.TryGetValue(rune.id, out slot) && contentsByInstanceId.ContainsKey(slot.instance.id))
         {
-            contentsByInstanceId[rune.id].Find("New").gameObject.SetActive(false);
+            contentsByInstanceId[slot.instance.id].Find("New").gameObject.SetActive(false);
         }
     }
 
