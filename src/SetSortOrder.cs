@@ -13,6 +13,6 @@ public class SetSortOrder : MonoBehaviour {
 			c = GetComponent<Camera>();
 
 		if(c != null)
-			c.transparencySortMode = TransparencySortMode.Orthographic;
+			c.transparencySortMode = sortMode;
 	}
 }
