@@ -43,9 +43,10 @@ public class ShopScreen : MonoBehaviour, IPurchaseHandler
         get { return this.dirty; }
         set
         {
-            if (!this.dirty && value && this.GetComponent<AutoHide>().IsVisibleInHierarchy())
-                this.UpdateContents(false);
+            bool update = !this.dirty && value && this.GetComponent<AutoHide>().IsVisibleInHierarchy();
             this.dirty = value;
+            if (update)
+                this.UpdateContents(false);
         }
     }
 
