@@ -70,7 +70,7 @@ public class TeamEditorScreen : MonoBehaviour {
 	}
 	// -----------------------------------------------------------------
 	public void ChooseThisTeamButtonPressed() {
-		int selectedTeam = Mathf.RoundToInt(this.scroller.horizontalNormalizedPosition * 4);
+		int selectedTeam = this.SelectedTeam;
 		Zomon.Instance.DungeonTeamChoosed(selectedTeam);
 	}
 	// -----------------------------------------------------------------
