@@ -77,7 +77,7 @@ public class TeamViewScreen : MonoBehaviour {
 			this.UpdateDraggingSpeed();
 			this.timeUntilAutoMove = 0f;
 		}
-		if (this.figures.Count >= this.figuresToLoad && !Zomon.Popup.IsVisible()) {
+		if (!this.figures.Contains(null) && !Zomon.Popup.IsVisible()) {
 			this.timeUntilAutoMove += Time.fixedDeltaTime;
 			if (this.timeUntilAutoMove > this.pauseUntilAutoMove) {
 				int selectedTeam = (int)Mathf.Round(-this.figureContainer.localPosition.x / this.figureDistance);
@@ -114,7 +114,7 @@ public class TeamViewScreen : MonoBehaviour {
 	}
 	// -----------------------------------------------------------------
 	public void OnBeginDrag(BaseEventData point) {
-		if (this.figures.Count < this.figuresToLoad) {
+		if (this.figures.Contains(null)) {
 			return;
 		}
 		this.dragFrom = (point as PointerEventData).position;
