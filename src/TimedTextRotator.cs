@@ -15,7 +15,7 @@ public class TimedTextRotator : MonoBehaviour
 	// Use this for initialization
 	void Start () 
 	{
-		textIndex = 0;
+		textIndex = -1;
 		if( targetTextUI == null )
 			targetTextUI = GetComponent< Text >();
 	}
