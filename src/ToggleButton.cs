@@ -11,7 +11,6 @@ using UnityEngine.Events;
 
 public class ToggleButton : MonoBehaviour
 {
-	[HideInInspector]
 	public bool on
 	{
 		get { return GetComponent<Animator>().GetBool("isOn"); }		
