@@ -119,7 +119,9 @@ public class TopBar : MonoBehaviour {
 		this.current.emeralds = Player.PalCoins;
 		this.current.gold = Player.SoftCoins;
 		this.current.progress = (float)Player.XP / (float)(Player.XP + Player.NextLevelXP);
-		this.current.zomonId = Player.Teams[0].members[0];
+		if (Player.Teams != null && Player.Teams[0] != null) {
+			this.current.zomonId = Player.Teams[0].members[0];
+		}
 		if (this.forceNextUpdate) {
 			//No target set
 			this.target.SetTo(this.current);
