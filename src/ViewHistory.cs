@@ -40,6 +40,7 @@ class ViewHistory : Dictionary<long, ViewHistoryEntry> {
     }
 
     public void RemoveAll(IEnumerable<long> keys) {
+        if(!loaded) Load();
         List<long> memOnly = new List<long>();
         foreach(var key in keys) memOnly.Add(key);
         foreach(var key in memOnly) {
@@ -96,6 +97,7 @@ class ViewHistory : Dictionary<long, ViewHistoryEntry> {
     }
 
     public void Save() {
+        if(!loaded) Load();
         var saveData = new Dictionary<string, object>();
         foreach(var elem in this) {
             saveData[elem.Key.ToString()] = new string[] {
