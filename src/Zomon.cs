@@ -1019,8 +1019,10 @@ public class Zomon : MonoBehaviour {
 				GuestUser = true;
 				string accessToken = PlayerPrefs.GetString ("access_token");
 				string expirationString = PlayerPrefs.GetString ("token_expires");
-				DateTime expiration = DateTime.Now.AddDays (1);
-				DateTime.TryParse (expirationString, out expiration);
+				DateTime expiration;
+				if (!DateTime.TryParse (expirationString, out expiration)) {
+					expiration = DateTime.Now.AddDays (1);
+				}
 				// The stored token and expiry are handed to Reopen, and the session is then put to
 				// use by the GetTables request that Connected sends.
 				oauth2Client.Reopen (accessToken, expiration);
@@ -1188,6 +1190,10 @@ public class Zomon : MonoBehaviour {
 		LoadingOverlay.ResetGUI();
 		Debug.LogWarning("Connection error reported: " + errorDescription);
 		if (ignoreConnectionErrors) {
+			return;
+		}
+		if (gameStarted && errorDescription != null && errorDescription.StartsWith("404")) {
+			Debug.LogError ("404 Error with game started ignored (message not supported?)");
 			return;
 		}
 		StopGame();
@@ -3389,8 +3395,11 @@ public class Zomon : MonoBehaviour {
 			if (l.screen == currentScreen || l.screen == Screen.BATTLE) {
 				continue;
 			}
+			int historyCountBefore = screenHistory.Count;
 			ShowScreen (l);
-			screenHistory.Pop();
+			if (screenHistory.Count > historyCountBefore) {
+				screenHistory.Pop();
+			}
 			PlayFX(AudioPlayer.FX.BACK);
 			break;
 		}
