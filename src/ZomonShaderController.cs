@@ -14,11 +14,13 @@ public class ZomonShaderController : MonoBehaviour {
 		
 		// Vector3.back converted to world space, so it points opposite the transform's forward
 		// axis.
-		Shader.SetGlobalVector("ZomonLightDirection", directional.TransformDirection(Vector3.back));
+		if (directional != null)
+			Shader.SetGlobalVector("ZomonLightDirection", directional.TransformDirection(Vector3.back));
 		Shader.SetGlobalFloat("ZomonLightIntensity", directionalIntensity);
 		Shader.SetGlobalVector("ZomonLightColor", new Vector4(directionalColor.r, directionalColor.g, directionalColor.b, directionalColor.a));
 		
-		Shader.SetGlobalVector("ZomonSpecularDirection", specular.TransformDirection(Vector3.back));
+		if (specular != null)
+			Shader.SetGlobalVector("ZomonSpecularDirection", specular.TransformDirection(Vector3.back));
 		Shader.SetGlobalFloat("ZomonSpecularIntensity", specularIntensity);
 	}
 }
