@@ -124,7 +124,7 @@ public class PVPLeaderboardsScreen : MonoBehaviour {
             contents.GetComponent<RectTransform>().anchoredPosition = new Vector2(0, scrollIndexBottom - visibleHeight + 300);
         }
         // Create extra scroll content so we can load more entries
-        if (entries.Count > 0) {
+        if (entries.Count > 0 && entries[0].rankLegend > 1) {
             loadMoreTop = (Instantiate(loadMoreEntries) as GameObject).GetComponent<RectTransform>();
             loadMoreTop.SetParent(contents, false);
             loadMoreTop.SetAsFirstSibling();
