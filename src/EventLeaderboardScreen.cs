@@ -212,7 +212,7 @@ public class EventLeaderboardScreen : MonoBehaviour
             var minutes = (int)timeLeft.TotalSeconds / 60;
             var seconds = (int)timeLeft.TotalSeconds % 60;
 
-            if (minutes <= 0)
+            if (minutes <= 0 && seconds <= 0)
             {
                 eventFinishesLabel.text = string.Empty;
             }
