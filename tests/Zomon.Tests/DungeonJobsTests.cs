@@ -325,6 +325,16 @@ public class DungeonJobsTests : PlayedGame
 	}
 
 	[Fact]
+	public void TheLastDungeonWonStaysOpenWhenTheMapIsShownAgain()
+	{
+		UseSeed(seed => seed["new_account"]["dungeon_scores"] = new JsonObject { ["1"] = 1, ["2"] = 1, ["3"] = 1, ["4"] = 1 });
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Quest\nwait 2\ntap mainMenuToggle/Zomons\nwait 2\ntap mainMenuToggle/Quest\nwait 2\ntap dungeon_4\nwait 1");
+
+		Assert.Contains("dungeon_4/Start Button/Text: Play", Screen());
+	}
+
+	[Fact]
 	public void AncientRuinsOfferTheirElementsThenDifficultiesThenTheDungeonInfo()
 	{
 		UseSeed(seed => seed["new_account"]["level"] = 5);

@@ -167,6 +167,20 @@ public class TeamJobsTests : PlayedGame
 	}
 
 	[Fact]
+	public void EvolveAutoAddLeavesTheTeamsFroggleOut()
+	{
+		PlayRicherFirstGame();
+		Play("call Zomon Zomon.ShowEnhance\nwait 2\ncall inventoryScreen InventoryScreen.SortMenuOption 9\nwait 1");
+		Play("tap " + FreeCell("inventoryScreen", "Froggle") + "\nwait 2\ncall enhanceScreen EnhanceScreen.PremiumEnhance\nwait 1\ncall popup Popup.LeftButtonPressed\nwait 3");
+		Play("call Zomon Zomon.Back\nwait 2\ncall Zomon Zomon.ShowEvolve\nwait 2");
+		Play("tap " + FreeCell("inventoryScreen", "Froggle") + "\nwait 2\ncall Zomon Zomon.ShowEvolveAddZomons\nwait 2");
+		Play("call inventoryScreen InventoryScreen.AutoButtonClicked\nwait 1\ncall inventoryScreen InventoryScreen.ConfirmButtonClicked\nwait 3");
+
+		Assert.Contains(Player.Teams[0].members[1], Player.Inventory.Keys);
+		Assert.Equal(2, Player.Inventory.Values.Count(i => i.Creature.name == "Froggle"));
+	}
+
+	[Fact]
 	public void EngravingAgainReplacesTheRuneWhichGoesBackToTheInventory()
 	{
 		PlayRicherFirstGame();
