@@ -173,7 +173,7 @@ public class EventLeaderboardScreen : MonoBehaviour
             }
 
             // Add top/bottom load more tiles if there is anything to load (don't forget to disable layout)
-            if (entries.Count > 0)
+            if (entries.Count > 0 && entries[0].rank > 1)
             {
                 loadMoreTop = Instantiate<GameObject>(loadMoreEntries).GetComponent<RectTransform>();
                 loadMoreTop.SetParent(contents, false);
@@ -212,7 +212,7 @@ public class EventLeaderboardScreen : MonoBehaviour
             var minutes = (int)timeLeft.TotalSeconds / 60;
             var seconds = (int)timeLeft.TotalSeconds % 60;
 
-            if (minutes <= 0)
+            if (minutes <= 0 && seconds <= 0)
             {
                 eventFinishesLabel.text = string.Empty;
             }
