@@ -130,7 +130,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job23_ASoloBattleGoesFromTheCoinTossToItsResultAndBackToTheBoard()
+	public void ASoloBattleGoesFromTheCoinTossToItsResultAndBackToTheBoard()
 	{
 		PlayFirstGame();
 		Play("tap mainMenuToggle/Quest\nwait 3");
@@ -167,7 +167,7 @@ public class BattleJobsTests : PlayedGame
 	static bool SkillButtonsShown { get { return Zomon.Instance.battleScene.skillBox.Find("Buttons").gameObject.activeInHierarchy; } }
 
 	[Fact]
-	public void Job24_ATappedFigureShowsItsSkillBoxAndAFullBarLetsThePlayerUseTheSkill()
+	public void ATappedFigureShowsItsSkillBoxAndAFullBarLetsThePlayerUseTheSkill()
 	{
 		ToFirstBattle();
 
@@ -211,7 +211,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job25_ABeatenBossIsCapturedWithTheBallsThePlayerHasOrBuys()
+	public void ABeatenBossIsCapturedWithTheBallsThePlayerHasOrBuys()
 	{
 		BossOnTheFirstBoard();
 		ToFirstBattle();
@@ -237,7 +237,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job26_APauseDuringTheCoinTossLetsThePlayerLeaveButNotOnceTheRollIsOffered()
+	public void APauseDuringTheCoinTossLetsThePlayerLeaveButNotOnceTheRollIsOffered()
 	{
 		PlayFirstGame();
 		Play("tap mainMenuToggle/Quest\nwait 3");
@@ -266,7 +266,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job27_AnEventDungeonOnTheSpecialMapEndsWithEventCoinsAndPoints()
+	public void AnEventDungeonOnTheSpecialMapEndsWithEventCoinsAndPoints()
 	{
 		EventBossOnTheFirstBoard(5, 1);
 		PlayFirstGameWithFacebook();
@@ -288,7 +288,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job28_ABossThatLivesIsSharedAndFoughtAgainUntilTheEnergyRunsOut()
+	public void ABossThatLivesIsSharedAndFoughtAgainUntilTheEnergyRunsOut()
 	{
 		EventBossOnTheFirstBoard(12, 20, 20);
 		PlayFirstGameWithFacebook();
@@ -320,7 +320,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job28_ABeatenBossIsClaimedAndTheEventDungeonOpensAgain()
+	public void ABeatenBossIsClaimedAndTheEventDungeonOpensAgain()
 	{
 		EventBossOnTheFirstBoard(5, 1);
 		PlayFirstGameWithFacebook();
@@ -352,7 +352,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job28_ABossThatAnAllyIsFightingIsBusyUntilTheAllysBattleEnds()
+	public void ABossThatAnAllyIsFightingIsBusyUntilTheAllysBattleEnds()
 	{
 		EventBossOnTheFirstBoard(12, 20);
 		// The ally: a new Facebook player on a data folder of its own.
@@ -398,7 +398,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job29_TheEventLeaderboardShowsRanksRulesAndRewards()
+	public void TheEventLeaderboardShowsRanksRulesAndRewards()
 	{
 		PlayFirstGameWithFacebook();
 		Play("call Zomon Zomon.EventRanksButtonPressed\nwait 3");
@@ -437,7 +437,7 @@ public class BattleJobsTests : PlayedGame
 	}
 
 	[Fact]
-	public void Job23_AColiseumBattleFieldsSeveralEnemiesAndATapPicksTheTarget()
+	public void AColiseumBattleFieldsSeveralEnemiesAndATapPicksTheTarget()
 	{
 		UseSeed(seed => seed["new_account"]["level"] = 3);
 		PlayFirstGame();
