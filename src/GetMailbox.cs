@@ -14,10 +14,10 @@ public class GetMailbox : Message
 		if (results.ContainsKey("mailbox_messages"))
 		{
 			Dictionary<string, object> dictionary = results["mailbox_messages"] as Dictionary<string, object>;
-			List<object> list = dictionary["rows"] as List<object>;
-			List<object> list2 = dictionary["fields"] as List<object>;
-			List<string> fieldNames = list2.ConvertAll<string>((object i) => i.ToString());
-			Player.MailboxMessages = Message.BuildObjects<MailboxMessage>(fieldNames, list);
+			List<object> rows = dictionary["rows"] as List<object>;
+			List<object> fields = dictionary["fields"] as List<object>;
+			List<string> fieldNames = fields.ConvertAll<string>((object i) => i.ToString());
+			Player.MailboxMessages = Message.BuildObjects<MailboxMessage>(fieldNames, rows);
 		}
 		Zomon.Instance.ShowScreen(Zomon.Screen.MAILBOX, null);
 	}

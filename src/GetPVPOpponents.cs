@@ -23,10 +23,10 @@ public class GetPVPOpponents : Message
 		else
 		{
 			Dictionary<string, object> dictionary = results["opponents"] as Dictionary<string, object>;
-			List<object> list = dictionary["rows"] as List<object>;
-			List<object> list2 = dictionary["fields"] as List<object>;
-			List<string> fieldNames = list2.ConvertAll<string>((object i) => i.ToString());
-			Player.Opponents = Message.BuildObjects<User>(fieldNames, list);
+			List<object> rows = dictionary["rows"] as List<object>;
+			List<object> fields = dictionary["fields"] as List<object>;
+			List<string> fieldNames = fields.ConvertAll<string>((object i) => i.ToString());
+			Player.Opponents = Message.BuildObjects<User>(fieldNames, rows);
 			foreach (User user in Player.Opponents)
 			{
 				if (user.inventory.CreatureInstances.Count != 1)
@@ -52,9 +52,9 @@ public class GetPVPOpponents : Message
 			}
 			if (results.ContainsKey("pvp_shop_reset_in"))
 			{
-				int num = (int)((long)results["pvp_shop_reset_in"]);
-				Player.pvpShopResetDate = DateTime.Now.AddSeconds((double)num);
-				Player.pvpShopExpired = (num <= 0);
+				int resetIn = (int)((long)results["pvp_shop_reset_in"]);
+				Player.pvpShopResetDate = DateTime.Now.AddSeconds(resetIn);
+				Player.pvpShopExpired = (resetIn <= 0);
 			}
 			Zomon.PVPScreen.OpponentsListReceived();
 		}

@@ -23,52 +23,52 @@ public class GetTables : Message
 
 	protected override void Success(Dictionary<string, object> tables, WWW query)
 	{
-		foreach (string text in tables.Keys)
+		foreach (string tableName in tables.Keys)
 		{
-			Dictionary<string, object> dictionary = tables[text] as Dictionary<string, object>;
+			Dictionary<string, object> dictionary = tables[tableName] as Dictionary<string, object>;
 			int version = (int)((long)dictionary["version"]);
-			List<object> list = dictionary["rows"] as List<object>;
-			List<object> list2 = dictionary["fields"] as List<object>;
-			bool flag = true;
-			if (list == null || list2 == null)
+			List<object> rows = dictionary["rows"] as List<object>;
+			List<object> fields = dictionary["fields"] as List<object>;
+			bool wellFormed = true;
+			if (rows == null || fields == null)
 			{
-				Debug.LogError("Missing fields/rows information in table " + text);
+				Debug.LogError("Missing fields/rows information in table " + tableName);
 			}
 			else
 			{
 				int row = 1;
-				foreach (List<object> list3 in list)
+				foreach (List<object> values in rows)
 				{
-					if (list3 == null)
+					if (values == null)
 					{
 						Debug.LogError(string.Concat(new object[]
 						{
 							"Malformed row information in table ",
-							text,
+							tableName,
 							" at row ",
 							row
 						}));
-						flag = false;
+						wellFormed = false;
 					}
-					else if (list3.Count != list2.Count)
+					else if (values.Count != fields.Count)
 					{
 						Debug.LogError(string.Concat(new object[]
 						{
 							"Malformed rows information in table ",
-							text,
+							tableName,
 							": expected ",
-							list2.Count,
+							fields.Count,
 							" fields, got ",
-							list3.Count
+							values.Count
 						}));
-						flag = false;
+						wellFormed = false;
 					}
 					row++;
 				}
-				if (flag)
+				if (wellFormed)
 				{
-					List<string> fieldNames = list2.ConvertAll<string>((object i) => i.ToString());
-					Zomon.StaticTableReceived(text, version, fieldNames, list);
+					List<string> fieldNames = fields.ConvertAll<string>((object i) => i.ToString());
+					Zomon.StaticTableReceived(tableName, version, fieldNames, rows);
 				}
 			}
 		}

@@ -20,10 +20,10 @@ public class GetUserSpecificGoodies : Message
 		if (results.ContainsKey("goodies"))
 		{
 			Dictionary<string, object> dictionary = results["goodies"] as Dictionary<string, object>;
-			List<object> list = dictionary["rows"] as List<object>;
-			List<object> list2 = dictionary["fields"] as List<object>;
-			List<string> fieldNames = list2.ConvertAll<string>((object i) => i.ToString());
-			List<Goodie> newGoodieList = Message.BuildObjects<Goodie>(fieldNames, list);
+			List<object> rows = dictionary["rows"] as List<object>;
+			List<object> fields = dictionary["fields"] as List<object>;
+			List<string> fieldNames = fields.ConvertAll<string>((object i) => i.ToString());
+			List<Goodie> newGoodieList = Message.BuildObjects<Goodie>(fieldNames, rows);
 			Goodie.AddUserSpecificGoodies(newGoodieList);
 			Zomon.ShopScreen.UpdateContents(true);
 		}

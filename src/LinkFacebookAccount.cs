@@ -19,26 +19,26 @@ public class LinkFacebookAccount : Message
 		if (results.ContainsKey("accounts"))
 		{
 			Dictionary<string, object> dictionary = results["accounts"] as Dictionary<string, object>;
-			List<object> list = dictionary["rows"] as List<object>;
-			List<object> list2 = dictionary["fields"] as List<object>;
-			List<string> fieldNames = list2.ConvertAll<string>((object i) => i.ToString());
-			List<UserAccountInfo> list3 = Message.BuildObjects<UserAccountInfo>(fieldNames, list);
-			if (list3.Count != 2)
+			List<object> rows = dictionary["rows"] as List<object>;
+			List<object> fields = dictionary["fields"] as List<object>;
+			List<string> fieldNames = fields.ConvertAll<string>((object i) => i.ToString());
+			List<UserAccountInfo> accounts = Message.BuildObjects<UserAccountInfo>(fieldNames, rows);
+			if (accounts.Count != 2)
 			{
-				Debug.LogError("Invalid accounts list received from facebook conflict (" + list3.Count + " accounts in list)");
+				Debug.LogError("Invalid accounts list received from facebook conflict (" + accounts.Count + " accounts in list)");
 				return;
 			}
-			if (list3[0].userLevel == 1)
+			if (accounts[0].userLevel == 1)
 			{
-				new LinkFacebookAccount(FB.AccessToken, list3[1].userId).Send();
+				new LinkFacebookAccount(FB.AccessToken, accounts[1].userId).Send();
 			}
-			else if (list3[1].userLevel == 1)
+			else if (accounts[1].userLevel == 1)
 			{
-				new LinkFacebookAccount(FB.AccessToken, list3[0].userId).Send();
+				new LinkFacebookAccount(FB.AccessToken, accounts[0].userId).Send();
 			}
 			else
 			{
-				Zomon.Instance.FacebookAccountInConflict(list3);
+				Zomon.Instance.FacebookAccountInConflict(accounts);
 			}
 		}
 		else
