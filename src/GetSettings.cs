@@ -13,18 +13,15 @@ public class GetSettings : Message
 	{
 		if (results.ContainsKey("notification_instant_messages"))
 		{
-			long num = (long)results["notification_instant_messages"];
-			Settings.remoteNotificationInstantMessages = (num == 1L);
+			Settings.remoteNotificationInstantMessages = ((long)results["notification_instant_messages"] == 1L);
 		}
 		if (results.ContainsKey("notification_ally_request"))
 		{
-			long num2 = (long)results["notification_ally_request"];
-			Settings.remoteNotificationAllyRequest = (num2 == 1L);
+			Settings.remoteNotificationAllyRequest = ((long)results["notification_ally_request"] == 1L);
 		}
 		if (results.ContainsKey("notification_special_events"))
 		{
-			long num3 = (long)results["notification_special_events"];
-			Settings.remoteNotificationSpecialEvents = (num3 == 1L);
+			Settings.remoteNotificationSpecialEvents = ((long)results["notification_special_events"] == 1L);
 		}
 		Zomon.Popup.ShowSettings();
 	}
