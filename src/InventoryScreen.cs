@@ -734,7 +734,7 @@ public class InventoryScreen:MonoBehaviour
             Text textLabel;
             Image image;
             string msg = null;
-            HoldButton foo = null;
+            HoldButton holdButton = null;
             if (!rebuild && contentRoot != null) {
                 // update cell with text
                 cellTransform.transform.SetAsLastSibling();
@@ -744,7 +744,7 @@ public class InventoryScreen:MonoBehaviour
                 image = contentRoot.Find("Creature").GetComponent<Image>();
                 var comps = contentRoot.GetComponentsInChildren<HoldButton>(true);
                 if (comps.Length > 0) {
-                    foo = comps[0];
+                    holdButton = comps[0];
                 }
                 if (cellTransform.gameObject.activeSelf != visible) {
                     cellTransform.gameObject.SetActive(visible);
@@ -767,10 +767,10 @@ public class InventoryScreen:MonoBehaviour
                 if (image.sprite == null) {
                     image.sprite = AssetManager.GetAssetFromBundle<Sprite>("zomons/pack-0", "empty");
                 }
-                foo = contentRoot.gameObject.AddComponent<HoldButton>();
-                foo.targetGraphic = image;
-                foo.onClick.AddListener(() => CreatureClicked(instance));
-                foo.onHold += () => CreatureHold(instance);
+                holdButton = contentRoot.gameObject.AddComponent<HoldButton>();
+                holdButton.targetGraphic = image;
+                holdButton.onClick.AddListener(() => CreatureClicked(instance));
+                holdButton.onHold += () => CreatureHold(instance);
                 textLabel = contentRoot.transform.Find("Label").GetComponent<Text>();
                 textLabel.color = labelColor;
                 textLabel.text = CreatureInfo(instance);
@@ -785,13 +785,13 @@ public class InventoryScreen:MonoBehaviour
 
                 UpdateSelectionIcons();
                 image.color = disabledColor;
-                if (foo != null)
-                    foo.enabled = false;
+                if (holdButton != null)
+                    holdButton.enabled = false;
                 AddOverlayLabel(image.transform, msg);
             } else {
                 Colorize(contentRoot, c);
-                if (foo != null)
-                    foo.enabled = true;
+                if (holdButton != null)
+                    holdButton.enabled = true;
                 if (string.IsNullOrEmpty(msg)) {
                     RemoveOverlayLabel(image.transform);
                 } else {
