@@ -101,12 +101,12 @@ public partial class EventBossFightDialog : Popup.Dialog {
 					logEntry.gameObject.SetActive(true);
 				}
 				if (fight.bossHealth == 0) {
-					Transform t = ((Transform) Instantiate(logEntryPrefab)).transform;
+					Transform t = (Transform) Instantiate(logEntryPrefab);
 					t.Find("Label").GetComponent<Text>().text = zomon.name + " has been defeated!";
 					t.SetParent(container, false);
 					t.gameObject.SetActive(true);
 				} else if (fight.expiresIn < DateTime.Now) {
-					Transform t = ((Transform) Instantiate(logEntryPrefab)).transform;
+					Transform t = (Transform) Instantiate(logEntryPrefab);
 					t.Find("Label").GetComponent<Text>().text = zomon.name + " has escaped!";
 					t.SetParent(container, false);
 					t.gameObject.SetActive(true);
