@@ -196,9 +196,9 @@ if (status.activableSkill && status.charge >= 1f)
 {
 var highlight = Mathf.Abs(Mathf.Sin(Time.time * Mathf.PI * 2));
 
-((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Full")).gameObject.SetActive(true);
-((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Glow")).gameObject.SetActive(true);
-((Image) ((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Glow")).GetComponent<Image>()).color = new Color(1f, 1f, 1f, highlight);
+figure.transform.Find("Canvas/SkillsBar/Mask/Full").gameObject.SetActive(true);
+figure.transform.Find("Canvas/SkillsBar/Mask/Glow").gameObject.SetActive(true);
+figure.transform.Find("Canvas/SkillsBar/Mask/Glow").GetComponent<Image>().color = new Color(1f, 1f, 1f, highlight);
 
 // Only change color when creature is alive
 if (status.health > 0)
@@ -210,8 +210,8 @@ status.chargeGlow = 1f;
 }
 else
 {
-((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Full")).gameObject.SetActive(false);
-((RectTransform) figure.transform.Find("Canvas/SkillsBar/Mask/Glow")).gameObject.SetActive(false);
+figure.transform.Find("Canvas/SkillsBar/Mask/Full").gameObject.SetActive(false);
+figure.transform.Find("Canvas/SkillsBar/Mask/Glow").gameObject.SetActive(false);
 
 if (status.chargeGlow != 0)
 {
