@@ -232,11 +232,11 @@ return;
 
 /* acting */
 ++d.frameCount;
-var angle = d.frameCount / COIN_ANIMATION_MAX_SPEED;
-var offset = Mathf.Sin(angle * Mathf.PI) * 0.75f;
+var angle = d.frameCount / (float)EVADE_FRAMES;
+var offset = Mathf.Sin(angle * Mathf.PI) * EVADE_DISTANCE;
 d.figure.transform.localPosition = d.initialPosition + new Vector3(offset, 0f, 0f);
 
-if (d.frameCount == 10)
+if (d.frameCount == MISS_FRAME)
 {
 // Position the miss overlay
 var zomonPosition = (Vector2) mainCamera.WorldToScreenPoint(d.figure.transform.position + new Vector3(0f, 1f, 0f));
