@@ -274,9 +274,9 @@ private bool AnimateDyingFigure(DyingAnimation d)
 switch (d.state)
 {
 case DeathState.FADE_TO_GRAY:
-var f = d.frameCount / 30f;
+var f = d.frameCount / (float)FADE_TO_GRAY_FRAMES;
 ChangeGrayScaleParameter(d.figure.transform, f);
-if (d.frameCount >= 30)
+if (d.frameCount >= FADE_TO_GRAY_FRAMES)
 {
 if (d.isBoss && Dungeon.Info.enemyRevivalCount == 0 && IsCaptureAllowed())
 {
@@ -292,7 +292,7 @@ d.frameCount = 0;
 break;
 
 case DeathState.REVIVAL:
-if (d.frameCount == 20)
+if (d.frameCount == REVIVAL_SHOW_FX_FRAME)
 {
 var stats = GetFigureStats(d.source);
 var leader = GetFigureStats(SourceZomonIndexer.LeaderSource(d.source));
@@ -318,17 +318,17 @@ activeSkillPlayers.Add(fx);
 Zomon.AudioPlayer.PlayFX("Phoenix_leader_skill");
 
 }
-else if (d.frameCount == 60)
+else if (d.frameCount == REVIVAL_SHOW_FRAME)
 {
 // Show figure, but undo the mesh detach trick used to create crumble effect
 d.figure.SetActive(true);
 d.figure.transform.parent.Find("Canvas").gameObject.SetActive(true);
 d.figure.transform.localPosition += new Vector3(0, 0, 0.000001f);
 }
-if (d.frameCount >= 60)
+if (d.frameCount >= REVIVAL_SHOW_FRAME)
 {
 // Fade in
-var delta = 1 - (d.frameCount - 60) / 50f;
+var delta = 1 - (d.frameCount - REVIVAL_SHOW_FRAME) / 50f;
 ChangeAddColorParameter(d.figure.transform, new Color(delta, delta, delta, 1f));
 ChangeGrayScaleParameter(d.figure.transform, delta);
 
@@ -401,10 +401,10 @@ d.frameCount = 0;
 break;
 
 case DeathState.CRUMBLE:
-if (d.frameCount < 20)
+if (d.frameCount < CRUMBLE_WAIT)
 break;
 
-var lambda = (d.frameCount - 20) / 60f;
+var lambda = (d.frameCount - CRUMBLE_WAIT) / (float)CRUMBLE_FRAMES;
 
 if (d.frameCount == CRUMBLE_AUDIO_FX)
 {
