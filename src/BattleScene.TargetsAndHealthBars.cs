@@ -354,9 +354,9 @@ d.frameCount = 0;
 break;
 
 case DeathState.FADE_TO_WHITE:
-var g = d.frameCount / COIN_ANIMATION_MAX_SPEED;
+var g = d.frameCount / (float)CAPTURE_FADE_TO_WHITE_FRAMES;
 ChangeAddColorParameter(d.figure.transform, new Color(g, g, g, 1f));
-if (d.frameCount >= 15)
+if (d.frameCount >= CAPTURE_FADE_TO_WHITE_FRAMES)
 {
 // Stop all particle effects on current figure
 activeSkillPlayers.ForEach(fx =>
@@ -377,7 +377,7 @@ d.frameCount = 0;
 break;
 
 case DeathState.SCALE_DOWN:
-var t = d.frameCount / CREATURE_MAX_LIFT_ANGLE;
+var t = d.frameCount / (float)CAPTURE_SCALE_DOWN_FRAMES;
 d.figure.transform.localScale = Vector3.Lerp(d.initialScale, d.initialScale * CAPTURE_SCALE_DOWN, t);
 d.figure.transform.localPosition = Vector3.Lerp(d.initialPosition, d.targetPosition, t);
 if (t >= 1f)
@@ -389,7 +389,7 @@ d.figure.SetActive(false);
 break;
 
 case DeathState.SCALE_BACK:
-var r = Mathf.Clamp01(1f - d.frameCount / CREATURE_MAX_LIFT_ANGLE);
+var r = Mathf.Clamp01(1f - d.frameCount / (float)CAPTURE_SCALE_DOWN_FRAMES);
 d.figure.transform.localScale = Vector3.Lerp(d.initialScale, d.initialScale * CAPTURE_SCALE_DOWN, r);
 d.figure.transform.localPosition = Vector3.Lerp(d.initialPosition, d.targetPosition, r);
 ChangeAddColorParameter(d.figure.transform, new Color(r, r, r, 1f));
