@@ -43,7 +43,7 @@ if (state == State.PLAYER_ATTACKS && targetEnemy != -1)
 for (var i = 0; i < 5; i++)
 {
 if ((creatureState[i] == CreatureState.WAITING) ||
-(creatureState[i] == CreatureState.ANIMATION && creatureFrameCount[i] < 69))
+(creatureState[i] == CreatureState.ANIMATION && creatureFrameCount[i] < LAST_FRAME_FOR_TARGET_CHANGE))
 {
 creatureTarget[i] = targetEnemy;
 creatureAttackPosition[i] = GetTargetPosition(true, i, out creatureTarget[i]);
