@@ -515,7 +515,7 @@ current.charge = desired.charge;
 
 if (current.charge == 1f)
 {
-current.chargeGlow += Time.fixedDeltaTime / 1f;
+current.chargeGlow += Time.fixedDeltaTime / SKILLBAR_GLOW_PERIOD;
 }
 
 current.activableSkill = desired.activableSkill;
