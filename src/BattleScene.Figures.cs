@@ -757,7 +757,7 @@ public partial class BattleScene : MonoBehaviour
 							// no visual effect
 							break;
 						case 1: //base
-							shake.shakeTime = CRUMBLE_RANGE;
+							shake.shakeTime = 0.1f;
 							shake.shakeAmount = 0.05f;
 							shake.enabled = true;
 
