@@ -520,7 +520,7 @@ public partial class BattleScene : MonoBehaviour
 				creatureState[j] != CreatureState.DISABLED)
 			{
 				if (creatureState[j] == CreatureState.ANIMATION &&
-					creatureFrameCount[j] >= 69) {
+					creatureFrameCount[j] >= LAST_FRAME_FOR_TARGET_CHANGE) {
 					// Don't change this attack or the overlay will be weird
 					continue;
 				}
