@@ -629,7 +629,7 @@ public partial class BattleScene : MonoBehaviour
 					Zomon.AudioPlayer.PlayFX("Creature_down");
 				}
 				
-				if (frame == 69) {
+				if (frame == CREATURE_IMPACT_FRAME) {
 					if (state == State.ENEMY_ATTACKS) {
 						Dungeon.Info.playerActivableSkill[target] =
 							Dungeon.Info.playerActivableSkillAfterAttack[target];
