@@ -564,7 +564,7 @@ public partial class BattleScene : MonoBehaviour
 			overlay = floatingText;
 			break;
 		}
-		RectTransform overlayInstance = (RectTransform)
+		RectTransform overlayInstance =
 			Instantiate(overlay.gameObject).GetComponent<RectTransform>();
 		overlayInstance.SetParent(temporaries, false);
 		overlayInstance.gameObject.AddComponent<AutoDestroy>().destroyAfterSeconds = 2f;
