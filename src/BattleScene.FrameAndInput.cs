@@ -22,7 +22,7 @@ public partial class BattleScene : MonoBehaviour
 				pauseFadeRect.color = Color.clear;
 				pauseFadeRect.gameObject.SetActive(true);
 			}
-			pauseFadeRect.color = new Color(0f, 0f, 0f, Mathf.Lerp(pauseFadeRect.color.a, .5f, CRUMBLE_RANGE));
+			pauseFadeRect.color = new Color(0f, 0f, 0f, Mathf.Lerp(pauseFadeRect.color.a, .5f, 0.1f));
 		}
 		else
 		{
@@ -32,7 +32,7 @@ public partial class BattleScene : MonoBehaviour
 			}
 			if (pauseFadeRect.gameObject.activeSelf)
 			{
-				pauseFadeRect.color = new Color(0f, 0f, 0f, Mathf.Lerp(pauseFadeRect.color.a, 0f, CRUMBLE_RANGE));
+				pauseFadeRect.color = new Color(0f, 0f, 0f, Mathf.Lerp(pauseFadeRect.color.a, 0f, 0.1f));
 				if (pauseFadeRect.color.a < .005f)
 				{
 					pauseFadeRect.gameObject.SetActive(false);
