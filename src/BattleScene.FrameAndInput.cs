@@ -319,7 +319,7 @@ public partial class BattleScene : MonoBehaviour
 					if (fireworksWait > 0)
 					{
 						fireworksWait--;
-						if (UnityEngine.Random.Range(0, CREATURE_WAIT_FOR_REVIVAL_FRAME) == 0)
+						if (UnityEngine.Random.Range(0, 50) == 0)
 						{
 							Zomon.AudioPlayer.PlayFX("Firework_Whistle");
 						}
