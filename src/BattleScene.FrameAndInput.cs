@@ -66,7 +66,7 @@ public partial class BattleScene : MonoBehaviour
 					AnimateEvasion(da);
 				}
 				evading = evading
-					.Where(d => d.frameCount < 15)
+					.Where(d => d.frameCount < EVADE_FRAMES)
 						.ToList();
 			}
 			for (int i = 0; i < 5; i++)
