@@ -142,13 +142,13 @@ public partial class BattleScene : MonoBehaviour
 			switch (state)
 			{
 			case State.COIN_TOSS:
-				if (frameCount == 90)
+				if (frameCount == COIN_YOU_GO_FIRST_FRAME)
 				{
 					youGoFirst.gameObject.SetActive(true);
 				}
-				if (frameCount <= 90)
+				if (frameCount <= COIN_FADE_IN_FRAMES)
 				{
-					float intensity = frameCount / 90f;
+					float intensity = frameCount / (float)COIN_FADE_IN_FRAMES;
 					coinDimPlane.GetComponent<MeshRenderer>().material.SetColor("_Color", new Color(0f, 0f, 0f, intensity / 2f));
 					coin.GetComponent<MeshRenderer>().material.SetColor("_Colorize", new Color(1f, 1f, 1f, intensity));
 					intensity = Mathf.Clamp01(2f * intensity - 1f);
@@ -161,7 +161,7 @@ public partial class BattleScene : MonoBehaviour
 						return;
 					}
 
-					float intensity = (COIN_ANIMATION_FRAMES - frameCount) / 30f;
+					float intensity = (COIN_ANIMATION_FRAMES - frameCount) / (float)COIN_FADE_OUT_FRAMES;
 					if (intensity > 0.5f)
 					{
 						intensity = 2.0f - 2.0f * intensity;
