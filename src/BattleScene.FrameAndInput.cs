@@ -209,11 +209,11 @@ public partial class BattleScene : MonoBehaviour
 				}
 				break;
 			case State.YOUR_TURN:
-				if (frameCount <= 60)
+				if (frameCount <= YOUR_TURN_APPEAR_FRAMES)
 				{
-					float intensity = frameCount / 60f;
+					float intensity = frameCount / (float)YOUR_TURN_APPEAR_FRAMES;
 					float max = 0.75f;
-					float scale = EaseElasticOut(intensity, 0.3f) * max + 0.25f;
+					float scale = EaseElasticOut(intensity, 0.3f) * max + YOUR_TURN_SCALE_FROM;
 					yourTurnFrame.transform.localScale = new Vector3(scale, scale);
 				}
 				else if (frameCount <= 90)
@@ -223,7 +223,7 @@ public partial class BattleScene : MonoBehaviour
 				}
 				else if (frameCount <= 98)
 				{
-					float i = (frameCount - 30 - 60) / 8f;
+					float i = (frameCount - YOUR_TURN_WAITING_FRAMES - YOUR_TURN_APPEAR_FRAMES) / (float)YOUR_TURN_DISAPPEAR_FRAMES;
 					yourTurnFrame.alpha = 1f - i;
 				}
 				else
@@ -703,15 +703,15 @@ public partial class BattleScene : MonoBehaviour
 		switch (state)
 		{
 		case State.YOUR_TURN:
-			if (frameCount >= 60 && frameCount <= 90)
+			if (frameCount >= YOUR_TURN_APPEAR_FRAMES && frameCount <= 90)
 			{
 				// We advance directly at the last part of the fadeIn animation
 				frameCount = 90;
 			}
-			else if (frameCount < 60)
+			else if (frameCount < YOUR_TURN_APPEAR_FRAMES)
 			{
 				// We advance to the last part of the fadeIn when pressed at the beginning
-				float intensity = frameCount / 60f;
+				float intensity = frameCount / (float)YOUR_TURN_APPEAR_FRAMES;
 				frameCount = 90 + (int)(8f * (1f - intensity));
 			}
 			else
