@@ -308,7 +308,7 @@ public partial class BattleScene : MonoBehaviour
 					float scale = EaseElasticOut(intensity, 0.3f) * max + 0.25f;
 					yourTurnFrame.transform.localScale = new Vector3(scale, scale);
 				}
-				float blurAmount = Mathf.Clamp01(frameCount / 60f);
+				float blurAmount = Mathf.Clamp01(frameCount / (float)BLUR_FRAMES);
 				PostProcessing effect = mainCamera.GetComponent<PostProcessing>();
 				effect.blur = blurAmount;
 				effect.grayScale = blurAmount;
