@@ -330,7 +330,7 @@ public partial class BattleScene : MonoBehaviour
 						Zomon.AudioPlayer.PlayFX("Firework_" + UnityEngine.Random.Range(1, 5));
 						GameObject fwfx = (GameObject)GameObject.Instantiate(fireworksFX);
 						fwfx.transform.SetParent(fireworksContainer.transform, true);
-						fwfx.transform.localPosition += new Vector3(UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f), UnityEngine.Random.Range(-1f, 1f));
+						fwfx.transform.localPosition += new Vector3(UnityEngine.Random.Range(-FIREWORKS_RADIUS, FIREWORKS_RADIUS), UnityEngine.Random.Range(-FIREWORKS_RADIUS, FIREWORKS_RADIUS), UnityEngine.Random.Range(-FIREWORKS_RADIUS, FIREWORKS_RADIUS));
 						fwfx.SetActive(true);
 						fireworksWait = UnityEngine.Random.Range(FIREWORKS_WAIT_MIN, FIREWORKS_WAIT_MAX);
 					}
