@@ -339,27 +339,27 @@ public partial class BattleScene : MonoBehaviour
 			case State.AFTER_BATTLE:
 				if (Dungeon.Info.battleType == DungeonInfo.BattleType.PVP)
 				{
-					if (frameCount <= 30)
+					if (frameCount <= AFTER_BATTLE_FADE_OUT_FRAMES)
 					{
-                        var i = frameCount / 30f;
+                        var i = frameCount / (float)AFTER_BATTLE_FADE_OUT_FRAMES;
 						rankFrame.GetComponent<CanvasGroup>().alpha = 1f - i;
 					}
 				}
 				else
 				{
-					if (frameCount <= 30)
+					if (frameCount <= AFTER_BATTLE_FADE_OUT_FRAMES)
 					{
-                        var i = frameCount / 30f;
+                        var i = frameCount / (float)AFTER_BATTLE_FADE_OUT_FRAMES;
 						yourTurnFrame.alpha = 1f - i;
 					}
 				}
-				float globalBlurAmount = Mathf.Clamp01(frameCount / 30f);
+				float globalBlurAmount = Mathf.Clamp01(frameCount / (float)AFTER_BATTLE_FADE_OUT_FRAMES);
 				PostProcessing postprocess = mainCamera.GetComponent<PostProcessing>();
 				postprocess.blur = 1f - globalBlurAmount;
 				postprocess.grayScale = 1f - globalBlurAmount;
 				postprocess.dim = 0.5f - globalBlurAmount * 0.5f;
 
-				if (frameCount == 30)
+				if (frameCount == AFTER_BATTLE_FADE_OUT_FRAMES)
 				{
 					if (showingZomon != null)
 					{
