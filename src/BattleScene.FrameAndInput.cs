@@ -602,7 +602,7 @@ public partial class BattleScene : MonoBehaviour
 							closeFX.gameObject.SetActive(true);
 						}
 					}
-					if (throwAnimationTime > .25f)
+					if (throwAnimationTime > CAPTURE_BALL_THROW_OPEN_TIME)
 					{
 						foreach (DyingAnimation da in dying)
 						{
