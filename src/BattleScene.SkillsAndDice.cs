@@ -543,18 +543,18 @@ public partial class BattleScene : MonoBehaviour
 			// The glow is the face colour doubled with zero alpha. Because the frame counter is
 			// read before it is increased, progress goes 0, 1/15, up to 14/15.
 			Vector4 addColor = new Vector4(faceColor.r, faceColor.g, faceColor.b, 0f) * 2f;
-			float progress = diceFrameCount[index]++ / 15f;
+			float progress = diceFrameCount[index]++ / (float)DICE_FADE_TO_WHITE_FRAMES;
 			dice[index].GetComponent<MeshRenderer>().material.SetVector("_AddColor", Vector4.Lerp(Vector4.zero, addColor, progress));
 
 			if (diceFrameCount[index] == 1)
 			{
 				Zomon.AudioPlayer.PlayFX("Dice_dissapear");
 			}
-			if (diceFrameCount[index] == 7)
+			if (diceFrameCount[index] == DICE_CHARGE_FX_SHOW_FRAME)
 			{
 				ShowChargeFX(dice[index].resultingFaceType, true, true, faceColor);
 			}
-			if (diceFrameCount[index] >= 15)
+			if (diceFrameCount[index] >= DICE_FADE_TO_WHITE_FRAMES)
 			{
 				Color fxColor = new Color(addColor.x, addColor.y, addColor.z);
 				diceFrameCount[index] = 0;
@@ -588,12 +588,12 @@ public partial class BattleScene : MonoBehaviour
 		{
 			// The die is fully transparent after five frames, but it stays active until
 			// DICE_FADE_OUT_FX_FRAMES so the FX and the frame-10 charge effect can play.
-			float fade = diceFrameCount[index]++ / 5f;
+			float fade = diceFrameCount[index]++ / (float)DICE_FADE_OUT_FRAMES;
 			if (fade > 1f)
 			{
 				fade = 1f;
 			}
-			if (diceFrameCount[index] == 10)
+			if (diceFrameCount[index] == DICE_FADE_OUT_FX_STOP_FRAMES)
 			{
 				ShowChargeFX(dice[index].resultingFaceType, false, true, Color.white);
 			}
