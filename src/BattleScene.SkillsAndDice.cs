@@ -330,7 +330,7 @@ public partial class BattleScene : MonoBehaviour
 			frameCount = 0;
 		}
 
-		if (frameCount == 60)
+		if (frameCount == SKILL_BANNER_FADE_IN_FRAMES)
 		{
 			skillBanner.GetComponent<AutoHide>().Hide();
 			skillFigureSlot.GetComponent<AutoHide>().Hide();
