@@ -32,9 +32,9 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 					coinAngleIndex -= 360;
 				}
 
-				if (i > 30)
+				if (i > COIN_ROTATION_STOP_WAIT_FRAMES)
 				{
-					float coef = (i - 30) / 60f;
+					float coef = (i - COIN_ROTATION_STOP_WAIT_FRAMES) / (float)COIN_ROTATION_STOP_FRAMES;
 
 					if (coef > 1)
 					{
