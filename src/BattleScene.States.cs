@@ -127,7 +127,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 		case State.YOUR_TURN:
 			Zomon.AudioPlayer.PlayFX("Your_turn");
 
-			yourTurnFrame.transform.localScale = new UnityEngine.Vector3(0.25f, 0.25f);
+			yourTurnFrame.transform.localScale = new UnityEngine.Vector3(YOUR_TURN_SCALE_FROM, YOUR_TURN_SCALE_FROM);
 
 			yourTurnFrame.gameObject.SetActive(true);
 			yourTurnFrame.transform.Find("Your Turn").gameObject.SetActive(true);
