@@ -362,7 +362,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				yourTurnFrame.GetComponentInChildren<UnityEngine.UI.Text>().text = "YOU WIN";
 
 				fireworksWait = UnityEngine.Random.Range(FIREWORKS_WAIT_MIN, FIREWORKS_WAIT_MAX);
-				fireworksCount = UnityEngine.Random.Range(2, 7);
+				fireworksCount = UnityEngine.Random.Range(FIREWORKS_COUNT_MIN, FIREWORKS_COUNT_MAX);
 			}
 
 			yourTurnFrame.alpha = 1;
