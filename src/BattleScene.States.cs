@@ -556,8 +556,8 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 		switch (rankState)
 		{
 		case RankState.FADE_IN:
-			float progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 0.5f);
-			float coef = EaseElasticOut(progress, 0.3f) * 0.75f + 0.25f;
+			float progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_FADE_IN_TIME);
+			float coef = EaseElasticOut(progress, 0.3f) * 0.75f + RANK_SCALE_FROM;
 
 			if (!rankFrame.gameObject.activeSelf)
 			{
@@ -598,7 +598,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			break;
 
 		case RankState.FADE_OUT:
-			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 0.25f);
+			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_FADE_OUT_TIME);
 
 			coef = UnityEngine.Mathf.Pow(1f - progress, 2) * 1f;
 			rankFrame.transform.localScale = new UnityEngine.Vector3(coef, coef);
@@ -650,7 +650,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			break;
 
 		case RankState.STAR_GAINED:
-			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 0.5f);
+			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_STAR_GAINED_TIME);
 
 			star = rankFrame.Find("Container/Right/Contents/Star" + currentStar);
 
@@ -687,7 +687,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 			{
 				Zomon.AudioPlayer.PlayFX("Charm_2");
 			}
-			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 0.5f);
+			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_STAR_LOST_TIME);
 			star = rankFrame.Find("Container/Right/Contents/Star" + currentStar);
 
 			image = star.GetChild(0);
@@ -723,7 +723,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 		case RankState.LEVEL_SWITCH:
 			UnityEngine.ParticleSystem particleSystem = rankFrame.Find("Container/Switch FX").GetComponent<UnityEngine.ParticleSystem>();
 
-			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / 1);
+			progress = UnityEngine.Mathf.Clamp01(rankElapsedTime / RANK_SWITCH_TIME);
 
 			if (rankElapsedTime == UnityEngine.Time.fixedDeltaTime)
 			{
@@ -738,7 +738,7 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				}
 			}
 
-			if (rankElapsedTime <= 0.75f && rankElapsedTime + UnityEngine.Time.fixedDeltaTime > 0.75f)
+			if (rankElapsedTime <= RANK_SWITCH_SWAP_TIME && rankElapsedTime + UnityEngine.Time.fixedDeltaTime > RANK_SWITCH_SWAP_TIME)
 			{
 				FillRank(Player.PVPRank, Player.PVPLegendRank, (Player.PVPRank < previousRank) ? 0 : Player.StarsForRank(Player.PVPRank));
 
@@ -751,15 +751,15 @@ public partial class BattleScene : UnityEngine.MonoBehaviour
 				}
 			}
 
-			if (rankElapsedTime >= 0.5f)
+			if (rankElapsedTime >= RANK_SWITCH_START_TIME)
 			{
-				if (rankElapsedTime <= 0.75f)
+				if (rankElapsedTime <= RANK_SWITCH_SWAP_TIME)
 				{
-					coef = UnityEngine.Mathf.Clamp01((rankElapsedTime - 0.5f) / 0.25f);
+					coef = UnityEngine.Mathf.Clamp01((rankElapsedTime - RANK_SWITCH_START_TIME) / 0.25f);
 				}
 				else
 				{
-					coef = 1f - UnityEngine.Mathf.Clamp01((rankElapsedTime - 0.75f) / 0.25f); 
+					coef = 1f - UnityEngine.Mathf.Clamp01((rankElapsedTime - RANK_SWITCH_SWAP_TIME) / 0.25f); 
 				}
 
 				rankFrame.Find("Container/Left/Contents").GetComponent<UnityEngine.RectTransform>().anchoredPosition = UnityEngine.Vector2.Lerp(new UnityEngine.Vector2(0, 0), new UnityEngine.Vector2(258, 0), coef);
