@@ -1,8 +1,8 @@
 /*
  * Presents an untyped IDictionary through the generic IDictionary<TKey, TValue> interface by
- * forwarding each call to the wrapped table and casting keys and values as they come out. The only
- * state held apart from the wrapped table is the Keys and Values lists, which are rebuilt by casting
- * on each access. Writes pass typed keys and values straight through, while reads
+ * forwarding each call to the wrapped table and casting keys and values as they come out. No state
+ * is held apart from the wrapped table: the Keys and Values lists are built by casting on each
+ * access. Writes pass typed keys and values straight through, while reads
  * use direct casts, so an entry of another type fails only when it is read.
  */
 using System;
@@ -14,8 +14,6 @@ using System.Linq;
 public class CastedDictionary<TKey, TValue> : IDictionary<TKey, TValue>
 {
   private readonly IDictionary originalDictionary;
-  private ICollection<TKey> keys;
-  private ICollection<TValue> values;
 
   /// <summary>
   /// Rejects a null table up front, so every other member can use originalDictionary without a null
@@ -43,12 +41,12 @@ public class CastedDictionary<TKey, TValue> : IDictionary<TKey, TValue>
 
   public ICollection<TKey> Keys
   {
-    get { return keys = originalDictionary.Keys.Cast<TKey>().ToList(); }
+    get { return originalDictionary.Keys.Cast<TKey>().ToList(); }
   }
 
   public ICollection<TValue> Values
   {
-    get { return values = originalDictionary.Values.Cast<TValue>().ToList(); }
+    get { return originalDictionary.Values.Cast<TValue>().ToList(); }
   }
 
   public TValue this[TKey key]
