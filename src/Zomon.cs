@@ -1203,10 +1203,6 @@ public class Zomon : MonoBehaviour {
 				errorDescription = "Your user account is not valid or no longer exists";
 				PlayerPrefs.SetString ("connection", "ask");
 			} else if (errorDescription.StartsWith("404")) {
-				if (gameStarted) {
-					Debug.LogError ("404 Error with game started ignored (message not supported?)");
-					return;
-				}
 				errorDescription = "There was an issue connecting to the game server.";
 			} else if (errorDescription.StartsWith("500")) {
 				errorDescription = "Sorry, there was an internal error with your request.";
