@@ -21,7 +21,6 @@ public class TeamViewScreen : MonoBehaviour {
 	private float timeUntilAutoMove = 0f;
 	private int autoMoveDirection = 1;
 	private int nextAutoPage = 0;
-	private int figuresToLoad = 0;
 
 	private bool dragging = false;
 	private Vector3 dragFrom;
@@ -44,14 +43,12 @@ public class TeamViewScreen : MonoBehaviour {
 			GameObject.Destroy(this.figureContainer.GetChild(i).gameObject);
 		}
 		this.figures.Clear();
-		this.figuresToLoad = 0;
 		this.figureContainer.localPosition = new Vector3(2 * this.figureDistance, this.figureContainer.localPosition.y, this.figureContainer.localPosition.z);
 
 		int i2 = 0;
 		foreach (long member in Player.Teams[this.selectedTeamIndex].members) {
 			CreatureInstance instance;
 			if (Player.Inventory.TryGetValue(member, out instance)) {
-				this.figuresToLoad++;
 				this.figures.Add(null);
 				int figureIndex = i2++;
 				Zomon.FigureManager.LoadFigure(instance.Creature.model, instance.Creature.bundle, instance.evolution, (figure) => {
