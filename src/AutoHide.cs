@@ -139,12 +139,7 @@ public class AutoHide : MonoBehaviour
 		else if(gameObject.activeSelf)
 		{
 			gameObject.SetActive(false);
-			if(Closed != null)
-			{
-				Closed();
-				foreach(Callback callback in Closed.GetInvocationList())
-				    Closed -= callback;
-			}
+			CallClosed();
 
 			if(showChildren)
 			{
@@ -171,6 +166,17 @@ public class AutoHide : MonoBehaviour
 		}
 	}
 
+	// Runs the Closed callbacks once: each is removed after the call.
+	void CallClosed()
+	{
+		if(Closed != null)
+		{
+			Closed();
+			foreach(Callback callback in Closed.GetInvocationList())
+			    Closed -= callback;
+		}
+	}
+
 	void Update()
 	{
 		if (!gameObject.activeSelf)
@@ -189,12 +195,7 @@ public class AutoHide : MonoBehaviour
 				{
 					transform.parent.gameObject.SetActive(false);
 				}
-				if(Closed != null)
-				{
-					Closed();
-					foreach(Callback callback in Closed.GetInvocationList())
-					    Closed -= callback;
-				}
+				CallClosed();
 			}
 		}
 		else if(!animator.GetBool(parameterName))
