@@ -437,6 +437,14 @@ public class ShopScreen : MonoBehaviour, IPurchaseHandler
                     Button button = product.Find("Purchase Button Jewels").GetComponent<Button>();
                     button.onClick.AddListener(() => UserClickedGoodie(goodie));
                 }
+                else if (goodie.currency == Goodie.GoodieCurrency.SOFT_COINS)
+                {
+                    purchaseButton.gameObject.SetActive(false);
+                    Transform goldButton = product.Find("Purchase Button");
+                    goldButton.gameObject.SetActive(true);
+                    goldButton.Find("Text").GetComponent<Text>().text = string.Format("{0:n0} {1}", goodie.price, goodie.humanCoin());
+                    goldButton.GetComponent<Button>().onClick.AddListener(() => UserClickedGoodie(goodie));
+                }
 
                 Image image = product.Find("Product Banner").GetComponent<Image>();
                 image.sprite = SpriteLibrary.GetSprite("goodies", goodie.banner);

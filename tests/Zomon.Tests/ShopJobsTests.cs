@@ -161,6 +161,24 @@ public class ShopJobsTests : PlayedGame
 	}
 
 	[Fact]
+	public void AGoodiePricedInGoldIsBoughtWithGold()
+	{
+		UseSeed(seed => {
+			JsonArray potions = seed["tables"]["goodies"]["rows"].AsArray().First(row => (string)row[0] == "potion_pack").AsArray();
+			potions[5] = 500;
+			potions[6] = "soft_coins";
+		});
+		PlayFirstGame();
+		Play("tap mainMenuToggle/Shop\nwait 2\ncall shopScreen ShopScreen.SelectTab OTHERS\nwait 1");
+		Shows("500 Gold");
+		Play("tap " + Cell("Potion pack").Replace(" Jewels", "") + "\nwait 1");
+		Shows("Exchange for 500 Gold?");
+		Play(Right);
+		Shows("The purchase has been completed successfully.");
+		Assert.Equal(4500, Player.SoftCoins);
+	}
+
+	[Fact]
 	public void RunesTabSellsUltimateRunesSeveralAtOnceUntilTheJewelsRunOut()
 	{
 		PlayFirstGame();
