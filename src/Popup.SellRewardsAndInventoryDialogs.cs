@@ -333,6 +333,7 @@ public partial class Popup : PopupController
             this.rewards.maxAllies = maxAllies;
             this.rewards.softCoins = softCoins;
             this.rewards.hardCoins = hardCoins;
+            this.rewards.level = Player.Level;
             objectName = "LevelUp";
             width = 850;
             height = 1080;
