@@ -10,6 +10,8 @@ public class BattleEventBoss : BattleMessage {
     
     name = "battle_event";
     parameters["fight_id"] = fight.id;
+    parameters["team_slot"] = lastBattle.parameters["team_slot"];
+    parameters["recharge_health"] = rechargeHealth;
     
     if (fight.expiresIn < DateTime.Now) {
       Debug.LogError ("Attempt to battle an expired boss fight!");

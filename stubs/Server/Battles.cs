@@ -450,7 +450,7 @@ namespace Server
 			return StartAnswer(c, b);
 		}
 
-		/// <summary>A raid boss fight (own or an ally's shared one, not while another player fights it) for the event's energy cost; a retry omits team_slot.</summary>
+		/// <summary>A raid boss fight (own or an ally's shared one, not while another player fights it) for the event's energy cost; a retry after a loss sends recharge_health, paid in jewels.</summary>
 		static JsonObject BattleEvent(Call c)
 		{
 			State s = c.S;
@@ -460,13 +460,7 @@ namespace Server
 				throw new GameError("battle_not_allowed", "That boss cannot be fought");
 			if (s.Accounts.Any(o => o != c.A && o.Battle != null && !o.Battle.Over && o.Battle.EventBoss && o.Battle.FightId == fight.Id))
 				throw new GameError("battle_not_allowed", "The boss is fighting another player");
-			int slot;
-			if (c.Has("team_slot"))
-				slot = c.Int("team_slot");
-			else if (c.A.Battle != null && c.A.Battle.Kind == "event")
-				slot = c.A.Battle.TeamSlot;
-			else
-				throw new GameError("invalid_parameter", "Missing team_slot");
+			int slot = c.Int("team_slot");
 			if (slot < 1 || slot > 5)
 				throw new GameError("invalid_parameter", "Team slot out of range");
 			TeamSlot team = c.A.Teams[slot - 1];
@@ -474,6 +468,8 @@ namespace Server
 			int cost = State.I(s.Seed["event"], "energy_cost");
 			if (s.CurrentEnergy(c.A) < cost)
 				throw new GameError("recharge_not_allowed", "Not enough energy");
+			if (c.Bool("recharge_health"))
+				s.Pay(c.A, "hard_coins", (int)s.GameVar("price_recharge_health"));
 			c.A.Energy -= cost;
 			Battle b = new Battle { Kind = "event", TeamSlot = slot, Boss = true };
 			SetTeam(s, b.Player, c.A, team);
